@@ -1,0 +1,22 @@
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using TransLens.Models;
+using TransLens.Modules.Main.Ocr;
+using TransLens.Modules.Main.Ocr.Recognizers;
+using TransLens.Modules.Main.Rendering;
+using TransLens.Modules.Main.ScrollCapture;
+using TransLens.Modules.Main.ScrollTranslation;
+using TransLens.Services;
+
+namespace TransLens.Modules.Main;
+
+/// <summary>
+/// Immutable bundle needed to clear a page's stale results after a fresh recognition; the epoch
+/// ties the clear to the recognition that produced it.
+/// </summary>
+internal sealed record NormalPageFreshClear(
+    NormalPageSourceProof SourceProof,
+    long RecognitionEpoch,
+    NormalPageScrollRecognitionPublicationLease ScrollRecognitionPublication,
+    NormalPageRecognitionCommitEffects RecognitionCommitEffects);
