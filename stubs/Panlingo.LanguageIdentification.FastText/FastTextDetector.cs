@@ -15,9 +15,9 @@ public sealed class FastTextDetector
 {
     private LanguageDetector? detector;
 
-    /// <summary>Loads the built-in language models.</summary>
+    /// <summary>Loads the built-in language models (the trigram ones only, which load in seconds).</summary>
     public void LoadDefaultModel() =>
-        detector = LanguageDetectorBuilder.FromAllLanguages().Build();
+        detector = LanguageDetectorBuilder.FromAllLanguages().WithLowAccuracyMode().Build();
 
     /// <summary>Returns at most <paramref name="count"/> languages whose probability reaches <paramref name="threshold"/>.</summary>
     public IEnumerable<FastTextPrediction> Predict(string text, int count, float threshold)
