@@ -5,6 +5,7 @@
  * lock and share one writer and its file state. That writer is opened on the first write, reopened
  * after a failed write and closed for good on Dispose.
  */
+using System.IO;
 using System.Text;
 using Microsoft.Extensions.Logging;
 

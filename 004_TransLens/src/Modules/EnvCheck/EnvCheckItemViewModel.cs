@@ -40,12 +40,13 @@ public partial class EnvCheckItemViewModel : ObservableObject
     public string ElapsedText => _result.ElapsedMilliseconds is { } ms ? $"{ms} ms" : string.Empty;
 
     /// <summary>
-    /// Any status other than Pass or Warn shows as failed.
+    /// Fail shows as failed; the plug-ins' MissingDependency shows as a missing dependency.
     /// </summary>
     public string StatusText => _result.Status switch
     {
         EnvCheckStatus.Pass => "通过",
         EnvCheckStatus.Warn => "警告",
+        EnvCheckStatus.MissingDependency => "缺少依赖",
         _ => "失败",
     };
 
@@ -59,7 +60,8 @@ public partial class EnvCheckItemViewModel : ObservableObject
         EnvCheckCategory.FileLocked => "文件占用",
         EnvCheckCategory.PipeCreationFailed => "管道创建失败",
         EnvCheckCategory.MissingResource => "资源缺失",
-        EnvCheckCategory.InsufficientPermission => "权限不足",
+        EnvCheckCategory.InsufficientPermission or EnvCheckCategory.PermissionDenied => "权限不足",
+        EnvCheckCategory.DependencyMissing => "依赖缺失",
         EnvCheckCategory.NetworkBlocked => "联网受阻",
         _ => "正常",
     };

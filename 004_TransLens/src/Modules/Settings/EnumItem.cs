@@ -15,7 +15,7 @@ internal record EnumItem<TEnum> where TEnum : Enum
         Display = field?.GetCustomAttribute<LocalizedDescriptionAttribute>()?.Description
                   ?? ResourceUtility.GetResourceManager(typeof(TEnum))?.GetString(
                       Value.ToString()!,
-                      System.Globalization.CultureInfo.CurrentCulture
+                      System.Globalization.CultureInfo.CurrentUICulture
                   ) ?? Value.ToString()!;
     }
 

@@ -11,3 +11,14 @@ public readonly record struct ApplicationHotKeyBinding(
 /// </summary>
 public sealed record ApplicationHotKeyRegistrationResult(
     IReadOnlyList<ApplicationHotKeyBinding> FailedBindings);
+
+/// <summary>The modifier keys of a hot key, as the Win32 MOD_* flags of RegisterHotKey.</summary>
+[Flags]
+public enum ApplicationHotKeyModifiers
+{
+}
+
+/// <summary>What a hot key does.</summary>
+public enum ApplicationHotKeyAction
+{
+}

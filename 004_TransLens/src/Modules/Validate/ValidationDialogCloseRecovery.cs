@@ -39,3 +39,11 @@ internal static class ValidationDialogCloseRecovery
         }
     }
 }
+
+/// <summary>How <see cref="ValidationDialogCloseRecovery.CloseAsync"/> closed the dialog.</summary>
+internal enum ValidationDialogCloseOutcome
+{
+    ModalClosed,
+    FallbackClosed,
+    Failed,
+}
