@@ -52,7 +52,7 @@ public sealed class FixedSourceLanguageFilter : IFilterModule
     {
         try
         {
-            return ProcessLanguageDetector.PredictLanguageCodes(text, maximumResults: 3, minimumConfidence: 0.8f);
+            return ProcessLanguageDetector.PredictLanguageCodes(text, count: 3, minimumConfidence: 0.8f);
         }
         catch
         {

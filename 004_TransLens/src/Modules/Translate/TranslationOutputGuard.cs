@@ -72,7 +72,7 @@ internal static partial class TranslationOutputGuard
         }
 
         var sceneLikeChineseTarget = chineseTarget
-            && scenario is TranslationScenario.Scene or TranslationScenario.Subtitles;
+            && scenario is TranslationScenario.Video or TranslationScenario.Game or TranslationScenario.Subtitle;
         if (sceneLikeChineseTarget)
         {
             // Residue is cleaned before the scene checks, so removed fillers and "You're"
@@ -138,7 +138,7 @@ internal static partial class TranslationOutputGuard
         foreach (var character in protectedTarget)
         {
             var script = TargetLanguageDetector.Classify(character);
-            if (script == TextScript.Unknown)
+            if (script == TextScript.Other)
             {
                 continue;
             }
