@@ -44,9 +44,9 @@ namespace TransLens.Modules.Main
 
             foreach (NormalPageGroupTranslationResult groupResult in result.Groups)
             {
-                // Only groups that fell back to the original text count. A fallback with some
+                // Every group that fell back, wholly or by unit, counts. A fallback with some
                 // partial translation counts as partial, not full.
-                if (groupResult.Outcome != NormalPageTranslationOutcome.OriginalFallback)
+                if (groupResult.Outcome == NormalPageTranslationOutcome.Translated)
                     continue;
 
                 if (groupResult.HasPartialTranslation)

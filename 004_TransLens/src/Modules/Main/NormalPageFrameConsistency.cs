@@ -407,9 +407,9 @@ internal sealed class NormalPageSourceConsistencyCoordinator
         // stationary estimate with a nonzero offset; those fall through and are rejected below as
         // vertical motion.
         if (wholeFrameStructureReplacement &&
-            estimate.Kind != VerticalFrameDisplacementKind.Trusted &&
-            (estimate.Kind != VerticalFrameDisplacementKind.Stationary ||
-             estimate.DisplacementY == 0))
+            estimate.Kind != VerticalFrameDisplacementKind.VerticalMotionOnly &&
+            (estimate.Kind != VerticalFrameDisplacementKind.RigidAlignment ||
+             estimate.VerticalDisplacement == 0))
             return Rejected(
                 NormalPageSourceConsistencyReason.SceneChanged);
 
@@ -436,29 +436,26 @@ internal sealed class NormalPageSourceConsistencyCoordinator
         // the screen.
         return motion.Estimate.Kind switch
         {
-            VerticalFrameDisplacementKind.Stationary
-                when motion.Estimate.DisplacementY == 0 => Consistent(),
+            VerticalFrameDisplacementKind.RigidAlignment
+                when motion.Estimate.VerticalDisplacement == 0 => Consistent(),
 
-            VerticalFrameDisplacementKind.Stationary or
-            VerticalFrameDisplacementKind.Trusted =>
+            VerticalFrameDisplacementKind.RigidAlignment or
+            VerticalFrameDisplacementKind.VerticalMotionOnly =>
                 Rejected(
                     NormalPageSourceConsistencyReason.TrustedVerticalMotion),
 
-            VerticalFrameDisplacementKind.Ambiguous =>
+            VerticalFrameDisplacementKind.LocalOrMixedMotion =>
                 allowNonDisplacingChanges
                     ? Consistent()
                     : Retry(
                         NormalPageSourceConsistencyReason.AmbiguousMotion),
 
-            VerticalFrameDisplacementKind.Insufficient =>
+            VerticalFrameDisplacementKind.InsufficientEvidence =>
                 allowNonDisplacingChanges
                     ? Consistent()
                     : Retry(
                         NormalPageSourceConsistencyReason
                             .InsufficientMotionEvidence),
-
-            VerticalFrameDisplacementKind.Rejected =>
-                Rejected(NormalPageSourceConsistencyReason.SceneChanged),
 
             _ =>
                 Retry(
@@ -575,7 +572,7 @@ internal sealed class NormalPageSourceConsistencyCoordinator
         VerticalFrameFeatures features)
     {
         var gradientEnergy = 0d;
-        foreach (var value in features.RowGradients.Span)
+        foreach (var value in features.GradientProjection)
         {
             // NaN and infinity are skipped so one bad row cannot make the frame look usable.
             if (!double.IsFinite(value))

@@ -355,7 +355,7 @@ internal sealed class NormalPageFrameTranslationExecutor
     private static bool IsTranslatedUnit(string source, string translated) =>
         !string.Equals(
             TranslationTextNormalizer.NormalizeSource(source),
-            TranslationTextNormalizer.NormalizeTarget(translated, useSpaces: false),
+            TranslationTextNormalizer.NormalizeTarget(translated, normalizeCjkSpacing: false),
             StringComparison.Ordinal);
 
     private void LogTranslatorReturn(
@@ -371,12 +371,12 @@ internal sealed class NormalPageFrameTranslationExecutor
         for (var i = 0; i < sources.Count; i++)
             diagnostics.LogItem(
                 planContext.SourceSequence, planContext.Revision, planContext.RecognitionEpoch,
-                hostRevision: -1, NormalPageItemStage.TranslatorReturn,
-                requestGroupHash, regionHash: regionHashes is null ? "-" : regionHashes[i],
+                translationGeneration: -1, NormalPageItemStage.TranslatorReturn,
+                requestGroupHash, displayRegionId: regionHashes is null ? "-" : regionHashes[i],
                 NormalPageFrameDiagnostics.ComputeSourceHash(sources[i]),
                 NormalPageFrameDiagnostics.ComputeTranslationHash(i < translated.Count ? translated[i] : null),
-                charCount: -1, itemIndex: i, NormalPageTranslationOrigin.TranslatorReturn,
-                NormalPageFreshnessDiagnosticState.NotApplicable, lookupToken: -1L);
+                chunkIndex: -1, itemIndex: i, NormalPageTranslationOrigin.TranslatorReturn,
+                NormalPageFreshnessDiagnosticState.NotApplicable, commitSequence: -1L);
     }
 
     private void LogCompose(
@@ -394,7 +394,7 @@ internal sealed class NormalPageFrameTranslationExecutor
                 NormalPageFrameDiagnostics.ComputeRegionHash(replacement.Text),
                 NormalPageFrameDiagnostics.ComputeSourceHash(replacement.Text.SourceText),
                 NormalPageFrameDiagnostics.ComputeTranslationHash(replacement.Text.TranslatedText),
-                composedInItemIndex: i, composed: outcome == NormalPageTranslationOutcome.Translated);
+                itemIndex: i, translated: outcome == NormalPageTranslationOutcome.Translated);
         }
     }
 
@@ -404,7 +404,7 @@ internal sealed class NormalPageFrameTranslationExecutor
         NormalPageTranslationOrigin origin, TranslationGuardResult guarded)
     {
         diagnostics?.LogCacheApply(
-            planContext.SourceSequence, planContext.Revision, planContext.RecognitionEpoch, hostRevision: -1,
+            planContext.SourceSequence, planContext.Revision, planContext.RecognitionEpoch, translationGeneration: -1,
             requestGroupHash, regionHash, itemIndex,
             NormalPageFrameDiagnostics.ComputeSourceHash(sourceText),
             NormalPageFrameDiagnostics.ComputeTranslationHash(sourceValue),

@@ -895,7 +895,7 @@ internal sealed class NormalPageFrameTranslationModule
                     shownQuality,
                     result.DisplayTexts,
                     incomingQuality);
-                if (decision != NormalPageDisplayDecision.Publish)
+                if (decision != NormalPageDisplayArbitration.Publish)
                 {
                     supersededResultCount = checked(supersededResultCount + 1);
                     AbandonScrollRecognitionPublication(result);

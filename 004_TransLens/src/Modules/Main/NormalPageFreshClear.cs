@@ -1,13 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using TransLens.Models;
-using TransLens.Modules.Main.Ocr;
-using TransLens.Modules.Main.Ocr.Recognizers;
-using TransLens.Modules.Main.Rendering;
-using TransLens.Modules.Main.ScrollCapture;
-using TransLens.Modules.Main.ScrollTranslation;
-using TransLens.Services;
 
 namespace TransLens.Modules.Main;
 

@@ -731,14 +731,14 @@ internal sealed class NormalPageRecognizedFrame
         public static DisplayRegionKeyComparer Instance { get; } = new();
 
         /// <summary>
-        /// Both keys are assumed to be non-null. The comparison runs Y, X, Width, Height, FontSize,
+        /// The comparison runs Y, X, Width, Height, FontSize,
         /// Angle, then the normalised text by ordinal, then MultiLine.
         /// </summary>
-        public int Compare(NormalPageDisplayRegionKey? left, NormalPageDisplayRegionKey? right)
+        public int Compare(NormalPageDisplayRegionKey left, NormalPageDisplayRegionKey right)
         {
             Span<long> leftValues =
             [
-                left!.Y,
+                left.Y,
                 left.X,
                 left.Width,
                 left.Height,
@@ -747,7 +747,7 @@ internal sealed class NormalPageRecognizedFrame
             ];
             Span<long> rightValues =
             [
-                right!.Y,
+                right.Y,
                 right.X,
                 right.Width,
                 right.Height,

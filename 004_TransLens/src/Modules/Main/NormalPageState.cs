@@ -10,7 +10,7 @@ internal sealed class NormalPageSourceFrameStamp
         long generation,
         long sequence,
         long recognitionEpoch,
-        NormalPageAcceptedSourceFrame acceptedFrame)
+        NormalPageAcceptedSourceFrame? acceptedFrame = null)
     {
         Owner = owner;
         Generation = generation;
@@ -27,7 +27,7 @@ internal sealed class NormalPageSourceFrameStamp
 
     internal long RecognitionEpoch { get; }
 
-    public NormalPageAcceptedSourceFrame AcceptedFrame { get; }
+    public NormalPageAcceptedSourceFrame? AcceptedFrame { get; }
 
     internal bool Claimed { get; set; }
 }
@@ -127,7 +127,7 @@ internal sealed class NormalPageRecognitionLease
     internal NormalPageRecognitionLease(
         long sourceSequence,
         long recognitionEpoch,
-        NormalPageAcceptedSourceFrame acceptedFrame)
+        NormalPageAcceptedSourceFrame? acceptedFrame)
     {
         SourceSequence = sourceSequence;
         RecognitionEpoch = recognitionEpoch;
@@ -138,7 +138,7 @@ internal sealed class NormalPageRecognitionLease
 
     public long RecognitionEpoch { get; }
 
-    public NormalPageAcceptedSourceFrame AcceptedFrame { get; }
+    public NormalPageAcceptedSourceFrame? AcceptedFrame { get; }
 }
 
 internal sealed class NormalPageFrameObservation
