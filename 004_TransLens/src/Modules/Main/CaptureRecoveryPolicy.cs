@@ -4,6 +4,15 @@
  */
 namespace TransLens.Modules.Main;
 
+/// <summary>What to do about a lost capture.</summary>
+internal enum CaptureRecoveryAction
+{
+    /// <summary>Restart the capture.</summary>
+    Recover,
+    /// <summary>Too many attempts in the window: stop trying.</summary>
+    GiveUp,
+}
+
 internal static class CaptureRecoveryPolicy
 {
     public static (CaptureRecoveryAction Action, int AttemptCount, long WindowStartTicks) Decide(

@@ -37,7 +37,7 @@ internal static class OnlineTranslationFailurePolicy
         // downstream-safe; any other rejection falls to the last arm.
         return terminal.ErrorClass switch
         {
-            // Connection retry is user initiated through Check Network.
+            // The user is asked to check the network; the retry still follows the backoff.
             OnlineTranslationErrorClass.NetworkFailure or
                 OnlineTranslationErrorClass.Timeout =>
                 OnlineTranslationRecoveryAction.CheckNetwork,

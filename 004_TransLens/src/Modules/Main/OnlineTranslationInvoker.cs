@@ -22,6 +22,6 @@ internal static class OnlineTranslationInvoker
         }
 
         var result = await translator.TranslateAsync(requests).ConfigureAwait(false);
-        return new OnlineTranslationBatchOutcome(result, terminal: null);
+        return new OnlineTranslationBatchOutcome(result, TerminalResult: null);
     }
 }

@@ -61,8 +61,8 @@ internal sealed class OnlineTranslationRecoveryCoordinator
         var action = OnlineTranslationFailurePolicy.DecideRecovery(terminal);
         // Actions other than retry kinds get a plan with Version 0, which TryClaimRetry never
         // matches because stored versions start at 1.
-        if (action is not (OnlineTranslationRecoveryAction.RetryThenFallback or
-            OnlineTranslationRecoveryAction.CircuitRetry))
+        if (action is not (OnlineTranslationRecoveryAction.RetryTransient or
+            OnlineTranslationRecoveryAction.CheckNetwork))
         {
             // NoRecovery and ContentFallback leave the backoff state untouched; any other
             // non-retry action resets the engine's state.

@@ -9,8 +9,8 @@ internal readonly record struct OnlineTranslationUiDecision(
     string DisplayText,
     OnlineTranslationRecoveryAction RecoveryAction,
     bool ShowMessage,
-    string Message,
-    string Notice,
-    string PrimaryButtonText,
-    string SecondaryButtonText,
-    string CloseButtonText);
+    string? Message = null,
+    string? Notice = null,
+    string? PrimaryButtonText = null,
+    string? SecondaryButtonText = null,
+    string? CloseButtonText = null);

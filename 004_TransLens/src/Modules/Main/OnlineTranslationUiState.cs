@@ -28,10 +28,10 @@ internal sealed class OnlineTranslationUiState
         if (terminalResult.Terminal == OnlineTranslationTerminal.Success)
         {
             return new OnlineTranslationUiDecision(
-                ShowNow: true,
+                StopBusy: true,
                 DisplayText: string.IsNullOrWhiteSpace(currentTranslation) ? sourceText : currentTranslation,
                 RecoveryAction: OnlineTranslationRecoveryAction.None,
-                FlagWasRequested: false);
+                ShowMessage: false);
         }
 
         lock (syncRoot)
@@ -62,15 +62,15 @@ internal sealed class OnlineTranslationUiState
             // each blocking action raises the alert and its buttons at most once until Reset.
             var shouldNotify = IsBlockingAction(recovery) && shownActions.Add(recovery);
             return new OnlineTranslationUiDecision(
-                ShowNow: true,
+                StopBusy: true,
                 DisplayText: string.IsNullOrWhiteSpace(currentTranslation) ? sourceText : currentTranslation,
                 RecoveryAction: recovery,
-                FlagWasRequested: shouldNotify,
-                AlertMessage: shouldNotify ? GetMessage(recovery) : null,
-                NoticeMessage: GetNotice(recovery),
-                PrimaryText: shouldNotify ? "重试" : null,
-                SecondaryText: shouldNotify ? "去设置" : null,
-                CloseText: shouldNotify ? "稍后处理" : null);
+                ShowMessage: shouldNotify,
+                Message: shouldNotify ? GetMessage(recovery) : null,
+                Notice: GetNotice(recovery),
+                PrimaryButtonText: shouldNotify ? "重试" : null,
+                SecondaryButtonText: shouldNotify ? "去设置" : null,
+                CloseButtonText: shouldNotify ? "稍后处理" : null);
         }
     }
 

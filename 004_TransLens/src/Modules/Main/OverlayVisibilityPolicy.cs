@@ -11,6 +11,19 @@ using TransLens;
 
 namespace TransLens.Modules.Main;
 
+/// <summary>What a hit-test sample over the overlay area found.</summary>
+internal enum OverlayHitKind
+{
+    /// <summary>The window under the point could not be determined.</summary>
+    Unknown,
+    /// <summary>The target window or its process family.</summary>
+    Game,
+    /// <summary>One of our own overlay windows.</summary>
+    OverlayContent,
+    /// <summary>A window that is not counted as covering the target.</summary>
+    OtherWindow,
+}
+
 static class OverlayVisibilityPolicy
 {
     public static bool ShouldShowOverlay(ReadOnlySpan<OverlayHitKind> samples, int requiredVisibleSamples = 3)

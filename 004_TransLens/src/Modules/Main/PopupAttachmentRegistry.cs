@@ -23,9 +23,8 @@ internal sealed class PopupAttachmentRegistry
             windowsByProcess.Add(pid, windows);
         }
 
-        windows.Add(mainWindow);
-        // Adding the process's only window again still returns true, because the count stays 1.
-        return windows.Count == 1;
+        // Adding a window the process already has gains nothing, so it never reports a first window.
+        return windows.Add(mainWindow) && windows.Count == 1;
     }
 
     public bool Remove(uint pid, IntPtr mainWindow)

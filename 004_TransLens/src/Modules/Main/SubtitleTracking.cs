@@ -1,5 +1,14 @@
 namespace TransLens.Modules.Main;
 
+/// <summary>Whether the subtitle band is still being searched or has been locked.</summary>
+internal enum SubtitleTrackingMode
+{
+    /// <summary>Scanning the search band for subtitles.</summary>
+    Searching,
+    /// <summary>A subtitle region is locked and scanned alone.</summary>
+    Locked,
+}
+
 internal readonly record struct SubtitleHit(double Top, double Height, int TextLength)
 {
     public double Bottom => Top + Height;
