@@ -18,27 +18,21 @@ internal static class SentenceReflowGroupPlanner
     /// Multi-box fitting tries this first, allowing the font to shrink to 75% of its starting size.
     /// </summary>
     private static readonly ReflowOptions StrictDisplayOptions = new(
-        MaxFontDecreaseRatio: 0.75,
-        FontStepRatio: 0.05,
-        MaximumFontScale: 1.0,
-        MaxTotalWidthOverflowTolerance: 2);
+        MinFontScale: 0.75,
+        FontScaleStep: 0.05);
     /// <summary>
     /// Second attempt when the strict options fall back to the whole box, allowing the font to
     /// shrink to 50%.
     /// </summary>
     private static readonly ReflowOptions RelaxedDisplayOptions = new(
-        MaxFontDecreaseRatio: 0.50,
-        FontStepRatio: 0.05,
-        MaximumFontScale: 1.0,
-        MaxTotalWidthOverflowTolerance: 2);
+        MinFontScale: 0.50,
+        FontScaleStep: 0.05);
     /// <summary>
-    /// A single box allows no total width overflow.
+    /// A single box keeps its starting font size.
     /// </summary>
     private static readonly ReflowOptions SingleBoxDisplayOptions = new(
-        MaxFontDecreaseRatio: 1.0,
-        FontStepRatio: 0.05,
-        MaximumFontScale: 1.0,
-        MaxTotalWidthOverflowTolerance: 0);
+        MinFontScale: 1.0,
+        FontScaleStep: 0.05);
 
     public static bool TryCreateTranslationPlan(
         SentenceReflowLayoutBinding binding,
