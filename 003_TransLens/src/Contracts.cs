@@ -43,6 +43,9 @@ namespace TransLens
     {
         /// <summary>Root folder of the downloaded models; empty for the default.</summary>
         public string? ModelStorageRoot { get; set; }
+
+        /// <summary>Address of the offline model registry's models.json, from which missing models are downloaded.</summary>
+        public string? ModelRegistryUrl { get; set; }
     }
 
     /// <summary>The kinds of fault <see cref="ModelStoragePathPolicy"/> finds in a model storage root.</summary>

@@ -66,3 +66,11 @@ internal record GcsModelFiles(
     GcsModelFile Vocab,
     GcsModelFile SrcVocab,
     GcsModelFile TrgVocab);
+
+/// <summary>
+/// models.json 中单个文件的引用：相对 BaseUrl 的路径（.gz 为压缩存放）及解压后的大小与 SHA-256。
+/// </summary>
+internal record GcsModelFile(
+    string Path,
+    long? UncompressedSize,
+    string? UncompressedHash);
