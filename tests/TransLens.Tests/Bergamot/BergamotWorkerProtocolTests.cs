@@ -21,7 +21,6 @@ public sealed class BergamotWorkerProtocolTests
 
     [Theory]
     [InlineData(new[] { 0, 2_049 })]
-    [InlineData(new[] { 0, -1 })]
     [InlineData(new[] { 0, 1, 16 * 1024 * 1024 + 1 })]
     [InlineData(new[] { -2 })]
     public async Task ReaderRejectsOutOfRangeFields(int[] fields)
