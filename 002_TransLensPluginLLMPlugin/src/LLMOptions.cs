@@ -243,7 +243,7 @@ namespace TransLens.Plugin.LLMPlugin
 			get => profiles;
 			set
 			{
-				profiles = value ?? new Dictionary<string, LLMProfile>(StringComparer.OrdinalIgnoreCase);
+				profiles = new Dictionary<string, LLMProfile>(value ?? [], StringComparer.OrdinalIgnoreCase);
 				MigrateLegacyDeepSeekProfile();
 			}
 		}

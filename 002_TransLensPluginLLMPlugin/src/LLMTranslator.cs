@@ -388,7 +388,9 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 			if (terminal.Result.ErrorClass is
 				OnlineTranslationErrorClass.ServiceDegraded or
 				OnlineTranslationErrorClass.RetryableClient or
-				OnlineTranslationErrorClass.Unknown)
+				OnlineTranslationErrorClass.Unknown or
+				OnlineTranslationErrorClass.NetworkFailure or
+				OnlineTranslationErrorClass.Timeout)
 			{
 				LLMEndpointRouter.Invalidate(GetRoutingEndpoint());
 			}
@@ -1037,7 +1039,9 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 				var strictOutputRetry = lastError is InvalidDataException;
 				var system = BuildSystem(srcTexts, requireOutputCorrection: strictOutputRetry);
 				string[] translated;
-				if (isOpenAi)
+				if (isQwenMt)
+					translated = await TranslateFromQwenMtAsync(srcTexts).ConfigureAwait(false);
+				else if (isOpenAi)
 					translated = await TranslateFromOpenAi(system, srcTexts).ConfigureAwait(false);
 				else
 				{
@@ -1052,9 +1056,9 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 						$"{nameof(TranslateAsync)} returns an unsupported result. ({translated.Length} != {srcTexts.Length})");
 				}
 
-				TranslationTargetLanguageValidator.EnsureTranslationText(
+				TranslationTargetLanguageValidator.Validate(
 					targetLanguageCode,
-					srcTexts,
+					srcTexts.Select(text => text.SourceText).ToArray(),
 					translated);
 				return translated;
 			}
