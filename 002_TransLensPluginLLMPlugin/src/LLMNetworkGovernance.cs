@@ -84,7 +84,8 @@ internal sealed class LLMNetworkGovernance(
             state.Failures.Enqueue(now);
             while (state.Failures.Peek() < now - options.CircuitFailureWindow)
                 state.Failures.Dequeue();
-            if (state.Failures.Count >= options.CircuitFailureThreshold)
+            // A circuit that was open before reopens on the first failure after its cool-down.
+            if (state.OpenUntil is not null || state.Failures.Count >= options.CircuitFailureThreshold)
             {
                 state.OpenUntil = now + options.CircuitCooldown;
                 state.Failures.Clear();
@@ -198,21 +199,22 @@ internal sealed class LLMNetworkGovernance(
 
         /// <summary>
         /// Runs one provider call with the per-attempt timeout, retrying transient failures. Throws
-        /// LLMAttemptBudgetExhaustedException when no attempt is left to start the call.
+        /// LLMAttemptBudgetExhaustedException when no attempt is left to start the call, and the last
+        /// failure when none is left for a retry or the retry delays are used up.
         /// </summary>
         public async Task<T> ExecuteAsync<T>(
             Func<CancellationToken, Task<T>> attempt,
             CancellationToken cancellationToken,
             bool useReservedFirstAttempt)
         {
+            ExceptionDispatchInfo? previous = null;
             for (var retry = 0; ; retry++)
             {
                 governance.EnsureCircuitClosed(circuitKey);
                 if (!TryTakeAttempt(useReservedFirstAttempt && retry == 0))
                 {
-                    if (retry == 0)
-                        throw new LLMAttemptBudgetExhaustedException();
-                    ExceptionDispatchInfo.Throw(lastFailure!);
+                    previous?.Throw();
+                    throw new LLMAttemptBudgetExhaustedException();
                 }
 
                 using var timeout = new CancellationTokenSource(governance.options.RequestTimeout, governance.timeProvider);
@@ -232,12 +234,9 @@ internal sealed class LLMNetworkGovernance(
                     if (!IsTransient(failure, GetStatus(failure)))
                         throw;
                     governance.RecordTransientFailure(circuitKey);
+                    previous = ExceptionDispatchInfo.Capture(failure);
                     if (retry >= governance.options.RetryDelays.Count)
-                    {
-                        if (ReferenceEquals(failure, error))
-                            throw;
-                        throw failure;
-                    }
+                        previous.Throw();
                 }
 
                 await governance.delay.DelayAsync(governance.options.RetryDelays[retry], cancellationToken).ConfigureAwait(false);

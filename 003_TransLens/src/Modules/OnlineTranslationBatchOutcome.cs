@@ -5,4 +5,4 @@ namespace TransLens.Modules;
 /// </summary>
 public sealed record OnlineTranslationBatchOutcome(
     string?[]? Translations,
-    OnlineTranslationTerminalResult TerminalResult);
+    OnlineTranslationTerminalResult? TerminalResult);
