@@ -1,7 +1,7 @@
 /*
  * The LLM translator as the host drives it (ITranslateModule and IOnlineTranslationOutcomeSource)
  * against the chat-completions stand-in: batches, the compensation round, credential failures, the
- * governed timeout, retry, partial and circuit rules, the Qwen-MT protocol and the glossary file.
+ * governed timeout, merge, retry, partial and circuit rules, the Qwen-MT protocol and the glossary file.
  */
 using System.Net;
 using System.Text.Json.Nodes;
@@ -92,6 +92,24 @@ public sealed class LLMTranslatorTests : IDisposable
 
         Assert.Equal(["你好 世界"], outcome.Translations);
         Assert.Equal((OnlineTranslationTerminal.Success, 2), (outcome.TerminalResult.Terminal, outcome.TerminalResult.Attempts));
+    }
+
+    [Fact]
+    public async Task Identical_requests_in_flight_share_one_provider_call()
+    {
+        var handler = new RecordingHandler(intercept: async (_, _, token) =>
+        {
+            await Task.Delay(300, token);
+            return null;
+        });
+        using var translator = LlmStandIn.CreateTranslator(server.Options(LLMProvider.ThirdParty), handler);
+
+        var results = await Task.WhenAll(
+            translator.TranslateAsync(Texts("Hello world")).AsTask(),
+            translator.TranslateAsync(Texts("Hello world")).AsTask());
+
+        Assert.All(results, result => Assert.Equal(["你好 世界"], result));
+        Assert.Single(handler.Requests);
     }
 
     [Fact]
