@@ -5,6 +5,8 @@
  * listed file relative to that directory. Only a verified manifest reaches the per-file check, and
  * Evaluate never throws.
  */
+using System.IO;
+
 namespace TransLens.Licensing;
 
 /// <summary>
