@@ -17,4 +17,6 @@ public class TargetSettings
 /// <summary>用户的应用级设置。</summary>
 public class UserSettings
 {
+    /// <summary>授权服务器根 URL（交给 <c>LicenseService.Configure</c>）；为空时不联网激活。</summary>
+    public string? LicenseServerUrl { get; set; }
 }
