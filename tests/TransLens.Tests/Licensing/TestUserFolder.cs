@@ -13,6 +13,8 @@ internal static class TestUserFolder
     internal static void Redirect()
     {
         var dir = Path.Combine(Path.GetTempPath(), "translens-user-" + Guid.NewGuid().ToString("N"));
+        // The folder must exist, or the runtime ignores it and the data folder's path goes relative.
+        Directory.CreateDirectory(dir);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
