@@ -45,6 +45,27 @@ internal sealed class IntegrityManifest
     /// </summary>
     public static IntegrityManifest? TryVerify(string? signed, string? publicKeyBase64Spki)
     {
+        try
+        {
+            // Fields absent from the JSON keep their defaults, an empty version and file list, and
+            // a literal null body returns null.
+            return VerifyPayload(signed, publicKeyBase64Spki) is { } payload
+                ? JsonSerializer.Deserialize<IntegrityManifest>(payload, JsonOptions)
+                : null;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Checks the signature of a text in the signed form above and returns the decoded payload
+    /// bytes, or <see langword="null"/> on any failure. Never throws. The licence token shares
+    /// this form.
+    /// </summary>
+    internal static byte[]? VerifyPayload(string? signed, string? publicKeyBase64Spki)
+    {
         if (string.IsNullOrWhiteSpace(signed) || string.IsNullOrWhiteSpace(publicKeyBase64Spki)) return null;
 
         var dot = signed.IndexOf('.');
@@ -66,9 +87,7 @@ internal sealed class IntegrityManifest
             if (!ecdsa.VerifyData(signedBytes, raw, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
                 return null;
 
-            // Fields absent from the JSON keep their defaults, an empty version and file list, and
-            // a literal null body returns null.
-            return JsonSerializer.Deserialize<IntegrityManifest>(Base64Url.DecodeFromChars(signed.AsSpan(0, dot)), JsonOptions);
+            return Base64Url.DecodeFromChars(signed.AsSpan(0, dot));
         }
         catch
         {

@@ -4,9 +4,6 @@
  * ECDSA P-256 with SHA-256 over the ASCII of the left part. Only a token whose signature verifies
  * is parsed, and the payload then answers the fingerprint, expiry and refresh questions.
  */
-using System.Buffers.Text;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -51,20 +48,11 @@ internal sealed class LicenseToken
     /// </summary>
     public static LicenseToken? TryVerify(string? token, string publicKeySpki)
     {
-        if (string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(publicKeySpki)) return null;
-
-        var dot = token.IndexOf('.');
-        if (dot <= 0 || dot >= token.Length - 1) return null;
-
         try
         {
-            using var ecdsa = ECDsa.Create();
-            ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeySpki), out _);
-            var signature = Base64Url.DecodeFromChars(token.AsSpan(dot + 1));
-            if (!ecdsa.VerifyData(Encoding.ASCII.GetBytes(token[..dot]), signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
-                return null;
-
-            return JsonSerializer.Deserialize<LicenseToken>(Base64Url.DecodeFromChars(token.AsSpan(0, dot)), JsonOptions);
+            return IntegrityManifest.VerifyPayload(token, publicKeySpki) is { } payload
+                ? JsonSerializer.Deserialize<LicenseToken>(payload, JsonOptions)
+                : null;
         }
         catch
         {
