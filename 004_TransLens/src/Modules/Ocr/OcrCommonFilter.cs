@@ -2,7 +2,7 @@
  * Widens each recognized text block so it may grow rightward, up to the nearest other block on the
  * same line or to the image's right edge. Before translation the whole stream is buffered, because
  * every block is compared against all the others. After translation the texts pass through
- * unchanged.
+ * unchanged. WordRect is one recognized word, the input of OcrTextMerger.
  */
 using System;
 using System.Collections.Generic;
@@ -48,9 +48,10 @@ public class OcrCommonFilter : IFilterModule
 
 }
 /// <summary>
-/// Right and Bottom are derived as X plus Width and Y plus Height.
+/// Right and Bottom are derived as X plus Width and Y plus Height. Line numbers the OCR line that
+/// holds the word.
 /// </summary>
-record WordRect(string Text, double X, double Y, double Width, double Height)
+record WordRect(string Text, double X, double Y, double Width, double Height, int Line = 0)
 {
     public double Left => X;
     public double Top => Y;
