@@ -1,6 +1,6 @@
 /*
- * The env-check rows added for OCR and diagnostics: the registrations add each id the check
- * expects, and each row gives its pass row and its warning rows, with their actions, on folders the
+ * The env-check rows added for OCR and diagnostics: each joins the service's rows through the
+ * registrations, and gives its pass row and its warning rows, with their actions, on folders the
  * tests prepare.
  */
 using Microsoft.Extensions.DependencyInjection;
@@ -15,14 +15,16 @@ public sealed class OcrEnvironmentDetectorTests : IDisposable
     private readonly string root = Directory.CreateTempSubdirectory("translens-ocr-").FullName;
 
     [Fact]
-    public void TheRegistrationsAddTheExpectedOcrAndDiagnosticsRows()
+    public async Task TheRegisteredRowsLeaveNoOcrOrDiagnosticsCheckMissing()
     {
-        // Only constructed: the default Snipping Tool lookup is a WinRT call, which cannot run here.
-        var ids = new ServiceCollection().AddOptions().AddOcrAndCapture().BuildServiceProvider()
-            .GetServices<IEnvironmentDetector>().Select(d => d.Id);
+        var check = new ServiceCollection().AddLogging().AddOptions().AddOcrAndCapture()
+            .AddSingleton<IEnvironmentCheck, EnvironmentCheckService>().BuildServiceProvider()
+            .GetRequiredService<IEnvironmentCheck>();
 
-        Assert.Equal(["oneocr", "tesseract", "tesseract-lang", "diagnostics"], ids);
-        Assert.Subset(EnvironmentCheckService.ExpectedDetectorIds.ToHashSet(), ids.ToHashSet());
+        var results = await check.RunAllAsync();
+
+        Assert.Equal(["oneocr", "tesseract", "tesseract-lang", "diagnostics", "envcheck-missing"], results.Select(r => r.Id));
+        Assert.StartsWith("缺少检测项：bergamot、datadir、license。", results[^1].Detail);
     }
 
     [Theory]

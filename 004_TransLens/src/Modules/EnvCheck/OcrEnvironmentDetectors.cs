@@ -50,9 +50,12 @@ public sealed class OneOcrDetector : IEnvironmentDetector
             : EnvCheckResult.Pass(Id, Title, "截图工具的 OneOCR 组件可用。"));
     }
 
-    /// <summary>The OneOCR folder of the Snipping Tool package, or null when it is not installed.</summary>
+    /// <summary>
+    /// The OneOCR folder of the Snipping Tool package, or null when it is not installed. The package
+    /// query is WinRT, so elsewhere than on Windows (the tests) there is none.
+    /// </summary>
     private static string? FindEngineDir() =>
-        new PackageManager().FindPackagesForUser(string.Empty, "Microsoft.ScreenSketch_8wekyb3d8bbwe").FirstOrDefault() is { } package
+        OperatingSystem.IsWindows() && new PackageManager().FindPackagesForUser(string.Empty, "Microsoft.ScreenSketch_8wekyb3d8bbwe").FirstOrDefault() is { } package
             ? Path.Combine(package.InstalledLocation.Path, "SnippingTool")
             : null;
 }
