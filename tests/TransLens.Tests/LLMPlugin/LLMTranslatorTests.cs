@@ -97,16 +97,23 @@ public sealed class LLMTranslatorTests : IDisposable
     [Fact]
     public async Task Identical_requests_in_flight_share_one_provider_call()
     {
+        var received = new TaskCompletionSource();
+        var release = new TaskCompletionSource();
         var handler = new RecordingHandler(intercept: async (_, _, token) =>
         {
-            await Task.Delay(1000, token);
+            received.TrySetResult();
+            await release.Task.WaitAsync(token);
             return null;
         });
         using var translator = LlmStandIn.CreateTranslator(server.Options(LLMProvider.ThirdParty), handler);
 
-        var results = await Task.WhenAll(
-            translator.TranslateAsync(Texts("Hello world")).AsTask(),
-            translator.TranslateAsync(Texts("Hello world")).AsTask());
+        var first = translator.TranslateAsync(Texts("Hello world")).AsTask();
+        await received.Task;
+        var second = translator.TranslateAsync(Texts("Hello world")).AsTask();
+        // The second call reaches the coordinator well inside the first attempt's 2 s timeout.
+        await Task.Delay(1000);
+        release.SetResult();
+        var results = await Task.WhenAll(first, second);
 
         Assert.All(results, result => Assert.Equal(["你好 世界"], result));
         Assert.Single(handler.Requests);
