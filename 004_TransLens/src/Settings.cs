@@ -12,6 +12,9 @@ public class TargetSettings
 
     /// <summary>Source and target language.</summary>
     public LanguageOptions Language { get; set; } = new();
+
+    /// <summary>译文以覆盖层叠加在目标窗口上（true），或显示在单独的截图窗口中（false）。</summary>
+    public bool Overlay { get; set; } = true;
 }
 
 /// <summary>用户的应用级设置。</summary>

@@ -17,6 +17,9 @@ public interface ILogStore
 
     /// <summary>A copy of the kept entries, oldest first.</summary>
     IReadOnlyList<LogEntry> GetLogs();
+
+    /// <summary>Raised on the logging thread after an entry was added.</summary>
+    event Action<LogEntry>? LogAdded;
 }
 
 /// <summary>A thread-safe <see cref="ILogStore"/> that keeps the newest <see cref="Capacity"/> entries.</summary>
@@ -26,6 +29,9 @@ public sealed class LogStore : ILogStore
     public const int Capacity = 1000;
 
     private readonly Queue<LogEntry> entries = new();
+
+    /// <inheritdoc />
+    public event Action<LogEntry>? LogAdded;
 
     /// <inheritdoc />
     public void AddLog(LogEntry entry)
@@ -38,6 +44,7 @@ public sealed class LogStore : ILogStore
                 entries.Dequeue();
             }
         }
+        LogAdded?.Invoke(entry);
     }
 
     /// <inheritdoc />

@@ -17,6 +17,8 @@ namespace TransLens.Modules.EnvCheck
 
             InitializeComponent();
             Language = System.Windows.Markup.XmlLanguage.GetLanguage(System.Globalization.CultureInfo.CurrentUICulture.IetfLanguageTag);
+            // The check runs as soon as the window is shown.
+            Loaded += (_, _) => (DataContext as EnvCheckViewModel)?.RunCommand.Execute(null);
         }
 
         /// <summary>

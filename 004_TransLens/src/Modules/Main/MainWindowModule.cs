@@ -1,0 +1,76 @@
+/*
+ * The main window's module: it lists the windows the user can translate, opens a translation
+ * window on the chosen one in the mode the target settings choose (overlay or capture), keeps the
+ * open translation windows until they close, and opens the settings and the log.
+ */
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Options;
+using TransLens.Stores;
+
+namespace TransLens.Modules.Main;
+
+/// <summary>What the main window does; the settings dialog reads the open translation windows.</summary>
+public interface IMainWindowModule
+{
+    /// <summary>The open translation windows, oldest first.</summary>
+    ObservableCollection<WindowInfo> Windows { get; }
+
+    /// <summary>Opens a translation window on <paramref name="target"/>.</summary>
+    Task<WindowInfo> OpenTranslationAsync(ProcessInfo target);
+}
+
+/// <summary>The main window's view model and <see cref="IMainWindowModule"/>.</summary>
+public partial class MainWindowModule(IPresentationService presentationService, IProcessInfoStore processInfoStore, IOptionsMonitor<TargetSettings> targetSettings)
+    : ObservableObject, IMainWindowModule
+{
+    /// <inheritdoc />
+    public ObservableCollection<WindowInfo> Windows { get; } = [];
+
+    /// <summary>The windows that can be translated, as last listed.</summary>
+    public ObservableCollection<ProcessInfo> Targets { get; } = [];
+
+    /// <summary>The target chosen in the list.</summary>
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(OpenCommand))]
+    public partial ProcessInfo? SelectedTarget { get; set; }
+
+    /// <inheritdoc />
+    public async Task<WindowInfo> OpenTranslationAsync(ProcessInfo target)
+    {
+        processInfoStore.Current = target;
+        var window = targetSettings.CurrentValue.Overlay
+            ? await presentationService.OpenOverlayMainWindowAsync()
+            : await presentationService.OpenCaptureMainWindowAsync();
+        var info = new WindowInfo(target.Name, target.Hwnd, window);
+        window.Closed += (_, _) => Windows.Remove(info);
+        Windows.Add(info);
+        return info;
+    }
+
+    /// <summary>Lists the windows that can be translated again.</summary>
+    [RelayCommand]
+    private void Refresh()
+    {
+        Targets.Clear();
+        foreach (var target in processInfoStore.GetWindows())
+            Targets.Add(target);
+    }
+
+    private bool CanOpen() => SelectedTarget is not null;
+
+    [RelayCommand(CanExecute = nameof(CanOpen))]
+    private Task OpenAsync() => OpenTranslationAsync(SelectedTarget!);
+
+    /// <summary>Closes an open translation window.</summary>
+    [RelayCommand]
+    private static void Close(WindowInfo info) => info.Window.Close();
+
+    /// <summary>Opens the settings of the chosen target (the common ones when none is chosen).</summary>
+    [RelayCommand]
+    private Task OpenSettingsAsync() => presentationService.OpenAllSettingsDialogAsync(SelectedTarget?.Name ?? string.Empty, null);
+
+    [RelayCommand]
+    private Task OpenLogAsync() => presentationService.OpenLogWindowAsync();
+}
