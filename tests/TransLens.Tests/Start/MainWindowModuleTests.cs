@@ -1,0 +1,59 @@
+/*
+ * The main window's module as AppServices registers it: it opens the translation window in the
+ * mode the settings choose, on the chosen target, and keeps it until it closes. The windows are
+ * recorded by a presentation service made with DispatchProxy, as WPF does not run here.
+ */
+using System.Reflection;
+using Kamishibai;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using TransLens.Modules.Main;
+using TransLens.Stores;
+
+namespace TransLens.Tests.Start;
+
+public sealed class MainWindowModuleTests
+{
+    [Theory]
+    [InlineData(true, nameof(IPresentationService.OpenOverlayMainWindowAsync))]
+    [InlineData(false, nameof(IPresentationService.OpenCaptureMainWindowAsync))]
+    public async Task A_translation_window_opens_in_the_chosen_mode_and_is_kept_until_it_closes(bool overlay, string opener)
+    {
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection([new("TargetSettings:Overlay", overlay.ToString())])
+            .Build();
+        var presentation = DispatchProxy.Create<IPresentationService, RecordingPresentation>();
+        using var provider = new ServiceCollection().AddTransLens(configuration).AddSingleton(presentation).BuildServiceProvider();
+        var module = provider.GetRequiredService<IMainWindowModule>();
+        var target = new ProcessInfo(42, 7, "notepad", "无标题 - 记事本");
+
+        var info = await module.OpenTranslationAsync(target);
+
+        Assert.Equal([opener], ((RecordingPresentation)(object)presentation).Calls);
+        Assert.Same(target, provider.GetRequiredService<IProcessInfoStore>().Current);
+        Assert.Equal(("notepad", (nint)42), (info.Name, info.Target));
+        Assert.Equal([info], module.Windows);
+        info.Window.Close();
+        Assert.Empty(module.Windows);
+    }
+
+    public class RecordingPresentation : DispatchProxy
+    {
+        public List<string> Calls { get; } = [];
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            Calls.Add(targetMethod!.Name);
+            return Task.FromResult<IWindow>(new ClosingWindow());
+        }
+    }
+
+    private sealed class ClosingWindow : IWindow
+    {
+        public object? DataContext => null;
+
+        public event EventHandler? Closed;
+
+        public void Close() => Closed?.Invoke(this, EventArgs.Empty);
+    }
+}
