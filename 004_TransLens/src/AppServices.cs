@@ -19,6 +19,7 @@ using TransLens.Modules;
 using TransLens.Modules.Cache;
 using TransLens.Modules.EnvCheck;
 using TransLens.Modules.Main;
+using TransLens.Modules.Ocr;
 using TransLens.Modules.OverlayColor;
 using TransLens.Modules.Translate;
 using TransLens.Modules.Validate;
@@ -73,10 +74,12 @@ public static class AppServices
         services.AddTransient<IFilterModule, FixedSourceLanguageFilter>();
         services.AddTransient<IFilterModule, CustomTranslationFilterModule>();
         AddSelected<ITranslateModule>(services, plugins.GetTypes<ITranslateModule>());
+        services.AddOcrAndCapture();
 
         // Environment check.
         services.AddTransient<IEnvironmentCheck, EnvironmentCheckService>();
         services.AddTransient<IEnvironmentDetector, DataDirDetector>();
+        services.AddTransient<IEnvironmentDetector, LicenseDetector>();
         foreach (var detector in plugins.GetTypes<IEnvironmentDetector>())
             services.AddTransient(typeof(IEnvironmentDetector), detector);
 

@@ -59,12 +59,9 @@ public sealed class AppServicesTests : IDisposable
     {
         using var provider = Provider();
 
-        var ids = provider.GetServices<IEnvironmentDetector>().Select(detector => detector.Id).ToList();
+        var ids = provider.GetServices<IEnvironmentDetector>().Select(detector => detector.Id);
 
-        Assert.Equal(ids.Distinct(), ids);
-        Assert.Subset(EnvironmentCheckService.ExpectedDetectorIds.ToHashSet(), ids.ToHashSet());
-        Assert.Contains("datadir", ids);
-        Assert.Contains("bergamot", ids);
+        Assert.Equal(EnvironmentCheckService.ExpectedDetectorIds.Order(), ids.Order());
     }
 
     [Fact]
