@@ -1,6 +1,7 @@
 /*
  * The main window's module as AppServices registers it: it opens the translation window in the
- * mode the settings choose, on the chosen target, and keeps it until it closes. The windows are
+ * mode the settings choose, on the chosen target, keeps it until it closes, and opens it again
+ * when the target's settings are applied. The windows are
  * recorded by a presentation service made with DispatchProxy, as WPF does not run here.
  */
 using System.Reflection;
@@ -29,11 +30,18 @@ public sealed class MainWindowModuleTests
 
         var info = await module.OpenTranslationAsync(target);
 
-        Assert.Equal([opener], ((RecordingPresentation)(object)presentation).Calls);
+        Assert.Equal([opener], ((RecordingPresentation)(object)presentation).Calls.ToList());
         Assert.Same(target, provider.GetRequiredService<IProcessInfoStore>().Current);
         Assert.Equal(("notepad", (nint)42), (info.Name, info.Target));
         Assert.Equal([info], module.Windows);
-        info.Window.Close();
+
+        await module.ApplySettingsAsync("other");
+        await module.ApplySettingsAsync("notepad");
+        Assert.Equal([opener, opener], ((RecordingPresentation)(object)presentation).Calls);
+        var reopened = Assert.Single(module.Windows);
+        Assert.NotSame(info.Window, reopened.Window);
+
+        reopened.Window.Close();
         Assert.Empty(module.Windows);
     }
 

@@ -1,7 +1,8 @@
 /*
  * The main window's module: it lists the windows the user can translate, opens a translation
  * window on the chosen one in the mode the target settings choose (overlay or capture), keeps the
- * open translation windows until they close, and opens the settings and the log.
+ * open translation windows until they close, reopens those of a target whose settings were saved,
+ * and opens the settings and the log.
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -19,12 +20,17 @@ public interface IMainWindowModule
 
     /// <summary>Opens a translation window on <paramref name="target"/>.</summary>
     Task<WindowInfo> OpenTranslationAsync(ProcessInfo target);
+
+    /// <summary>Makes the open translation windows of <paramref name="target"/> run with its saved settings, by opening them again.</summary>
+    Task ApplySettingsAsync(string target);
 }
 
 /// <summary>The main window's view model and <see cref="IMainWindowModule"/>.</summary>
 public partial class MainWindowModule(IPresentationService presentationService, IProcessInfoStore processInfoStore, IOptionsMonitor<TargetSettings> targetSettings)
     : ObservableObject, IMainWindowModule
 {
+    private readonly Dictionary<WindowInfo, ProcessInfo> openOn = [];
+
     /// <inheritdoc />
     public ObservableCollection<WindowInfo> Windows { get; } = [];
 
@@ -44,9 +50,24 @@ public partial class MainWindowModule(IPresentationService presentationService, 
             ? await presentationService.OpenOverlayMainWindowAsync()
             : await presentationService.OpenCaptureMainWindowAsync();
         var info = new WindowInfo(target.Name, target.Hwnd, window);
-        window.Closed += (_, _) => Windows.Remove(info);
+        window.Closed += (_, _) =>
+        {
+            Windows.Remove(info);
+            openOn.Remove(info);
+        };
         Windows.Add(info);
+        openOn[info] = target;
         return info;
+    }
+
+    /// <inheritdoc />
+    public async Task ApplySettingsAsync(string target)
+    {
+        foreach (var (info, process) in openOn.Where(pair => pair.Key.Name == target).ToList())
+        {
+            info.Window.Close();
+            await OpenTranslationAsync(process);
+        }
     }
 
     /// <summary>Lists the windows that can be translated again.</summary>
