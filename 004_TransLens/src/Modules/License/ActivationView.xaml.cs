@@ -3,7 +3,6 @@
  * shell events close the window through Exit, and makes Enter run the current seat command.
  */
 using System.Windows.Input;
-using TransLens.Config;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 
