@@ -1,0 +1,54 @@
+/*
+ * The window classes learned as popups of translation targets, kept in learned-popups.json under
+ * the user folder (a JSON array of class names). The settings dialog lists them and removes those
+ * the user no longer wants translated.
+ */
+using System.IO;
+using System.Text.Json;
+
+namespace TransLens.Stores;
+
+/// <summary>The learned popup window classes, read from and written to the user folder.</summary>
+public sealed class LearnedPopupStore
+{
+    private readonly string path = Path.Combine(PathUtility.UserDir, "learned-popups.json");
+    private readonly List<string> classes;
+
+    /// <summary>Reads the learned classes; a missing or unreadable file gives none.</summary>
+    public LearnedPopupStore()
+    {
+        try
+        {
+            classes = File.Exists(path) ? JsonSerializer.Deserialize<List<string>>(File.ReadAllText(path)) ?? [] : [];
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        {
+            classes = [];
+        }
+    }
+
+    /// <summary>The learned class names, in the order they were learned.</summary>
+    public IReadOnlyList<string> Classes
+    {
+        get
+        {
+            lock (classes)
+            {
+                return [.. classes];
+            }
+        }
+    }
+
+    /// <summary>Forgets <paramref name="className"/> and saves the rest.</summary>
+    public void Remove(string className)
+    {
+        lock (classes)
+        {
+            if (classes.Remove(className))
+            {
+                Directory.CreateDirectory(PathUtility.UserDir);
+                File.WriteAllText(path, JsonSerializer.Serialize(classes));
+            }
+        }
+    }
+}
