@@ -9,6 +9,7 @@
  */
 using System.Collections;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -186,6 +187,9 @@ public partial class AllSettingsViewModel : ObservableObject
         Enum.GetValues(type).Cast<object>()
             .Select(value => Activator.CreateInstance(typeof(EnumItem<>).MakeGenericType(type), value))
             .ToList();
+
+    /// <summary>The text of a key (property or category name) from the resources of a settings type, for the property grid.</summary>
+    public Func<Type, string, string?> Localize { get; } = (type, key) => type.GetResourceManager()?.GetString(key, CultureInfo.CurrentUICulture);
 
     private string TranslatorName => SelectedTranslator?.Name ?? string.Empty;
 
