@@ -13,11 +13,15 @@ namespace TransLens
         Task<IReadOnlyList<ValidateResult>> OpenValidateAsync(TargetSettings settings);
     }
 
+}
+
+namespace TransLens.Modules.Validate
+{
     /// <summary>One check of the settings of a target (the start's).</summary>
     public interface ITargetSettingsValidator
     {
-        /// <summary>Checks <paramref name="settings"/>.</summary>
-        ValueTask<ValidateResult> ValidateAsync(TargetSettings settings, CancellationToken cancellationToken = default);
+        /// <summary>The result for <paramref name="settings"/>.</summary>
+        ValidateResult Validate(TargetSettings settings);
     }
 }
 

@@ -12,6 +12,7 @@ using Microsoft.Extensions.Options;
 using TransLens.Modules.Cache;
 using TransLens.Modules.Main;
 using TransLens.Modules.Settings;
+using TransLens.Modules.Validate;
 using Weikio.PluginFramework.AspNetCore;
 
 namespace TransLens.Tests.Settings;
@@ -29,11 +30,11 @@ public sealed class AllSettingsViewModelTests : IDisposable
     /// <summary>The source/target check the validation dialog runs, through the policy's own rule.</summary>
     private sealed class ConflictValidator : ITargetSettingsValidator
     {
-        public ValueTask<ValidateResult> ValidateAsync(TargetSettings settings, CancellationToken cancellationToken = default) =>
-            ValueTask.FromResult(TranslationLanguageSelectionPolicy.HasSourceTargetConflict(
+        public ValidateResult Validate(TargetSettings settings) =>
+            TranslationLanguageSelectionPolicy.HasSourceTargetConflict(
                 settings.SelectedPlugins.GetValueOrDefault(AllSettingsViewModel.TranslateModuleKey)!, settings.Language)
                 ? ValidateResult.Invalid("翻译语言", "源语言与目标语言相同。")
-                : ValidateResult.Valid);
+                : ValidateResult.Valid;
     }
 
     /// <summary>Runs the validators where the app opens the validation dialog, and records the dialog's close.</summary>
@@ -41,8 +42,8 @@ public sealed class AllSettingsViewModelTests : IDisposable
     {
         public bool? ClosedWith { get; private set; }
 
-        public async Task<IReadOnlyList<ValidateResult>> OpenValidateAsync(TargetSettings settings) =>
-            [await new ConflictValidator().ValidateAsync(settings)];
+        public Task<IReadOnlyList<ValidateResult>> OpenValidateAsync(TargetSettings settings) =>
+            Task.FromResult<IReadOnlyList<ValidateResult>>([new ConflictValidator().Validate(settings)]);
 
         public Task CloseDialogAsync(bool dialogResult, object? window = null)
         {

@@ -22,6 +22,7 @@ using Microsoft.Extensions.Options;
 using TransLens.Modules.Cache;
 using TransLens.Modules.Main;
 using TransLens.Modules.Translate;
+using TransLens.Modules.Validate;
 using TransLens.Stores;
 using Weikio.PluginFramework.AspNetCore;
 using Wpf.Ui;
