@@ -42,6 +42,9 @@ public interface IWindow
     /// <summary>The view model of the window.</summary>
     object? DataContext { get; }
 
+    /// <summary>Raised once the window has closed.</summary>
+    event EventHandler? Closed;
+
     void Close();
 }
 
@@ -129,6 +132,12 @@ public abstract class PresentationServiceBase(
     private sealed class WindowHandle(Window window) : IWindow
     {
         public object? DataContext => window.DataContext;
+
+        public event EventHandler? Closed
+        {
+            add => window.Closed += value;
+            remove => window.Closed -= value;
+        }
 
         public void Close() => window.Close();
     }
