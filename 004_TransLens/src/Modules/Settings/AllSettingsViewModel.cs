@@ -122,7 +122,7 @@ public partial class AllSettingsViewModel : ObservableObject
         if (TranslationLanguageSelectionPolicy.MigrateLegacyRuntimeOptions(settings))
         {
             // The legacy options never chose auto-detect; the online translator turns it on, and that is kept.
-            WriteSettingsFile(root => SetTargetSection(root, settings));
+            WriteSettingsFile(root => ChildObject(TargetNode(root), nameof(TargetSettings.Language))[nameof(LanguageOptions.IsSourceAutoDetect)] = true);
         }
         ApplySelection(TranslationLanguageSelectionPolicy.Load(TranslatorName, settings.Language, DefaultSource, SupportedSources));
 
@@ -284,16 +284,20 @@ public partial class AllSettingsViewModel : ObservableObject
 
         WriteSettingsFile(root =>
         {
-            SetTargetSection(root, settings);
+            var targetNode = JsonSerializer.SerializeToNode(settings, JsonOptions);
+            if (Target.Length == 0)
+            {
+                root[nameof(TargetSettings)] = targetNode;
+            }
+            else
+            {
+                ChildObject(root, TargetSettingsSetup.TargetsSection)[Target] = targetNode;
+            }
             foreach (var section in Sections)
             {
                 root[section.Settings.GetType().Name] = JsonSerializer.SerializeToNode(section.Settings, section.Settings.GetType(), JsonOptions);
             }
-            if (root[nameof(CommonSettings)] is not JsonObject common)
-            {
-                root[nameof(CommonSettings)] = common = [];
-            }
-            common[nameof(CommonSettings.ModelStorageRoot)] = ModelStorageRoot.Trim();
+            ChildObject(root, nameof(CommonSettings))[nameof(CommonSettings.ModelStorageRoot)] = ModelStorageRoot.Trim();
         });
         logger.LogInformation("已保存 {Target} 的设置。", Target.Length == 0 ? "默认" : Target);
         Message = string.Empty;
@@ -310,20 +314,19 @@ public partial class AllSettingsViewModel : ObservableObject
     [RelayCommand]
     private Task CancelAsync() => presentationService.CloseDialogAsync(false, this);
 
-    /// <summary>Puts <paramref name="targetSettings"/> where <see cref="TargetSettingsSetup"/> reads them for <see cref="Target"/>.</summary>
-    private void SetTargetSection(JsonObject root, TargetSettings targetSettings)
+    /// <summary>The section of <see cref="Target"/>'s settings, where <see cref="TargetSettingsSetup"/> reads them.</summary>
+    private JsonObject TargetNode(JsonObject root) => Target.Length == 0
+        ? ChildObject(root, nameof(TargetSettings))
+        : ChildObject(ChildObject(root, TargetSettingsSetup.TargetsSection), Target);
+
+    /// <summary>The object under <paramref name="key"/>, added when there is none.</summary>
+    private static JsonObject ChildObject(JsonObject parent, string key)
     {
-        var node = JsonSerializer.SerializeToNode(targetSettings, JsonOptions);
-        if (Target.Length == 0)
+        if (parent[key] is not JsonObject child)
         {
-            root[nameof(TargetSettings)] = node;
-            return;
+            parent[key] = child = [];
         }
-        if (root[TargetSettingsSetup.TargetsSection] is not JsonObject targets)
-        {
-            root[TargetSettingsSetup.TargetsSection] = targets = [];
-        }
-        targets[Target] = node;
+        return child;
     }
 
     /// <summary>Changes settings.json through <paramref name="change"/>, keeping what it does not touch, and reloads the configuration.</summary>
