@@ -7,9 +7,6 @@ namespace TransLens.Stores
 {
     /// <summary>The targets the app opens by itself.</summary>
     public interface IAutoTargetStore;
-
-    /// <summary>The popup windows learned per target.</summary>
-    public sealed class LearnedPopupStore;
 }
 
 namespace TransLens.Modules
