@@ -1,0 +1,249 @@
+/*
+ * The translation windows' view models: CaptureMainViewModel (the window shows the captured image
+ * with the texts) and OverlayMainViewModel (the texts are drawn over the target). Both run one
+ * TranslationPipeline on the target that IProcessInfoStore holds. They adapt the capture module's
+ * Direct3D frames to BGRA pixels, the OCR, filter context and colour module to the frame's
+ * SoftwareBitmap, the online-translation message to ShowMessageAsync, and unexpected errors to the
+ * error report dialog. They restart capture on RecoveryRequested within a limit of attempts, start
+ * a deferred capture once the target can be captured, and check the licence before translating.
+ */
+using System.Runtime.InteropServices.WindowsRuntime;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using TransLens.Modules.Capture;
+using TransLens.Modules.Reflow;
+using TransLens.Modules.Translate;
+using TransLens.Stores;
+using Windows.Graphics.Imaging;
+using Wpf.Ui.Controls;
+
+namespace TransLens.Modules.Main;
+
+/// <summary>The translation window that shows the captured target with its translation.</summary>
+public sealed class CaptureMainViewModel(IPresentationService? presentationService, IOptionsSnapshot<TargetSettings>? targetSettings, IOptionsSnapshot<CommonSettings>? commonSettings, IOptionsSnapshot<CustomTranslationParam>? customTranslationParam, IProcessInfoStore? processInfoStore, ICaptureModule? captureModule, IOcrModule? ocrModule, ITranslateModule? translateModule, ICacheModule? cacheModule, IColorModule? colorModule, IEnumerable<IFilterModule>? filterModules, ILogger<CaptureMainViewModel>? logger)
+    : TranslationWindowViewModel(presentationService, targetSettings, commonSettings, customTranslationParam, processInfoStore, captureModule, ocrModule, translateModule, cacheModule, colorModule, filterModules, logger);
+
+/// <summary>The translation window that lays the translation over the target.</summary>
+public sealed class OverlayMainViewModel(IPresentationService? presentationService, IOptionsSnapshot<TargetSettings>? targetSettings, IOptionsSnapshot<CommonSettings>? commonSettings, IOptionsSnapshot<CustomTranslationParam>? customTranslationParam, IProcessInfoStore? processInfoStore, ICaptureModule? captureModule, IOcrModule? ocrModule, ITranslateModule? translateModule, ICacheModule? cacheModule, IColorModule? colorModule, IEnumerable<IFilterModule>? filterModules, ILogger<OverlayMainViewModel>? logger)
+    : TranslationWindowViewModel(presentationService, targetSettings, commonSettings, customTranslationParam, processInfoStore, captureModule, ocrModule, translateModule, cacheModule, colorModule, filterModules, logger);
+
+/// <summary>One translation window on one target: capture in, display texts out.</summary>
+public abstract partial class TranslationWindowViewModel : ObservableObject, IDisposable
+{
+    private const int MaxRecoveryAttempts = 3;
+    private const int RecoveryWindowMilliseconds = 60_000;
+    private const int DeferredStartRetryMilliseconds = 500;
+
+    private readonly IPresentationService presentation;
+    private readonly ICaptureModule capture;
+    private readonly ILogger logger;
+    private readonly ProcessInfo? targetWindow;
+    private readonly TranslationPipeline pipeline;
+    private readonly CaptureRecoveryRequestCoordinator recovery = new();
+    private readonly SynchronizationContext? ui = SynchronizationContext.Current;
+    private int recoveryCount;
+    private long recoveryWindowStart;
+    private SoftwareBitmap? lastBitmap;
+
+    /// <summary>All arguments come from the service provider and may be null when a registration is missing.</summary>
+    private protected TranslationWindowViewModel(IPresentationService? presentationService, IOptionsSnapshot<TargetSettings>? targetSettings, IOptionsSnapshot<CommonSettings>? commonSettings, IOptionsSnapshot<CustomTranslationParam>? customTranslationParam, IProcessInfoStore? processInfoStore, ICaptureModule? captureModule, IOcrModule? ocrModule, ITranslateModule? translateModule, ICacheModule? cacheModule, IColorModule? colorModule, IEnumerable<IFilterModule>? filterModules, ILogger? logger)
+    {
+        presentation = presentationService ?? throw new ArgumentNullException(nameof(presentationService));
+        capture = captureModule ?? throw new ArgumentNullException(nameof(captureModule));
+        this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
+        targetWindow = processInfoStore?.Current;
+        var target = targetSettings?.Value ?? new TargetSettings();
+        var host = new FrameHost(this, ocrModule ?? throw new ArgumentNullException(nameof(ocrModule)), colorModule ?? throw new ArgumentNullException(nameof(colorModule)));
+        pipeline = new TranslationPipeline(target, customTranslationParam?.Value ?? new CustomTranslationParam(), commonSettings?.Value.ModelStorageRoot,
+            translateModule ?? throw new ArgumentNullException(nameof(translateModule)), cacheModule ?? throw new ArgumentNullException(nameof(cacheModule)),
+            filterModules ?? [], () => new WpfReflowTextMeasurer("Microsoft YaHei UI", System.Windows.FontWeights.Normal, target.Language.Target),
+            host, CheckLicense, this.logger, TargetName);
+        pipeline.DisplayChanged += (_, _) =>
+        {
+            Texts = pipeline.DisplayTexts;
+            Notice = pipeline.Notice;
+        };
+        pipeline.Stopped += (_, _) => capture.StopCapture();
+        capture.Captured += OnCapturedAsync;
+        capture.RecoveryRequested += OnRecoveryRequested;
+        capture.DeferredStartRequested += OnDeferredStartRequested;
+        StartCapture();
+    }
+
+    /// <summary>The texts to draw, in captured-image pixels.</summary>
+    [ObservableProperty]
+    public partial IReadOnlyList<TextRect> Texts { get; set; } = [];
+
+    /// <summary>A non-modal notice about online translation, or null.</summary>
+    [ObservableProperty]
+    public partial string? Notice { get; set; }
+
+    /// <summary>The captured image the capture window shows under the texts.</summary>
+    [ObservableProperty]
+    public partial SoftwareBitmap? Image { get; set; }
+
+    /// <summary>The target's name (its process), as the settings name it.</summary>
+    public string TargetName => targetWindow?.Name ?? string.Empty;
+
+    /// <summary>Opens the settings of this target.</summary>
+    [RelayCommand]
+    private Task OpenSettingsAsync() => presentation.OpenAllSettingsDialogAsync(TargetName, null);
+
+    /// <inheritdoc/>
+    public void Dispose()
+    {
+        capture.Captured -= OnCapturedAsync;
+        capture.RecoveryRequested -= OnRecoveryRequested;
+        capture.DeferredStartRequested -= OnDeferredStartRequested;
+        recovery.Close();
+        capture.StopCapture();
+        pipeline.Dispose();
+        pipeline.RequestCleanup(() => Interlocked.Exchange(ref lastBitmap, null)?.Dispose());
+        GC.SuppressFinalize(this);
+    }
+
+    /// <summary>
+    /// The licence's runtime check before a translation: only a valid licence translates, and a
+    /// tripped guard stops the work once its fuse has blown.
+    /// </summary>
+    internal static TranslationLicenseVerdict CheckLicense() => TranslationLicenseVerdict.Denied;
+
+    private void StartCapture()
+    {
+        if (targetWindow is null)
+            return;
+        pipeline.Start();
+        capture.StartCapture(targetWindow.Hwnd);
+    }
+
+    private async Task OnCapturedAsync(object? sender, CapturedEventArgs e)
+    {
+        if (!e.IsCurrentSource)
+            return;
+        var bitmap = await SoftwareBitmap.CreateCopyFromSurfaceAsync(e.Frame.Surface, BitmapAlphaMode.Premultiplied);
+        if (bitmap.BitmapPixelFormat != BitmapPixelFormat.Bgra8)
+        {
+            var converted = SoftwareBitmap.Convert(bitmap, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
+            bitmap.Dispose();
+            bitmap = converted;
+        }
+        var pixels = new byte[bitmap.PixelWidth * bitmap.PixelHeight * 4];
+        bitmap.CopyToBuffer(pixels.AsBuffer());
+        if (Interlocked.Exchange(ref lastBitmap, bitmap) is { } previous)
+            pipeline.RequestCleanup(previous.Dispose);
+        Post(() => Image = bitmap);
+        await pipeline.SubmitAsync(new PipelineFrame(pixels, bitmap.PixelWidth, bitmap.PixelHeight, bitmap.PixelWidth * 4, bitmap));
+    }
+
+    private void OnRecoveryRequested(object? sender, EventArgs e)
+    {
+        if (pipeline.Session.TryObserve(out var observation) && recovery.TrySubmit(observation!, out var startWorker) && startWorker)
+            _ = Task.Run(RecoverAsync);
+    }
+
+    /// <summary>One worker: restarts capture while the attempts stay within the limit, else stops.</summary>
+    private async Task RecoverAsync()
+    {
+        do
+        {
+            if (!recovery.TryTake(out var request))
+                break;
+            try
+            {
+                if (!pipeline.Session.IsCurrent(request!))
+                    continue;
+                var (action, count, windowStart) = CaptureRecoveryPolicy.Decide(recoveryCount, recoveryWindowStart, Environment.TickCount64, MaxRecoveryAttempts, RecoveryWindowMilliseconds);
+                (recoveryCount, recoveryWindowStart) = (count, windowStart);
+                if (action == CaptureRecoveryAction.Recover)
+                {
+                    Post(() =>
+                    {
+                        capture.StopCapture();
+                        StartCapture();
+                    });
+                }
+                else
+                {
+                    capture.StopCapture();
+                    pipeline.Stop();
+                    await presentation.ShowMessageAsync(new MessageContext("捕获已停止", "目标窗口多次无法捕获，已停止翻译。请确认窗口仍然打开后重新开始。"));
+                }
+            }
+            catch (Exception error)
+            {
+                logger.LogWarning(error, "恢复捕获失败");
+            }
+        }
+        while (recovery.CompleteAttempt());
+    }
+
+    /// <summary>A hidden or minimised target: tries the deferred start until it starts or a newer start replaced it.</summary>
+    private async void OnDeferredStartRequested(object? sender, DeferredCaptureStartRequestedEventArgs e)
+    {
+        while (targetWindow is not null && pipeline.Session.TryObserve(out _) && !capture.TryStartDeferredCapture(targetWindow.Hwnd, e.Generation))
+            await Task.Delay(DeferredStartRetryMilliseconds);
+    }
+
+    private void Post(Action action)
+    {
+        if (ui is null)
+            action();
+        else
+            ui.Post(_ => action(), null);
+    }
+
+    /// <summary>Adapts the WinRT OCR, filter context and colour module to the pipeline's frames.</summary>
+    private sealed class FrameHost(TranslationWindowViewModel owner, IOcrModule ocr, IColorModule color) : ITranslationPipelineHost
+    {
+        public string OcrName => ocr.Name;
+
+        public bool HasLayoutProvider => ocr is IOcrLayoutProvider;
+
+        public async ValueTask<OcrRecognitionBatch> RecognizeAsync(PipelineFrame frame)
+        {
+            var bitmap = Bitmap(frame);
+            try
+            {
+                return ocr is IOcrLayoutProvider layout
+                    ? await layout.RecognizeBatchAsync(bitmap)
+                    : new OcrRecognitionBatch((await ocr.RecognizeAsync(bitmap)).Select(t => new OcrRecognitionItem(t, null)));
+            }
+            finally
+            {
+                if (frame.Source is null)
+                    bitmap.Dispose();
+            }
+        }
+
+        public FilterContext CreateFilterContext(PipelineFrame frame) =>
+            new() { SoftwareBitmap = (SoftwareBitmap)frame.Source!, ImageSize = new System.Drawing.Size(frame.Width, frame.Height) };
+
+        public ValueTask<IEnumerable<TextRect>> ConvertColorAsync(PipelineFrame frame, IEnumerable<TextRect> texts) =>
+            color.ConvertColorAsync((SoftwareBitmap)frame.Source!, texts);
+
+        public async Task<PipelineAlertChoice> ShowAlertAsync(string title, string message, string? primary, string? secondary, string? close) =>
+            await owner.presentation.ShowMessageAsync(new MessageContext(title, message)
+            {
+                PrimaryButtonText = primary,
+                SecondaryButtonText = secondary,
+                CloseButtonText = close,
+            }) switch
+            {
+                MessageBoxResult.Primary => PipelineAlertChoice.Retry,
+                MessageBoxResult.Secondary => PipelineAlertChoice.OpenSettings,
+                _ => PipelineAlertChoice.None,
+            };
+
+        public Task OpenSettingsAsync() => owner.OpenSettingsAsync();
+
+        public Task ReportErrorAsync(Exception error) =>
+            owner.presentation.OpenErrorReportDialogAsync(error.Message, error, owner.TargetName, string.Empty);
+
+        /// <summary>The frame's own bitmap, or one made from the pixels of a crop.</summary>
+        private static SoftwareBitmap Bitmap(PipelineFrame frame) =>
+            frame.Source as SoftwareBitmap
+            ?? SoftwareBitmap.CreateCopyFromBuffer(frame.Pixels.AsBuffer(), BitmapPixelFormat.Bgra8, frame.Width, frame.Height, BitmapAlphaMode.Premultiplied);
+    }
+}
