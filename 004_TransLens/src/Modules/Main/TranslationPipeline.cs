@@ -158,7 +158,7 @@ internal sealed class TranslationPipeline : IDisposable
         var language = target.Language;
         cachePrefix = $"{translator.Name}|{language.Source}|{language.Target}|{scene.SceneMode}|";
         cleanup = new DeferredCleanupCoordinator(activity, error => logger.LogWarning(error, "释放帧资源失败"));
-        fallbackTimer = TimeProvider.System.CreateTimer(_ => RequestAnalysis(rerunWhenRunning: false), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+        fallbackTimer = TimeProvider.System.CreateTimer(_ => _ = RequestAnalysisAsync(rerunWhenRunning: false), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         freshness = OverlayFreshnessGate.ForScenario(scene.SceneMode);
         searchBand = SubtitleTrackingPolicy.BuildSearchBand(scene.GetActiveAreas().Select(a => new SubtitleRegion(a.X, a.Y, a.Width, a.Height)));
         diagnostics = NormalPageFrameDiagnostics.Create(logger);
@@ -209,7 +209,7 @@ internal sealed class TranslationPipeline : IDisposable
         if (!session.TryObserve(out _))
             return Task.CompletedTask;
         Interlocked.Exchange(ref latestFrame, frame);
-        return RequestAnalysis(rerunWhenRunning: true);
+        return RequestAnalysisAsync(rerunWhenRunning: true);
     }
 
     /// <inheritdoc/>
@@ -222,7 +222,7 @@ internal sealed class TranslationPipeline : IDisposable
         module?.Close();
     }
 
-    private Task RequestAnalysis(bool rerunWhenRunning)
+    private Task RequestAnalysisAsync(bool rerunWhenRunning)
     {
         lock (dispatch)
         {
@@ -666,7 +666,7 @@ internal sealed class TranslationPipeline : IDisposable
                     if (recovery.TryClaimRetry(plan))
                     {
                         onlineUi.PrepareRetry();
-                        RequestAnalysis(rerunWhenRunning: true);
+                        _ = RequestAnalysisAsync(rerunWhenRunning: true);
                     }
                 }, null, at - DateTimeOffset.UtcNow > TimeSpan.Zero ? at - DateTimeOffset.UtcNow : TimeSpan.Zero, Timeout.InfiniteTimeSpan));
         }

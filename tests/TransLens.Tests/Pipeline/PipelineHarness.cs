@@ -1,0 +1,152 @@
+/*
+ * Test support for the translation pipeline: the app's filters, cache and colour module from a
+ * service provider, the real LLM plug-in against the chat-completions stand-in, BGRA frames the test
+ * paints, and a host whose OCR answers each frame with the lines the test gives for it. The licence
+ * check is the pipeline's dependency; the tests below it hand in a verdict.
+ */
+using System.Drawing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using TransLens.Modules;
+using TransLens.Modules.Cache;
+using TransLens.Modules.Main;
+using TransLens.Modules.Ocr;
+using TransLens.Modules.OverlayColor;
+using TransLens.Modules.Translate;
+using TransLens.Plugin.LLMPlugin;
+using TransLens.Tests.LLMPlugin;
+using TransLens.Tests.NormalPage;
+
+namespace TransLens.Tests.Pipeline;
+
+/// <summary>One pipeline as a translation window runs it, over the LLM stand-in.</summary>
+internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
+{
+    public const int Width = 640;
+    public const int Height = 360;
+
+    private readonly LlmStandIn server = new();
+    private readonly ServiceProvider provider;
+    private readonly IColorModule color;
+
+    public PipelineHarness(TranslationScenario scene, bool layout, string apiKey = LlmStandIn.ApiKey,
+        Func<TranslationLicenseVerdict>? license = null)
+    {
+        HasLayoutProvider = layout;
+        var services = new ServiceCollection();
+        services.Configure<LanguageOptions>(o => (o.Source, o.Target) = ("en", "zh-Hans"));
+        services.Configure<TargetSettings>(o =>
+        {
+            (o.Language.Source, o.Language.Target) = ("en", "zh-Hans");
+            o.SelectedPlugins["ITranslateModule"] = "LLMTranslator";
+        });
+        services.Configure<CustomTranslationParam>(o => o.SceneMode = scene);
+        services.Configure<CacheParam>(_ => { });
+        services.AddLogging();
+        services.AddSingleton<ICacheModule, InMemoryCache>();
+        services.AddTransient<IColorModule, EmptyColorModule>();
+        services.AddTransient<IFilterModule, CustomTranslationFilterModule>();
+        services.AddTransient<IFilterModule, OcrCommonFilter>();
+        services.AddTransient<IFilterModule, ProperNounFilter>();
+        services.AddTransient<IFilterModule, SameLanguageFilter>();
+        services.AddTransient<IFilterModule, FixedSourceLanguageFilter>();
+        provider = services.BuildServiceProvider();
+        var scope = provider.CreateScope().ServiceProvider;
+        color = scope.GetRequiredService<IColorModule>();
+        Translator = LlmStandIn.CreateTranslator(server.Options(LLMProvider.DeepSeek, apiKey: apiKey));
+        Pipeline = new TranslationPipeline(
+            scope.GetRequiredService<Microsoft.Extensions.Options.IOptionsSnapshot<TargetSettings>>().Value,
+            scope.GetRequiredService<Microsoft.Extensions.Options.IOptionsSnapshot<CustomTranslationParam>>().Value,
+            null, Translator, scope.GetRequiredService<ICacheModule>(), scope.GetServices<IFilterModule>(),
+            () => new FixedWidthMeasurer(), this, license ?? (() => TranslationLicenseVerdict.Allowed),
+            NullLogger.Instance, "test");
+        Pipeline.Start();
+    }
+
+    public TranslationPipeline Pipeline { get; }
+
+    public LLMTranslator Translator { get; }
+
+    /// <summary>The lines the OCR reads, per frame (by reference); a crop reads the lines of the frame it was cut from.</summary>
+    public Dictionary<PipelineFrame, TextRect[]> Lines { get; } = new(ReferenceEqualityComparer.Instance);
+
+    public int OcrCalls { get; private set; }
+
+    public List<string> Alerts { get; } = [];
+
+    public string OcrName => "TestOcr";
+
+    public bool HasLayoutProvider { get; }
+
+    private PipelineFrame? last;
+
+    /// <summary>Submits a frame and waits for its analysis.</summary>
+    public Task SubmitAsync(PipelineFrame frame, params TextRect[] lines)
+    {
+        Lines[frame] = lines;
+        last = frame;
+        return Pipeline.SubmitAsync(frame);
+    }
+
+    /// <summary>Waits until the display satisfies the condition (the fallback timer analyses again).</summary>
+    public async Task<IReadOnlyList<TextRect>> WaitForDisplayAsync(Func<IReadOnlyList<TextRect>, bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(Pipeline.DisplayTexts); i++)
+            await Task.Delay(50);
+        return Pipeline.DisplayTexts;
+    }
+
+    public ValueTask<OcrRecognitionBatch> RecognizeAsync(PipelineFrame frame)
+    {
+        OcrCalls++;
+        var lines = Lines.TryGetValue(frame, out var own) ? own : [.. Lines[last!].Select(t => t with { })];
+        return ValueTask.FromResult(new OcrRecognitionBatch(lines.Select(t => new OcrRecognitionItem(t, null)), lines));
+    }
+
+    public FilterContext CreateFilterContext(PipelineFrame frame) =>
+        new() { SoftwareBitmap = null!, ImageSize = new Size(frame.Width, frame.Height) };
+
+    public ValueTask<IEnumerable<TextRect>> ConvertColorAsync(PipelineFrame frame, IEnumerable<TextRect> texts) =>
+        color.ConvertColorAsync(null!, texts);
+
+    public Task<PipelineAlertChoice> ShowAlertAsync(string title, string message, string? primary, string? secondary, string? close)
+    {
+        lock (Alerts)
+            Alerts.Add(message);
+        return Task.FromResult(PipelineAlertChoice.None);
+    }
+
+    public Task OpenSettingsAsync() => Task.CompletedTask;
+
+    public Task ReportErrorAsync(Exception error) => throw new Xunit.Sdk.XunitException("unexpected error: " + error);
+
+    public void Dispose()
+    {
+        Pipeline.Dispose();
+        Translator.Dispose();
+        provider.Dispose();
+        server.Dispose();
+    }
+
+    /// <summary>A textured page; the blocks listed are painted inverted, so their content and structure change.</summary>
+    public static PipelineFrame Frame(params int[] changedBlocks)
+    {
+        var pixels = new byte[Width * Height * 4];
+        for (var y = 0; y < Height; y++)
+        {
+            for (var x = 0; x < Width; x++)
+            {
+                var block = y * 8 / Height * 8 + x * 8 / Width;
+                var luma = (byte)((x * 7 + y * 13) % 256);
+                if (changedBlocks.Contains(block))
+                    luma = (byte)(255 - luma);
+                pixels.AsSpan((y * Width + x) * 4, 4).Fill(luma);
+            }
+        }
+        return new PipelineFrame(pixels, Width, Height, Width * 4);
+    }
+
+    /// <summary>One recognised line.</summary>
+    public static TextRect Line(string text, double x, double y, double width = 200) =>
+        new(text, x, y, width, 30, 20, false, Color.Black, Color.White);
+}

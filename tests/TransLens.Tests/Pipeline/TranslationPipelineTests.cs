@@ -1,0 +1,93 @@
+/*
+ * The translation windows' pipeline end to end on Linux: BGRA frames and OCR lines the test builds,
+ * the app's filters and cache, and the real LLM plug-in against the chat-completions stand-in. A
+ * normal page is translated through the normal-page module, an unchanged frame reuses it without
+ * OCR, a changed block hides the stale texts until the fresh result, a video frame gives one merged
+ * subtitle, a wrong API key gives the credential message, and without a licence nothing is
+ * translated.
+ */
+using TransLens.Modules.Main;
+using TransLens.Modules.Translate;
+
+namespace TransLens.Tests.Pipeline;
+
+public class TranslationPipelineTests
+{
+    private static readonly TextRect[] Page =
+    [
+        PipelineHarness.Line("Open file", 20, 20),
+        PipelineHarness.Line("Save settings", 20, 100),
+    ];
+
+    private static string[] Shown(IEnumerable<TextRect> texts) =>
+        [.. texts.Select(t => t.TranslatedText!.Replace("\n", string.Empty).Replace(" ", string.Empty))];
+
+    [Fact]
+    public async Task NormalPageFrameIsTranslated_AndAnUnchangedFrameReusesItWithoutOcr()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: true);
+
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+
+        Assert.Equal(["打开文件", "保存设置"], Shown(harness.Pipeline.DisplayTexts));
+        Assert.Equal(1, harness.OcrCalls);
+
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+
+        Assert.Equal(1, harness.OcrCalls);
+        Assert.Equal(["打开文件", "保存设置"], Shown(harness.Pipeline.DisplayTexts));
+    }
+
+    [Fact]
+    public async Task ChangedBlockHidesTheStaleTextsUntilTheFreshResult()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: true);
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+        Assert.Equal(2, harness.Pipeline.DisplayTexts.Count);
+
+        // Block 0 holds "Open file"; the page now reads "Close window" there.
+        await harness.SubmitAsync(PipelineHarness.Frame(0), PipelineHarness.Line("Close window", 20, 20), Page[1]);
+
+        Assert.Empty(harness.Pipeline.DisplayTexts);
+        var fresh = await harness.WaitForDisplayAsync(texts => texts.Count > 0);
+        Assert.Equal(["关闭窗口", "保存设置"], Shown(fresh));
+        Assert.Equal(2, harness.OcrCalls);
+    }
+
+    [Fact]
+    public async Task VideoFrameYieldsOneMergedSubtitleTranslation()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.Video, layout: false);
+
+        // Subtitle tracking reads the search band: the lines stand where the band's crop has them.
+        await harness.SubmitAsync(PipelineHarness.Frame(),
+            PipelineHarness.Line("Hello world", 200, 20, 180) with { Foreground = System.Drawing.Color.White, Background = System.Drawing.Color.Black },
+            PipelineHarness.Line("good morning", 210, 56, 160) with { Foreground = System.Drawing.Color.White, Background = System.Drawing.Color.Black });
+
+        var subtitle = Assert.Single(harness.Pipeline.DisplayTexts);
+        Assert.Equal("Hello world good morning", subtitle.SourceText);
+        Assert.Equal("你好世界好早上", Shown([subtitle])[0]);
+    }
+
+    [Fact]
+    public async Task WrongApiKeyGivesTheCredentialMessage_AndShowsTheSource()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: false, apiKey: "sk-wrong");
+
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+
+        Assert.Equal("模型密钥无效，或当前账户无此模型权限。请检查设置后重试。", Assert.Single(harness.Alerts));
+        Assert.Equal(["Openfile", "Savesettings"], Shown(harness.Pipeline.DisplayTexts));
+    }
+
+    [Fact]
+    public async Task UnlicensedRunTranslatesNothing()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: false, license: TranslationWindowViewModel.CheckLicense);
+
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+
+        Assert.Empty(harness.Pipeline.DisplayTexts);
+        Assert.DoesNotContain(harness.Pipeline.DisplayTexts, t => t.TranslatedText is not null);
+    }
+}
