@@ -1,5 +1,5 @@
 /*
- * Placeholders until the start and OCR branches merge (the lead deletes this file then): the
+ * Placeholders until the start branch merges (the lead deletes this file then): the
  * members of types those branches own that the translation windows' view models call, with the
  * same names and shapes.
  */
@@ -50,15 +50,5 @@ namespace TransLens.Stores
     {
         /// <summary>The target the next translation window opens on.</summary>
         ProcessInfo? Current { get; set; }
-    }
-}
-
-namespace TransLens.Modules
-{
-    /// <summary>An OCR module that gives the recognized lines with their paragraph layout.</summary>
-    internal interface IOcrLayoutProvider
-    {
-        /// <summary>Recognizes the bitmap; the batch's TextRects are the line boxes, its items the paragraphs.</summary>
-        ValueTask<OcrRecognitionBatch> RecognizeBatchAsync(Windows.Graphics.Imaging.SoftwareBitmap bitmap);
     }
 }

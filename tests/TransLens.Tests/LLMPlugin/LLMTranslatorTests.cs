@@ -99,7 +99,7 @@ public sealed class LLMTranslatorTests : IDisposable
     {
         var handler = new RecordingHandler(intercept: async (_, _, token) =>
         {
-            await Task.Delay(2000, token);
+            await Task.Delay(1000, token);
             return null;
         });
         using var translator = LlmStandIn.CreateTranslator(server.Options(LLMProvider.ThirdParty), handler);

@@ -12,6 +12,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using TransLens.Licensing;
 using TransLens.Modules.Capture;
 using TransLens.Modules.Reflow;
 using TransLens.Modules.Translate;
@@ -108,7 +109,14 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
     /// The licence's runtime check before a translation: only a valid licence translates, and a
     /// tripped guard stops the work once its fuse has blown.
     /// </summary>
-    internal static TranslationLicenseVerdict CheckLicense() => TranslationLicenseVerdict.Denied;
+    internal static TranslationLicenseVerdict CheckLicense()
+    {
+        var now = Environment.TickCount64;
+        var verdict = LicenseService.Instance.RuntimeCheck(DateTimeOffset.UtcNow, now, Random.Shared.Next(30_000, 180_000));
+        return LicenseService.Instance.Guard.IsBlown(now) ? TranslationLicenseVerdict.Stopped
+            : verdict == CapabilityVerdict.Ok ? TranslationLicenseVerdict.Allowed
+            : TranslationLicenseVerdict.Denied;
+    }
 
     private void StartCapture()
     {
