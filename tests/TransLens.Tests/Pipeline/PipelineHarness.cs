@@ -30,7 +30,7 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
     private readonly IColorModule color;
 
     public PipelineHarness(TranslationScenario scene, bool layout, string apiKey = LlmStandIn.ApiKey,
-        Func<TranslationLicenseVerdict>? license = null)
+        Func<TranslationLicenseVerdict>? license = null, GameScanMode gameScan = GameScanMode.SmartFullFrame)
     {
         HasLayoutProvider = layout;
         var services = new ServiceCollection();
@@ -40,7 +40,7 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
             (o.Language.Source, o.Language.Target) = ("en", "zh-Hans");
             o.SelectedPlugins["ITranslateModule"] = "LLMTranslator";
         });
-        services.Configure<CustomTranslationParam>(o => o.SceneMode = scene);
+        services.Configure<CustomTranslationParam>(o => (o.SceneMode, o.GameScanMode) = (scene, gameScan));
         services.Configure<CacheParam>(_ => { });
         services.AddLogging();
         services.AddSingleton<ICacheModule, InMemoryCache>();

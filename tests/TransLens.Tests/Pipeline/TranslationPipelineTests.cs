@@ -3,8 +3,8 @@
  * the app's filters and cache, and the real LLM plug-in against the chat-completions stand-in. A
  * normal page is translated through the normal-page module, an unchanged frame reuses it without
  * OCR, a changed block hides the stale texts until the fresh result, a video frame gives one merged
- * subtitle, a wrong API key gives the credential message, and without a licence nothing is
- * translated.
+ * subtitle, a wrong API key gives the credential message, without a licence nothing is
+ * translated and a blown fuse stops the work; a game re-reads only changes in its dialogue areas.
  */
 using TransLens.Modules.Main;
 using TransLens.Modules.Translate;
@@ -89,5 +89,34 @@ public class TranslationPipelineTests
 
         Assert.Empty(harness.Pipeline.DisplayTexts);
         Assert.DoesNotContain(harness.Pipeline.DisplayTexts, t => t.TranslatedText is not null);
+    }
+
+    [Fact]
+    public async Task BlownFuseStopsTheWork()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: false, license: () => TranslationLicenseVerdict.Stopped);
+
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+        await harness.SubmitAsync(PipelineHarness.Frame(0), Page);
+
+        Assert.Empty(harness.Pipeline.DisplayTexts);
+        Assert.Equal(1, harness.OcrCalls);
+    }
+
+    [Fact]
+    public async Task GameDialogueAreas_OnlyAChangeInsideThemIsReadAgain()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.Game, layout: false, gameScan: GameScanMode.DialogueAreas);
+        TextRect[] dialogue = [PipelineHarness.Line("New game", 100, 280)];
+        await harness.SubmitAsync(PipelineHarness.Frame(), dialogue);
+        Assert.Equal(["新游戏"], Shown(harness.Pipeline.DisplayTexts));
+
+        // Block 0 is the top-left corner, above the default dialogue areas; block 60 lies inside them.
+        await harness.SubmitAsync(PipelineHarness.Frame(0), dialogue);
+        Assert.Equal(1, harness.OcrCalls);
+
+        await harness.SubmitAsync(PipelineHarness.Frame(0, 60), PipelineHarness.Line("Load game", 100, 280));
+        await harness.WaitForDisplayAsync(texts => Shown(texts).SequenceEqual(["载入游戏"]));
+        Assert.Equal(["载入游戏"], Shown(harness.Pipeline.DisplayTexts));
     }
 }

@@ -196,12 +196,7 @@ internal sealed class TranslationPipeline : IDisposable
     public void Stop() => session.Reset(false, ResetSessionState);
 
     /// <summary>Runs <paramref name="release"/> once no frame is being analysed.</summary>
-    public void RequestCleanup(Action release)
-    {
-        cleanup.RequestCleanup(release);
-        if (activity.CurrentCount > 0)
-            cleanup.DrainAfterActivityRelease();
-    }
+    public void RequestCleanup(Action release) => cleanup.RequestCleanup(release);
 
     /// <summary>Takes the newest frame and analyses it; completes when the analysis it started or joined is done.</summary>
     public Task SubmitAsync(PipelineFrame frame)
@@ -397,7 +392,7 @@ internal sealed class TranslationPipeline : IDisposable
         if (status == NormalPageTakeoverStatus.Unavailable)
         {
             module.DeactivateUiForLegacyFallback();
-            await TranslateAndShowAsync(frame, lease, epoch, generation, texts, context, frameHash, signature).ConfigureAwait(false);
+            await TranslateAndShowAsync(frame, lease, epoch, generation, texts, context, frameHash, signature, settled: true).ConfigureAwait(false);
             module.NoteLegacyVisibleDisplay(DisplayTexts);
             return;
         }
@@ -508,7 +503,7 @@ internal sealed class TranslationPipeline : IDisposable
             return;
         }
 
-        var tracking = scene.SceneMode == TranslationScenario.Video && scene.SubtitleAutoTrack;
+        var tracking = scene.IsFastScene && scene.SubtitleAutoTrack;
         var plan = SubtitleTrackingPolicy.PlanScan(subtitle, searchBand);
         if (tracking && plan.Skip)
         {
@@ -530,10 +525,13 @@ internal sealed class TranslationPipeline : IDisposable
             texts = staleText.Filter(texts, frame.Width, frame.Height, DateTimeOffset.Now);
         var context = host.CreateFilterContext(frame);
         texts = await RunFiltersAsync(texts, context, pre: true).ConfigureAwait(false);
+        var recognized = texts;
         if (scene.SceneMode != TranslationScenario.NormalPage)
             texts = temporal.Update(texts);
         var generation = translationGate.Observe(texts);
-        await TranslateAndShowAsync(frame, lease, epoch, generation, texts, context, frameHash, signature).ConfigureAwait(false);
+        // While the tracker still holds a variant back, the same frame is read again until it settles.
+        var settled = texts.Select(t => t.SourceText).SequenceEqual(recognized.Select(t => t.SourceText));
+        await TranslateAndShowAsync(frame, lease, epoch, generation, texts, context, frameHash, signature, settled).ConfigureAwait(false);
     }
 
     /// <summary>OCR of a normalised region of the frame, with the boxes moved back to frame pixels.</summary>
@@ -549,8 +547,10 @@ internal sealed class TranslationPipeline : IDisposable
 
     /// <summary>The legacy translation: carry-forward, cache, rejected fallbacks, then the translator for the rest.</summary>
     private async Task TranslateAndShowAsync(PipelineFrame frame, CaptureSessionLease lease, long epoch, long generation,
-        IReadOnlyList<TextRect> texts, FilterContext context, long frameHash, long[] signature)
+        IReadOnlyList<TextRect> texts, FilterContext context, long frameHash, long[] signature, bool settled)
     {
+        if (!LicenseAllows())
+            return;
         var language = target.Language;
         var threshold = CacheMatchPolicy.ResolveSceneThreshold(scene.IsFastScene, FastSceneCacheThreshold);
         texts = TranslationFrameStabilizer.PrepareFreshRecognition(texts, [.. lastTranslated], requiresUntranslatedLayoutMatch: false,
@@ -567,8 +567,6 @@ internal sealed class TranslationPipeline : IDisposable
         var pending = texts.Where(t => t.TranslatedText is null).ToArray();
         if (pending.Length > 0)
         {
-            if (!LicenseAllows())
-                return;
             if (!onlineUi.ShouldQueueAll(pending.Select(t => cachePrefix + t.SourceText)))
             {
                 texts = [.. texts.Select(t => t.TranslatedText is null ? t with { TranslatedText = t.SourceText } : t)];
@@ -592,7 +590,10 @@ internal sealed class TranslationPipeline : IDisposable
         if (!published)
             return;
         lastTranslated = display;
-        ocrBaseline.Complete(OcrRecognitionCompletion.Succeeded, new OcrRecognitionCandidate(frameHash, [.. signature]));
+        ocrBaseline.Complete(settled ? OcrRecognitionCompletion.Succeeded : OcrRecognitionCompletion.RetryRequired,
+            new OcrRecognitionCandidate(frameHash, [.. signature]));
+        if (!settled)
+            WaitForSettle();
         shownStructure = [];
         occupied = OverlayTextBlockChangePolicy.BuildOccupiedMask(display, frame.Width, frame.Height, GridRows, GridCols);
     }
@@ -645,25 +646,24 @@ internal sealed class TranslationPipeline : IDisposable
     {
         if (terminal is null)
             return;
-        if (terminal.Terminal == OnlineTranslationTerminal.Success)
-        {
-            recovery.ClearRecoveryState(terminal.Engine);
-            return;
-        }
-        var plan = recovery.RecordFailure(terminal, terminal.RequestId);
         var source = string.Join("\n", texts.Select(t => t.SourceText));
+        OnlineTranslationRecoveryPlan? plan = null;
+        if (terminal.Terminal == OnlineTranslationTerminal.Success)
+            recovery.ClearRecoveryState(terminal.Engine);
+        else
+            plan = recovery.RecordFailure(terminal, terminal.RequestId);
         var decision = onlineUi.CompleteFailure(cachePrefix + source, source, string.Empty, terminal, plan);
         if (decision.Notice != Notice)
         {
             Notice = decision.Notice;
             await OnUiAsync(() => { DisplayChanged?.Invoke(this, EventArgs.Empty); return true; }).ConfigureAwait(false);
         }
-        if (plan.ShouldRetry && plan.RetryAtUtc is { } at)
+        if (plan is { ShouldRetry: true, RetryAtUtc: { } at })
         {
             lock (retryTimers)
                 retryTimers.Add(TimeProvider.System.CreateTimer(_ =>
                 {
-                    if (recovery.TryClaimRetry(plan))
+                    if (recovery.TryClaimRetry(plan.Value))
                     {
                         onlineUi.PrepareRetry();
                         _ = RequestAnalysisAsync(rerunWhenRunning: true);
@@ -770,7 +770,7 @@ internal sealed class TranslationPipeline : IDisposable
         var regions = SceneHashRegionPolicy.SelectGameRegions(scene.SceneMode, scene.GameScanMode, scene.GetActiveAreas())
             .Select(a => new SubtitleRegion(a.X, a.Y, a.Width, a.Height))
             .ToList();
-        if (scene.SceneMode == TranslationScenario.Video
+        if (scene.IsFastScene
             && SubtitleHashRegionPolicy.SelectHashRegion(scene.SubtitleAutoTrack, subtitle.Mode, subtitle.LockedRegion) is { } locked)
             regions = [locked];
         if (regions.Count == 0)

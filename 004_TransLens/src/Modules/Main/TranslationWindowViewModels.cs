@@ -61,11 +61,11 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
             translateModule ?? throw new ArgumentNullException(nameof(translateModule)), cacheModule ?? throw new ArgumentNullException(nameof(cacheModule)),
             filterModules ?? [], () => new WpfReflowTextMeasurer("Microsoft YaHei UI", System.Windows.FontWeights.Normal, target.Language.Target),
             host, CheckLicense, this.logger, TargetName);
-        pipeline.DisplayChanged += (_, _) =>
+        pipeline.DisplayChanged += (_, _) => Post(() =>
         {
             Texts = pipeline.DisplayTexts;
             Notice = pipeline.Notice;
-        };
+        });
         pipeline.Stopped += (_, _) => capture.StopCapture();
         capture.Captured += OnCapturedAsync;
         capture.RecoveryRequested += OnRecoveryRequested;
