@@ -79,13 +79,15 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
     public bool HasLayoutProvider { get; }
 
     private PipelineFrame? last;
+    private Exception? error;
 
-    /// <summary>Submits a frame and waits for its analysis.</summary>
-    public Task SubmitAsync(PipelineFrame frame, params TextRect[] lines)
+    /// <summary>Submits a frame and waits for its analysis; an error the pipeline reported fails the test.</summary>
+    public async Task SubmitAsync(PipelineFrame frame, params TextRect[] lines)
     {
         Lines[frame] = lines;
         last = frame;
-        return Pipeline.SubmitAsync(frame);
+        await Pipeline.SubmitAsync(frame);
+        Assert.Null(error);
     }
 
     /// <summary>Waits until the display satisfies the condition (the fallback timer analyses again).</summary>
@@ -118,7 +120,11 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
 
     public Task OpenSettingsAsync() => Task.CompletedTask;
 
-    public Task ReportErrorAsync(Exception error) => throw new Xunit.Sdk.XunitException("unexpected error: " + error);
+    public Task ReportErrorAsync(Exception error)
+    {
+        this.error = error;
+        return Task.CompletedTask;
+    }
 
     public void Dispose()
     {

@@ -190,10 +190,10 @@ internal sealed class TranslationPipeline : IDisposable
     public CaptureSessionCoordinator Session => session;
 
     /// <summary>Starts a session (on start or target change): earlier frames and results no longer count.</summary>
-    public void Start() => session.Reset(true, ResetSessionState);
+    public void Start() => session.Reset(true, () => ResetSessionState(active: true));
 
     /// <summary>Stops the session; frames are dropped until the next start.</summary>
-    public void Stop() => session.Reset(false, ResetSessionState);
+    public void Stop() => session.Reset(false, () => ResetSessionState(active: false));
 
     /// <summary>Runs <paramref name="release"/> once no frame is being analysed.</summary>
     public void RequestCleanup(Action release) => cleanup.RequestCleanup(release);
@@ -210,7 +210,7 @@ internal sealed class TranslationPipeline : IDisposable
     /// <inheritdoc/>
     public void Dispose()
     {
-        session.Close(ResetSessionState);
+        session.Close(() => ResetSessionState(active: false));
         fallbackTimer.Dispose();
         lock (retryTimers)
             retryTimers.ForEach(t => t.Dispose());
@@ -242,13 +242,20 @@ internal sealed class TranslationPipeline : IDisposable
             catch (Exception error)
             {
                 logger.LogError(error, "翻译流水线出错");
-                await host.ReportErrorAsync(error).ConfigureAwait(false);
+                try
+                {
+                    await host.ReportErrorAsync(error).ConfigureAwait(false);
+                }
+                catch (Exception reportError)
+                {
+                    logger.LogError(reportError, "无法打开错误报告");
+                }
             }
         }
         while (dispatch.Complete());
     }
 
-    private void ResetSessionState()
+    private void ResetSessionState(bool active)
     {
         dispatch.CancelScheduled();
         fallbackTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
@@ -259,7 +266,7 @@ internal sealed class TranslationPipeline : IDisposable
         translationGate.Reset();
         consistency.Reset();
         temporal.Reset();
-        module?.Reset(true);
+        module?.Reset(active);
         freshness.Reset(suppressUntilFreshRecognition: true);
         subtitle = SubtitleTrackingState.Initial;
         (lastTranslated, shownStructure, occupied) = ([], [], []);

@@ -190,8 +190,17 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
     /// <summary>A hidden or minimised target: tries the deferred start until it starts or a newer start replaced it.</summary>
     private async void OnDeferredStartRequested(object? sender, DeferredCaptureStartRequestedEventArgs e)
     {
-        while (targetWindow is not null && pipeline.Session.TryObserve(out _) && !capture.TryStartDeferredCapture(targetWindow.Hwnd, e.Generation))
-            await Task.Delay(DeferredStartRetryMilliseconds);
+        try
+        {
+            if (targetWindow is null || !pipeline.Session.TryObserve(out var started))
+                return;
+            while (pipeline.Session.IsCurrent(started!) && !capture.TryStartDeferredCapture(targetWindow.Hwnd, e.Generation))
+                await Task.Delay(DeferredStartRetryMilliseconds);
+        }
+        catch (Exception error)
+        {
+            logger.LogWarning(error, "延迟开始捕获失败");
+        }
     }
 
     private void Post(Action action)
