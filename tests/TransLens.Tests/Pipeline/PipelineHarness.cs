@@ -53,7 +53,7 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
         provider = services.BuildServiceProvider();
         var scope = provider.CreateScope().ServiceProvider;
         color = scope.GetRequiredService<IColorModule>();
-        Translator = LlmStandIn.CreateTranslator(server.Options(LLMProvider.DeepSeek, apiKey: apiKey));
+        Translator = LlmStandIn.CreateTranslator(server.Options(LLMProvider.DeepSeek, apiKey: apiKey), Requests);
         Pipeline = new TranslationPipeline(
             scope.GetRequiredService<Microsoft.Extensions.Options.IOptionsSnapshot<TargetSettings>>().Value,
             scope.GetRequiredService<Microsoft.Extensions.Options.IOptionsSnapshot<CustomTranslationParam>>().Value,
@@ -69,6 +69,12 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
 
     /// <summary>The lines the OCR reads, per frame (by reference); a crop reads the lines of the frame it was cut from.</summary>
     public Dictionary<PipelineFrame, TextRect[]> Lines { get; } = new(ReferenceEqualityComparer.Instance);
+
+    /// <summary>The batch the OCR gives for a frame, where the test lays out sentences.</summary>
+    public Dictionary<PipelineFrame, OcrRecognitionBatch> Batches { get; } = new(ReferenceEqualityComparer.Instance);
+
+    /// <summary>The request bodies the translator sent.</summary>
+    public RecordingHandler Requests { get; } = new();
 
     public int OcrCalls { get; private set; }
 
@@ -101,6 +107,8 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
     public ValueTask<OcrRecognitionBatch> RecognizeAsync(PipelineFrame frame)
     {
         OcrCalls++;
+        if (Batches.TryGetValue(frame, out var batch))
+            return ValueTask.FromResult(batch);
         var lines = Lines.TryGetValue(frame, out var own) ? own : [.. Lines[last!].Select(t => t with { })];
         return ValueTask.FromResult(new OcrRecognitionBatch(lines.Select(t => new OcrRecognitionItem(t, null)), lines));
     }

@@ -8,6 +8,7 @@
  */
 using TransLens.Modules.Main;
 using TransLens.Modules.Translate;
+using TransLens.Tests.NormalPage;
 
 namespace TransLens.Tests.Pipeline;
 
@@ -26,16 +27,24 @@ public class TranslationPipelineTests
     public async Task NormalPageFrameIsTranslated_AndAnUnchangedFrameReusesItWithoutOcr()
     {
         using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: true);
+        var (lines, batch) = NormalPageTestFrames.PageWithSentence("Open file and", "save settings", "Hello world");
+        var frame = PipelineHarness.Frame();
+        harness.Batches[frame] = batch;
 
-        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+        await harness.SubmitAsync(frame, lines);
 
-        Assert.Equal(["打开文件", "保存设置"], Shown(harness.Pipeline.DisplayTexts));
+        // The sentence over two lines is one request, its translation laid out over both lines.
+        var shown = Shown(harness.Pipeline.DisplayTexts);
+        Assert.Equal(3, shown.Length);
+        Assert.Equal("打开文件and保存设置", shown[0] + shown[1]);
+        Assert.Equal("你好世界", shown[2]);
+        Assert.Contains(harness.Requests.Requests, body => body.Contains("Open file and save settings"));
         Assert.Equal(1, harness.OcrCalls);
 
-        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+        await harness.SubmitAsync(PipelineHarness.Frame(), lines);
 
         Assert.Equal(1, harness.OcrCalls);
-        Assert.Equal(["打开文件", "保存设置"], Shown(harness.Pipeline.DisplayTexts));
+        Assert.Equal(shown, Shown(harness.Pipeline.DisplayTexts));
     }
 
     [Fact]
