@@ -81,12 +81,18 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
     [ObservableProperty]
     public partial string? Notice { get; set; }
 
-    /// <summary>The captured image the capture window shows under the texts.</summary>
-    [ObservableProperty]
-    public partial SoftwareBitmap? Image { get; set; }
+    /// <summary>The latest captured frame, which the capture window shows under the texts.</summary>
+    internal PipelineFrame? Frame
+    {
+        get;
+        private set => SetProperty(ref field, value);
+    }
 
     /// <summary>The target's name (its process), as the settings name it.</summary>
     public string TargetName => targetWindow?.Name ?? string.Empty;
+
+    /// <summary>The target window's handle, which the overlay follows.</summary>
+    internal nint TargetHandle => targetWindow?.Hwnd ?? 0;
 
     /// <summary>Opens the settings of this target.</summary>
     [RelayCommand]
@@ -141,8 +147,9 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
         bitmap.CopyToBuffer(pixels.AsBuffer());
         if (Interlocked.Exchange(ref lastBitmap, bitmap) is { } previous)
             pipeline.RequestCleanup(previous.Dispose);
-        Post(() => Image = bitmap);
-        await pipeline.SubmitAsync(new PipelineFrame(pixels, bitmap.PixelWidth, bitmap.PixelHeight, bitmap.PixelWidth * 4, bitmap));
+        var frame = new PipelineFrame(pixels, bitmap.PixelWidth, bitmap.PixelHeight, bitmap.PixelWidth * 4, bitmap);
+        Post(() => Frame = frame);
+        await pipeline.SubmitAsync(frame);
     }
 
     private void OnRecoveryRequested(object? sender, EventArgs e)
