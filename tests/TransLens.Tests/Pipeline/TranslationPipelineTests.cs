@@ -1,0 +1,131 @@
+/*
+ * The translation windows' pipeline end to end on Linux: BGRA frames and OCR lines the test builds,
+ * the app's filters and cache, and the real LLM plug-in against the chat-completions stand-in. A
+ * normal page is translated through the normal-page module, an unchanged frame reuses it without
+ * OCR, a changed block hides the stale texts until the fresh result, a video frame gives one merged
+ * subtitle, a wrong API key gives the credential message, without a licence nothing is
+ * translated and a blown fuse stops the work; a game re-reads only changes in its dialogue areas.
+ */
+using TransLens.Modules.Main;
+using TransLens.Modules.Translate;
+using TransLens.Tests.NormalPage;
+
+namespace TransLens.Tests.Pipeline;
+
+public class TranslationPipelineTests
+{
+    private static readonly TextRect[] Page =
+    [
+        PipelineHarness.Line("Open file", 20, 20),
+        PipelineHarness.Line("Save settings", 20, 100),
+    ];
+
+    private static string[] Shown(IEnumerable<TextRect> texts) =>
+        [.. texts.Select(t => t.TranslatedText!.Replace("\n", string.Empty).Replace(" ", string.Empty))];
+
+    [Fact]
+    public async Task NormalPageFrameIsTranslated_AndAnUnchangedFrameReusesItWithoutOcr()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: true);
+        var (lines, batch) = NormalPageTestFrames.PageWithSentence("Open file and", "save settings", "Hello world");
+        var frame = PipelineHarness.Frame();
+        harness.Batches[frame] = batch;
+
+        await harness.SubmitAsync(frame, lines);
+
+        // The sentence over two lines is one request, its translation laid out over both lines.
+        var shown = Shown(harness.Pipeline.DisplayTexts);
+        Assert.Equal(3, shown.Length);
+        Assert.Equal("打开文件and保存设置", shown[0] + shown[1]);
+        Assert.Equal("你好世界", shown[2]);
+        Assert.Contains(harness.Requests.Requests, body => body.Contains("Open file and save settings"));
+        Assert.Equal(1, harness.OcrCalls);
+
+        await harness.SubmitAsync(PipelineHarness.Frame(), lines);
+
+        Assert.Equal(1, harness.OcrCalls);
+        Assert.Equal(shown, Shown(harness.Pipeline.DisplayTexts));
+    }
+
+    [Fact]
+    public async Task ChangedBlockHidesTheStaleTextsUntilTheFreshResult()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: true);
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+        Assert.Equal(2, harness.Pipeline.DisplayTexts.Count);
+
+        // Block 0 holds "Open file"; the page now reads "Close window" there.
+        await harness.SubmitAsync(PipelineHarness.Frame(0), PipelineHarness.Line("Close window", 20, 20), Page[1]);
+
+        Assert.Empty(harness.Pipeline.DisplayTexts);
+        var fresh = await harness.WaitForDisplayAsync(texts => texts.Count > 0);
+        Assert.Equal(["关闭窗口", "保存设置"], Shown(fresh));
+        Assert.Equal(2, harness.OcrCalls);
+    }
+
+    [Fact]
+    public async Task VideoFrameYieldsOneMergedSubtitleTranslation()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.Video, layout: false);
+
+        // Subtitle tracking reads the search band: the lines stand where the band's crop has them.
+        await harness.SubmitAsync(PipelineHarness.Frame(),
+            PipelineHarness.Line("Hello world", 200, 20, 180) with { Foreground = System.Drawing.Color.White, Background = System.Drawing.Color.Black },
+            PipelineHarness.Line("good morning", 210, 56, 160) with { Foreground = System.Drawing.Color.White, Background = System.Drawing.Color.Black });
+
+        var subtitle = Assert.Single(harness.Pipeline.DisplayTexts);
+        Assert.Equal("Hello world good morning", subtitle.SourceText);
+        Assert.Equal("你好世界好早上", Shown([subtitle])[0]);
+    }
+
+    [Fact]
+    public async Task WrongApiKeyGivesTheCredentialMessage_AndShowsTheSource()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: false, apiKey: "sk-wrong");
+
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+
+        Assert.Equal("模型密钥无效，或当前账户无此模型权限。请检查设置后重试。", Assert.Single(harness.Alerts));
+        Assert.Equal(["Openfile", "Savesettings"], Shown(harness.Pipeline.DisplayTexts));
+    }
+
+    [Fact]
+    public async Task UnlicensedRunTranslatesNothing()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: false, license: TranslationWindowViewModel.CheckLicense);
+
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+
+        Assert.Empty(harness.Pipeline.DisplayTexts);
+        Assert.DoesNotContain(harness.Pipeline.DisplayTexts, t => t.TranslatedText is not null);
+    }
+
+    [Fact]
+    public async Task BlownFuseStopsTheWork()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: false, license: () => TranslationLicenseVerdict.Stopped);
+
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+        await harness.SubmitAsync(PipelineHarness.Frame(0), Page);
+
+        Assert.Empty(harness.Pipeline.DisplayTexts);
+        Assert.Equal(1, harness.OcrCalls);
+    }
+
+    [Fact]
+    public async Task GameDialogueAreas_OnlyAChangeInsideThemIsReadAgain()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.Game, layout: false, gameScan: GameScanMode.DialogueAreas);
+        TextRect[] dialogue = [PipelineHarness.Line("New game", 100, 280)];
+        await harness.SubmitAsync(PipelineHarness.Frame(), dialogue);
+        Assert.Equal(["新游戏"], Shown(harness.Pipeline.DisplayTexts));
+
+        // Block 0 is the top-left corner, above the default dialogue areas; block 60 lies inside them.
+        await harness.SubmitAsync(PipelineHarness.Frame(0), dialogue);
+        Assert.Equal(1, harness.OcrCalls);
+
+        await harness.SubmitAsync(PipelineHarness.Frame(0, 60), PipelineHarness.Line("Load game", 100, 280));
+        await harness.WaitForDisplayAsync(texts => Shown(texts).SequenceEqual(["载入游戏"]));
+        Assert.Equal(["载入游戏"], Shown(harness.Pipeline.DisplayTexts));
+    }
+}
