@@ -21,6 +21,7 @@ using TransLens.Modules.EnvCheck;
 using TransLens.Modules.Main;
 using TransLens.Modules.Ocr;
 using TransLens.Modules.OverlayColor;
+using TransLens.Modules.Startup;
 using TransLens.Modules.Translate;
 using TransLens.Modules.Validate;
 using TransLens.Modules.WindowDiscovery;
@@ -86,6 +87,12 @@ public static class AppServices
         // Stores, window tracking and validators.
         services.AddSingleton<IProcessInfoStore, ProcessInfoStore>();
         services.AddSingleton<TargetWindowFamilyCoordinator>();
+        services.AddSingleton<LearnedPopupStore>();
+        services.AddSingleton<PopupWatcher>();
+        services.AddSingleton<PopupTracker>();
+        services.AddSingleton<OverlayWindowOcclusionPolicy>();
+        services.AddTransient<OverlayTargetWatch>();
+        services.AddSingleton<ApplicationHotKeyService>();
         services.AddSingleton<MainWindowModule>();
         services.AddSingleton<IMainWindowModule>(provider => provider.GetRequiredService<MainWindowModule>());
         services.AddTransient<ITargetSettingsValidator, LanguageConflictValidator>();

@@ -1,6 +1,7 @@
 /*
  * The window classes learned as popups of translation targets, kept in learned-popups.json under
- * the user folder (a JSON array of class names). The settings dialog lists them and removes those
+ * the user folder (a JSON array of class names). The overlays learn them from the popup watcher in
+ * learning mode; the settings dialog lists them and removes those
  * the user no longer wants translated.
  */
 using System.IO;
@@ -39,6 +40,19 @@ public sealed class LearnedPopupStore
         }
     }
 
+    /// <summary>Learns <paramref name="className"/> and saves the classes, unless it is known.</summary>
+    public void Add(string className)
+    {
+        lock (classes)
+        {
+            if (!classes.Contains(className))
+            {
+                classes.Add(className);
+                Save();
+            }
+        }
+    }
+
     /// <summary>Forgets <paramref name="className"/> and saves the rest.</summary>
     public void Remove(string className)
     {
@@ -46,9 +60,14 @@ public sealed class LearnedPopupStore
         {
             if (classes.Remove(className))
             {
-                Directory.CreateDirectory(PathUtility.UserDir);
-                File.WriteAllText(path, JsonSerializer.Serialize(classes));
+                Save();
             }
         }
+    }
+
+    private void Save()
+    {
+        Directory.CreateDirectory(PathUtility.UserDir);
+        File.WriteAllText(path, JsonSerializer.Serialize(classes));
     }
 }

@@ -22,6 +22,8 @@ internal enum OverlayHitKind
     OverlayContent,
     /// <summary>A window that is not counted as covering the target.</summary>
     OtherWindow,
+    /// <summary>A window of another program covering the target; the only kind not counted as visible.</summary>
+    Occluder,
 }
 
 static class OverlayVisibilityPolicy

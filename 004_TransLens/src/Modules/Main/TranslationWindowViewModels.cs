@@ -4,12 +4,14 @@
  * TranslationPipeline on the target that IProcessInfoStore holds. They adapt the capture module's
  * Direct3D frames to BGRA pixels, the OCR, filter context and colour module to the frame's
  * SoftwareBitmap, the online-translation message to ShowMessageAsync, and unexpected errors to the
- * error report dialog. They restart capture on RecoveryRequested within a limit of attempts, start
+ * error report dialog. They restart capture on RecoveryRequested within a limit of attempts (past it
+ * the window is asked to close with a CloseMessage), start
  * a deferred capture once the target can be captured, and check the licence before translating.
  */
 using System.Runtime.InteropServices.WindowsRuntime;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using TransLens.Licensing;
@@ -47,6 +49,7 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
     private int recoveryCount;
     private long recoveryWindowStart;
     private SoftwareBitmap? lastBitmap;
+    private Func<IReadOnlyList<TextRect>, IReadOnlyList<TextRect>> shownTexts = texts => texts;
 
     /// <summary>All arguments come from the service provider and may be null when a registration is missing.</summary>
     private protected TranslationWindowViewModel(IPresentationService? presentationService, IOptionsSnapshot<TargetSettings>? targetSettings, IOptionsSnapshot<CommonSettings>? commonSettings, IOptionsSnapshot<CustomTranslationParam>? customTranslationParam, IProcessInfoStore? processInfoStore, ICaptureModule? captureModule, IOcrModule? ocrModule, ITranslateModule? translateModule, ICacheModule? cacheModule, IColorModule? colorModule, IEnumerable<IFilterModule>? filterModules, ILogger? logger)
@@ -63,7 +66,7 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
             host, CheckLicense, this.logger, TargetName);
         pipeline.DisplayChanged += (_, _) => Post(() =>
         {
-            Texts = pipeline.DisplayTexts;
+            Texts = shownTexts(pipeline.DisplayTexts);
             Notice = pipeline.Notice;
         });
         pipeline.Stopped += (_, _) => capture.StopCapture();
@@ -93,6 +96,18 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
 
     /// <summary>The target window's handle, which the overlay follows.</summary>
     internal nint TargetHandle => targetWindow?.Hwnd ?? 0;
+
+    /// <summary>The target window's process.</summary>
+    internal uint TargetProcessId => (uint)(targetWindow?.ProcessId ?? 0);
+
+    /// <summary>Draws only the display texts <paramref name="filter"/> keeps, now and on every later display (the overlay hides those under the pointer or a popup).</summary>
+    internal void ShowTexts(Func<IReadOnlyList<TextRect>, IReadOnlyList<TextRect>> filter)
+    {
+        shownTexts = filter;
+        var shown = filter(pipeline.DisplayTexts);
+        if (!shown.SequenceEqual(Texts))
+            Texts = shown;
+    }
 
     /// <summary>Opens the settings of this target.</summary>
     [RelayCommand]
@@ -184,6 +199,7 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
                     capture.StopCapture();
                     pipeline.Stop();
                     await presentation.ShowMessageAsync(new MessageContext("捕获已停止", "目标窗口多次无法捕获，已停止翻译。请确认窗口仍然打开后重新开始。"));
+                    WeakReferenceMessenger.Default.Send(new CloseMessage(this));
                 }
             }
             catch (Exception error)
