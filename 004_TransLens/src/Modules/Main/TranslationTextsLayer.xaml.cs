@@ -1,6 +1,7 @@
 /*
- * The translation windows' drawing surface: the texts placed in captured-image pixels over an
- * optional picture of the captured frame, scaled as a whole to the window. The capture window
+ * The translation windows' drawing surface: the texts placed in captured-image pixels, in their
+ * colours, size and angle, over an optional picture of the captured frame, scaled as a whole to
+ * the window. The capture window
  * shows the picture; the overlay stretches the texts over the target and leaves it out.
  */
 using System.Globalization;
