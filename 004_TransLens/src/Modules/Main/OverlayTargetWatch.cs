@@ -21,7 +21,7 @@ internal sealed class OverlayTargetWatch(
     PopupTracker tracker,
     LearnedPopupStore learned,
     OverlayWindowOcclusionPolicy occlusion,
-    IOptions<UserSettings> settings) : IDisposable
+    IOptionsMonitor<UserSettings> settings) : IDisposable
 {
     private readonly Dictionary<nint, uint> shownPopups = [];
     private readonly HashSet<uint> attached = [];
@@ -48,7 +48,7 @@ internal sealed class OverlayTargetWatch(
     {
         ui = SynchronizationContext.Current;
         watcher.SetCustomClasses(learned.Classes);
-        watcher.LearningMode = settings.Value.LearnPopupClasses;
+        watcher.LearningMode = settings.CurrentValue.LearnPopupClasses;
         family.FamilyChanged += OnFamilyChanged;
         foreach (var processId in family.GetSnapshot(target)?.ProcessIds ?? [])
             Attach(processId);
