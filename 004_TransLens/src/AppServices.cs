@@ -2,7 +2,8 @@
  * The app's registrations that do not need WPF, in one place, so that the app, the example and the
  * tests build the very same service provider: settings from the user's settings.json over the
  * shipped appsettings.json (section name = option type name; the language of the target is its
- * TargetSettings:Language), logging to the rolling files and to the log window's store, the
+ * TargetSettings:Language; a target's own settings stand under Targets:<name>, read by
+ * TargetSettingsSetup), logging to the rolling files and to the log window's store, the
  * modules, the plug-ins PluginProvider finds beside the app with the translator the settings
  * select, the environment check with its detectors, the stores and the settings validators.
  */
@@ -21,6 +22,7 @@ using TransLens.Modules.EnvCheck;
 using TransLens.Modules.Main;
 using TransLens.Modules.Ocr;
 using TransLens.Modules.OverlayColor;
+using TransLens.Modules.Settings;
 using TransLens.Modules.Translate;
 using TransLens.Modules.Validate;
 using TransLens.Modules.WindowDiscovery;
@@ -58,6 +60,7 @@ public static class AppServices
         ];
         foreach (var type in optionTypes.Distinct())
             ConfigureOptions.MakeGenericMethod(type).Invoke(null, [services, configuration.GetSection(type.Name)]);
+        services.AddSingleton<IConfigureOptions<TargetSettings>, TargetSettingsSetup>();
         services.Configure<LanguageOptions>(configuration.GetSection($"{nameof(TargetSettings)}:{nameof(TargetSettings.Language)}"));
 
         // Logging: the rolling files and the log window.
@@ -86,6 +89,7 @@ public static class AppServices
         // Stores, window tracking and validators.
         services.AddSingleton<IProcessInfoStore, ProcessInfoStore>();
         services.AddSingleton<TargetWindowFamilyCoordinator>();
+        services.AddSingleton<LearnedPopupStore>();
         services.AddSingleton<MainWindowModule>();
         services.AddSingleton<IMainWindowModule>(provider => provider.GetRequiredService<MainWindowModule>());
         services.AddTransient<ITargetSettingsValidator, LanguageConflictValidator>();

@@ -1,10 +1,13 @@
 /*
- * The settings dialog's view model on a settings.json the test writes: loading a target's
- * settings, switching the translator from the LLM plug-in to Bergamot (both found by
- * PluginProvider beside the tests), saving and reading the file back through the options binding;
- * and a source equal to the target blocking the save.
+ * The settings dialog's view model on the app's service provider (AppServices) over a settings.json
+ * the test writes: loading a target's settings, switching the translator from the LLM plug-in to
+ * Bergamot (both found by PluginProvider beside the tests), saving and reading the file back
+ * through the app's options; and a source equal to the target blocking the save through the
+ * registered validators.
  */
+using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
+using Kamishibai;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -13,48 +16,62 @@ using TransLens.Modules.Cache;
 using TransLens.Modules.Main;
 using TransLens.Modules.Settings;
 using TransLens.Modules.Validate;
+using TransLens.Stores;
 using Weikio.PluginFramework.AspNetCore;
+using Wpf.Ui.Controls;
 
 namespace TransLens.Tests.Settings;
 
 public sealed class AllSettingsViewModelTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory("translens-settings-").FullName;
-    private readonly FakePresentation presentation = new();
+    private readonly FakePresentation presentation;
     private readonly FakeMainWindow mainWindow = new();
+
+    private ServiceProvider? provider;
+
+    public AllSettingsViewModelTests() => presentation = new(() => provider!.GetServices<ITargetSettingsValidator>());
 
     private string SettingsPath => Path.Combine(dir, "settings.json");
 
     public void Dispose() => Directory.Delete(dir, recursive: true);
 
-    /// <summary>The source/target check the validation dialog runs, through the policy's own rule.</summary>
-    private sealed class ConflictValidator : ITargetSettingsValidator
-    {
-        public ValidateResult Validate(TargetSettings settings) =>
-            TranslationLanguageSelectionPolicy.HasSourceTargetConflict(
-                settings.SelectedPlugins.GetValueOrDefault(AllSettingsViewModel.TranslateModuleKey)!, settings.Language)
-                ? ValidateResult.Invalid("翻译语言", "源语言与目标语言相同。")
-                : ValidateResult.Valid;
-    }
-
     /// <summary>Runs the validators where the app opens the validation dialog, and records the dialog's close.</summary>
-    private sealed class FakePresentation : IPresentationService
+    private sealed class FakePresentation(Func<IEnumerable<ITargetSettingsValidator>> validators) : IPresentationService
     {
         public bool? ClosedWith { get; private set; }
 
         public Task<IReadOnlyList<ValidateResult>> OpenValidateAsync(TargetSettings settings) =>
-            Task.FromResult<IReadOnlyList<ValidateResult>>([new ConflictValidator().Validate(settings)]);
+            Task.FromResult<IReadOnlyList<ValidateResult>>([.. validators().Select(validator => validator.Validate(settings))]);
 
         public Task CloseDialogAsync(bool dialogResult, object? window = null)
         {
             ClosedWith = dialogResult;
             return Task.CompletedTask;
         }
+
+        public Task<IWindow> OpenLogWindowAsync(object? owner = null, OpenWindowOptions? options = null) => throw new NotSupportedException();
+
+        public Task<IWindow> OpenCaptureMainWindowAsync(object? owner = null, OpenWindowOptions? options = null) => throw new NotSupportedException();
+
+        public Task<IWindow> OpenOverlayMainWindowAsync(object? owner = null, OpenWindowOptions? options = null) => throw new NotSupportedException();
+
+        public Task<bool> OpenErrorReportDialogAsync(string message, Exception ex, string target, string lastIamgePath, object? owner = null, OpenDialogOptions? options = null) => throw new NotSupportedException();
+
+        public Task<bool> OpenAllSettingsDialogAsync(string target, bool? applyMode, object? owner = null, OpenDialogOptions? options = null) => throw new NotSupportedException();
+
+        public Task<bool> OpenEnvCheckDialogAsync(object? owner = null, OpenDialogOptions? options = null) => throw new NotSupportedException();
+
+        public Task<MessageBoxResult> ShowMessageAsync(MessageContext context, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 
     private sealed class FakeMainWindow : IMainWindowModule
     {
         public List<string> Applied { get; } = [];
+
+        public ObservableCollection<WindowInfo> Windows { get; } = [];
+
+        public Task<WindowInfo> OpenTranslationAsync(ProcessInfo target) => throw new NotSupportedException();
 
         public Task ApplySettingsAsync(string target)
         {
@@ -63,23 +80,16 @@ public sealed class AllSettingsViewModelTests : IDisposable
         }
     }
 
-    /// <summary>The app's configuration and options over the test's settings.json.</summary>
-    private ServiceProvider BuildProvider()
-    {
-        var configuration = new ConfigurationBuilder().AddJsonFile(SettingsPath, optional: true).Build();
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddSingleton<IConfigureOptions<TargetSettings>, TargetSettingsSetup>();
-        services.Configure<CacheParam>(configuration.GetSection(nameof(CacheParam)));
-        return services.BuildServiceProvider();
-    }
+    /// <summary>The app's service provider over the shipped defaults and the test's settings.json.</summary>
+    private ServiceProvider BuildProvider() => provider =
+        new ServiceCollection().AddTransLens(new ConfigurationBuilder().AddTransLensSettings(SettingsPath).Build()).BuildServiceProvider();
 
     private AllSettingsViewModel Open(IServiceProvider provider, string target, bool? applyMode)
     {
         AllSettingsViewModel.SettingsPath = SettingsPath;
         return new AllSettingsViewModel(
-            new PluginProvider(AppContext.BaseDirectory), null!, provider, null!, null!, null!, presentation, null!,
-            provider.GetRequiredService<IConfiguration>(), [], mainWindow, null!,
+            provider.GetRequiredService<PluginProvider>(), null!, provider, null!, null!, null!, presentation, null!,
+            provider.GetRequiredService<IConfiguration>(), provider.GetServices<ITargetSettingsValidator>(), mainWindow, null!,
             NullLogger<AllSettingsViewModel>.Instance, target, applyMode);
     }
 
@@ -93,8 +103,8 @@ public sealed class AllSettingsViewModelTests : IDisposable
               "Other": { "Kept": "yes" }
             }
             """);
-        using var provider = BuildProvider();
-        var vm = Open(provider, "notepad", applyMode: true);
+        using var appProvider = BuildProvider();
+        var vm = Open(appProvider, "notepad", applyMode: true);
 
         // The legacy options never set auto-detect: the LLM turns it on, keeping "ja" to fall back to.
         Assert.Equal("LLMTranslator", vm.SelectedTranslator?.Name);
@@ -132,8 +142,8 @@ public sealed class AllSettingsViewModelTests : IDisposable
             { "TargetSettings": { "SelectedPlugins": { "ITranslateModule": "LLMTranslator" }, "Language": { "Source": "en", "Target": "en", "IsSourceAutoDetect": false } } }
             """;
         File.WriteAllText(SettingsPath, json);
-        using var provider = BuildProvider();
-        var vm = Open(provider, string.Empty, applyMode: false);
+        using var appProvider = BuildProvider();
+        var vm = Open(appProvider, string.Empty, applyMode: false);
         Assert.Equal("en", vm.SourceSelection);
 
         Assert.False(await vm.SaveAsync());

@@ -90,7 +90,7 @@ public partial class MainWindowModule(IPresentationService presentationService, 
 
     /// <summary>Opens the settings of the chosen target (the common ones when none is chosen).</summary>
     [RelayCommand]
-    private Task OpenSettingsAsync() => presentationService.OpenAllSettingsDialogAsync(SelectedTarget?.Name ?? string.Empty, null);
+    private Task OpenSettingsAsync() => presentationService.OpenAllSettingsDialogAsync(SelectedTarget?.Name ?? string.Empty, true);
 
     [RelayCommand]
     private Task OpenLogAsync() => presentationService.OpenLogWindowAsync();

@@ -96,7 +96,7 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
 
     /// <summary>Opens the settings of this target.</summary>
     [RelayCommand]
-    private Task OpenSettingsAsync() => presentation.OpenAllSettingsDialogAsync(TargetName, null);
+    private Task OpenSettingsAsync() => presentation.OpenAllSettingsDialogAsync(TargetName, true);
 
     /// <inheritdoc/>
     public void Dispose()
