@@ -167,6 +167,7 @@ public partial class EnvCheckViewModel : ObservableObject, IDisposable
                     await _presentationService.OpenAllSettingsDialogAsync(
                         string.Empty, null, Application.Current.MainWindow, new OpenDialogOptions { WindowStartupLocation = Kamishibai.WindowStartupLocation.CenterOwner });
                     break;
+                case EnvCheckActionId.ChooseBergamotModelStorage:
                 case EnvCheckActionId.RetryBergamotLoad:
                     await _presentationService.OpenAllSettingsDialogAsync(
                         string.Empty, null, Application.Current.MainWindow, new OpenDialogOptions { WindowStartupLocation = Kamishibai.WindowStartupLocation.CenterOwner });
