@@ -1,19 +1,19 @@
 /*
- * Test support for the translation pipeline: the app's filters, cache and colour module from a
- * service provider, the real LLM plug-in against the chat-completions stand-in, BGRA frames the test
- * paints, and a host whose OCR answers each frame with the lines the test gives for it. The licence
- * check is the pipeline's dependency; the tests below it hand in a verdict.
+ * Test support for the translation pipeline: the service provider the app builds (AppServices over
+ * the shipped defaults and a settings.json the test writes), with the LLM plug-in it selects pointed
+ * at the chat-completions stand-in; BGRA frames the test paints; and a host whose OCR answers each
+ * frame with the lines the test gives for it. The pipeline is built from the window's services as
+ * the view model builds it; the licence check is its dependency, and the tests below it hand in a
+ * verdict.
  */
 using System.Drawing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using TransLens.Modules;
-using TransLens.Modules.Cache;
 using TransLens.Modules.Main;
-using TransLens.Modules.Ocr;
-using TransLens.Modules.OverlayColor;
 using TransLens.Modules.Translate;
-using TransLens.Plugin.LLMPlugin;
 using TransLens.Tests.LLMPlugin;
 using TransLens.Tests.NormalPage;
 
@@ -26,38 +26,35 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
     public const int Height = 360;
 
     private readonly LlmStandIn server = new();
+    private readonly string settingsPath = Path.Combine(Path.GetTempPath(), $"translens-pipeline-{Guid.NewGuid():N}.json");
     private readonly ServiceProvider provider;
     private readonly IColorModule color;
+    private PipelineFrame? last;
+    private Exception? error;
 
     public PipelineHarness(TranslationScenario scene, bool layout, string apiKey = LlmStandIn.ApiKey,
         Func<TranslationLicenseVerdict>? license = null, GameScanMode gameScan = GameScanMode.SmartFullFrame)
     {
         HasLayoutProvider = layout;
-        var services = new ServiceCollection();
-        services.Configure<LanguageOptions>(o => (o.Source, o.Target) = ("en", "zh-Hans"));
-        services.Configure<TargetSettings>(o =>
-        {
-            (o.Language.Source, o.Language.Target) = ("en", "zh-Hans");
-            o.SelectedPlugins["ITranslateModule"] = "LLMTranslator";
-        });
-        services.Configure<CustomTranslationParam>(o => (o.SceneMode, o.GameScanMode) = (scene, gameScan));
-        services.Configure<CacheParam>(_ => { });
-        services.AddLogging();
-        services.AddSingleton<ICacheModule, InMemoryCache>();
-        services.AddTransient<IColorModule, EmptyColorModule>();
-        services.AddTransient<IFilterModule, CustomTranslationFilterModule>();
-        services.AddTransient<IFilterModule, OcrCommonFilter>();
-        services.AddTransient<IFilterModule, ProperNounFilter>();
-        services.AddTransient<IFilterModule, SameLanguageFilter>();
-        services.AddTransient<IFilterModule, FixedSourceLanguageFilter>();
-        provider = services.BuildServiceProvider();
-        var scope = provider.CreateScope().ServiceProvider;
-        color = scope.GetRequiredService<IColorModule>();
-        Translator = LlmStandIn.CreateTranslator(server.Options(LLMProvider.DeepSeek, apiKey: apiKey), Requests);
+        File.WriteAllText(settingsPath, $$"""
+            {
+              "CustomTranslationParam": { "SceneMode": "{{scene}}", "GameScanMode": "{{gameScan}}" },
+              "LLMOptions": {
+                "Provider": "ThirdParty",
+                "Profiles": { "ThirdParty": { "Model": "{{LlmStandIn.Model}}", "ApiKey": "{{apiKey}}", "Endpoint": "http://127.0.0.1:{{server.Port}}/v1" } }
+              }
+            }
+            """);
+        var configuration = new ConfigurationBuilder().AddTransLensSettings(settingsPath).Build();
+        provider = new ServiceCollection().AddTransLens(configuration).BuildServiceProvider();
+        var window = provider.CreateScope().ServiceProvider;
+        color = window.GetRequiredService<IColorModule>();
+        Translator = new RecordingTranslator(window.GetRequiredService<ITranslateModule>());
         Pipeline = new TranslationPipeline(
-            scope.GetRequiredService<Microsoft.Extensions.Options.IOptionsSnapshot<TargetSettings>>().Value,
-            scope.GetRequiredService<Microsoft.Extensions.Options.IOptionsSnapshot<CustomTranslationParam>>().Value,
-            null, Translator, scope.GetRequiredService<ICacheModule>(), scope.GetServices<IFilterModule>(),
+            window.GetRequiredService<IOptionsSnapshot<TargetSettings>>().Value,
+            window.GetRequiredService<IOptionsSnapshot<CustomTranslationParam>>().Value,
+            window.GetRequiredService<IOptionsSnapshot<CommonSettings>>().Value.ModelStorageRoot,
+            Translator, window.GetRequiredService<ICacheModule>(), window.GetServices<IFilterModule>(),
             () => new FixedWidthMeasurer(), this, license ?? (() => TranslationLicenseVerdict.Allowed),
             NullLogger.Instance, "test");
         Pipeline.Start();
@@ -65,16 +62,13 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
 
     public TranslationPipeline Pipeline { get; }
 
-    public LLMTranslator Translator { get; }
+    public RecordingTranslator Translator { get; }
 
     /// <summary>The lines the OCR reads, per frame (by reference); a crop reads the lines of the frame it was cut from.</summary>
     public Dictionary<PipelineFrame, TextRect[]> Lines { get; } = new(ReferenceEqualityComparer.Instance);
 
     /// <summary>The batch the OCR gives for a frame, where the test lays out sentences.</summary>
     public Dictionary<PipelineFrame, OcrRecognitionBatch> Batches { get; } = new(ReferenceEqualityComparer.Instance);
-
-    /// <summary>The request bodies the translator sent.</summary>
-    public RecordingHandler Requests { get; } = new();
 
     public int OcrCalls { get; private set; }
 
@@ -83,9 +77,6 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
     public string OcrName => "TestOcr";
 
     public bool HasLayoutProvider { get; }
-
-    private PipelineFrame? last;
-    private Exception? error;
 
     /// <summary>Submits a frame and waits for its analysis; an error the pipeline reported fails the test.</summary>
     public async Task SubmitAsync(PipelineFrame frame, params TextRect[] lines)
@@ -137,9 +128,9 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
     public void Dispose()
     {
         Pipeline.Dispose();
-        Translator.Dispose();
         provider.Dispose();
         server.Dispose();
+        File.Delete(settingsPath);
     }
 
     /// <summary>A textured page; the blocks listed are painted inverted, so their content and structure change.</summary>
@@ -163,4 +154,30 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
     /// <summary>One recognised line.</summary>
     public static TextRect Line(string text, double x, double y, double width = 200) =>
         new(text, x, y, width, 30, 20, false, Color.Black, Color.White);
+}
+
+/// <summary>The registered translator, recording the source texts of each batch it is asked for.</summary>
+internal sealed class RecordingTranslator(ITranslateModule inner) : ITranslateModule, IOnlineTranslationOutcomeSource
+{
+    public List<string[]> Batches { get; } = [];
+
+    public string Name => inner.Name;
+
+    public ValueTask<string[]> TranslateAsync(TextInfo[] srcTexts)
+    {
+        Record(srcTexts);
+        return inner.TranslateAsync(srcTexts);
+    }
+
+    public ValueTask<OnlineTranslationBatchOutcome> TranslateWithOutcomeAsync(TextInfo[] srcTexts)
+    {
+        Record(srcTexts);
+        return ((IOnlineTranslationOutcomeSource)inner).TranslateWithOutcomeAsync(srcTexts);
+    }
+
+    private void Record(TextInfo[] texts)
+    {
+        lock (Batches)
+            Batches.Add([.. texts.Select(t => t.SourceText.Trim())]);
+    }
 }

@@ -1,6 +1,7 @@
 /*
  * The translation windows' pipeline end to end on Linux: BGRA frames and OCR lines the test builds,
- * the app's filters and cache, and the real LLM plug-in against the chat-completions stand-in. A
+ * the app's registrations (filters, cache, colour module, settings) and the LLM plug-in they select,
+ * against the chat-completions stand-in. A
  * normal page is translated through the normal-page module, an unchanged frame reuses it without
  * OCR, a changed block hides the stale texts until the fresh result, a video frame gives one merged
  * subtitle, a wrong API key gives the credential message, without a licence nothing is
@@ -38,7 +39,7 @@ public class TranslationPipelineTests
         Assert.Equal(3, shown.Length);
         Assert.Equal("打开文件and保存设置", shown[0] + shown[1]);
         Assert.Equal("你好世界", shown[2]);
-        Assert.Contains(harness.Requests.Requests, body => body.Contains("Open file and save settings"));
+        Assert.Contains(["Open file and save settings"], harness.Translator.Batches);
         Assert.Equal(1, harness.OcrCalls);
 
         await harness.SubmitAsync(PipelineHarness.Frame(), lines);
@@ -97,7 +98,7 @@ public class TranslationPipelineTests
         await harness.SubmitAsync(PipelineHarness.Frame(), Page);
 
         Assert.Empty(harness.Pipeline.DisplayTexts);
-        Assert.DoesNotContain(harness.Pipeline.DisplayTexts, t => t.TranslatedText is not null);
+        Assert.Empty(harness.Translator.Batches);
     }
 
     [Fact]
