@@ -13,6 +13,7 @@ using TransLens.Modules.EnvCheck;
 using TransLens.Modules.ErrorReport;
 using TransLens.Modules.LogView;
 using TransLens.Modules.Main;
+using TransLens.Modules.Settings;
 using TransLens.Modules.Validate;
 using Wpf.Ui;
 
@@ -40,6 +41,7 @@ public partial class App : Application
             .AddPresentation<ErrorReportDialog, ErrorReportViewModel>()
             .AddPresentation<ValidateDialog, ValidateViewModel>()
             .AddPresentation<LogView, LogViewModel>()
+            .AddPresentation<AllSettingsDialog, AllSettingsViewModel>()
             .AddPresentation<CaptureMainWindow, CaptureMainViewModel>()
             .AddPresentation<OverlayMainWindow, OverlayMainViewModel>();
         host = builder.Build();
