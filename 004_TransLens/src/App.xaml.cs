@@ -12,6 +12,7 @@ using Microsoft.Extensions.Logging;
 using TransLens.Modules.EnvCheck;
 using TransLens.Modules.ErrorReport;
 using TransLens.Modules.LogView;
+using TransLens.Modules.Main;
 using TransLens.Modules.Settings;
 using TransLens.Modules.Validate;
 using Wpf.Ui;
@@ -40,7 +41,9 @@ public partial class App : Application
             .AddPresentation<ErrorReportDialog, ErrorReportViewModel>()
             .AddPresentation<ValidateDialog, ValidateViewModel>()
             .AddPresentation<LogView, LogViewModel>()
-            .AddPresentation<AllSettingsDialog, AllSettingsViewModel>();
+            .AddPresentation<AllSettingsDialog, AllSettingsViewModel>()
+            .AddPresentation<CaptureMainWindow, CaptureMainViewModel>()
+            .AddPresentation<OverlayMainWindow, OverlayMainViewModel>();
         host = builder.Build();
         await host.StartAsync();
         var logger = host.Services.GetRequiredService<ILogger<App>>();
