@@ -12,6 +12,8 @@ using Microsoft.Extensions.Logging;
 using TransLens.Modules.EnvCheck;
 using TransLens.Modules.ErrorReport;
 using TransLens.Modules.LogView;
+using TransLens.Modules.Main;
+using TransLens.Modules.Settings;
 using TransLens.Modules.Validate;
 using Wpf.Ui;
 
@@ -38,7 +40,10 @@ public partial class App : Application
             .AddPresentation<EnvCheckDialog, EnvCheckViewModel>()
             .AddPresentation<ErrorReportDialog, ErrorReportViewModel>()
             .AddPresentation<ValidateDialog, ValidateViewModel>()
-            .AddPresentation<LogView, LogViewModel>();
+            .AddPresentation<LogView, LogViewModel>()
+            .AddPresentation<AllSettingsDialog, AllSettingsViewModel>()
+            .AddPresentation<CaptureMainWindow, CaptureMainViewModel>()
+            .AddPresentation<OverlayMainWindow, OverlayMainViewModel>();
         host = builder.Build();
         await host.StartAsync();
         var logger = host.Services.GetRequiredService<ILogger<App>>();

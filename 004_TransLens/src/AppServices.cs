@@ -1,8 +1,8 @@
 /*
  * The app's registrations that do not need WPF, in one place, so that the app, the example and the
  * tests build the very same service provider: settings from the user's settings.json over the
- * shipped appsettings.json (section name = option type name; the language of the target is its
- * TargetSettings:Language), logging to the rolling files and to the log window's store, the
+ * shipped appsettings.json (section name = option type name; a target's settings are TargetSettings
+ * under its Targets:<name> section, the language among them), logging to the rolling files and to the log window's store, the
  * modules, the plug-ins PluginProvider finds beside the app with the translator the settings
  * select, the environment check with its detectors, the stores and the settings validators.
  */
@@ -21,6 +21,7 @@ using TransLens.Modules.EnvCheck;
 using TransLens.Modules.Main;
 using TransLens.Modules.Ocr;
 using TransLens.Modules.OverlayColor;
+using TransLens.Modules.Settings;
 using TransLens.Modules.Translate;
 using TransLens.Modules.Validate;
 using TransLens.Modules.WindowDiscovery;
@@ -58,7 +59,17 @@ public static class AppServices
         ];
         foreach (var type in optionTypes.Distinct())
             ConfigureOptions.MakeGenericMethod(type).Invoke(null, [services, configuration.GetSection(type.Name)]);
-        services.Configure<LanguageOptions>(configuration.GetSection($"{nameof(TargetSettings)}:{nameof(TargetSettings.Language)}"));
+        services.AddSingleton<IConfigureOptions<TargetSettings>, TargetSettingsSetup>();
+        // The unnamed target settings, and the language, are those of the target the next
+        // translation window opens on (its Targets:<name> section over the defaults).
+        services.AddOptions<TargetSettings>().Configure<IProcessInfoStore>((settings, store) =>
+            new TargetSettingsSetup(configuration).Configure(store.Current?.Name, settings));
+        services.AddOptions<LanguageOptions>().Configure<IOptionsSnapshot<TargetSettings>>((language, target) =>
+        {
+            (language.Source, language.Target) = (target.Value.Language.Source, target.Value.Language.Target);
+            if (target.Value.Language.IsSourceAutoDetectConfigured)
+                language.IsSourceAutoDetect = target.Value.Language.IsSourceAutoDetect;
+        });
 
         // Logging: the rolling files and the log window.
         services.AddSingleton<ILogStore, LogStore>();
@@ -86,6 +97,7 @@ public static class AppServices
         // Stores, window tracking and validators.
         services.AddSingleton<IProcessInfoStore, ProcessInfoStore>();
         services.AddSingleton<TargetWindowFamilyCoordinator>();
+        services.AddSingleton<LearnedPopupStore>();
         services.AddSingleton<MainWindowModule>();
         services.AddSingleton<IMainWindowModule>(provider => provider.GetRequiredService<MainWindowModule>());
         services.AddTransient<ITargetSettingsValidator, LanguageConflictValidator>();

@@ -8,6 +8,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using TransLens.EnvCheck;
 using TransLens.Modules;
 using TransLens.Modules.EnvCheck;
@@ -52,6 +53,27 @@ public sealed class AppServicesTests : IDisposable
 
         Assert.Equal("TransLens.Plugin.LLMPlugin.LLMTranslator", translator.GetType().FullName);
         Assert.Equal(["你好 世界", "打开 文件"], await translator.TranslateAsync([new TextInfo("Hello world"), new TextInfo("Open file")]));
+    }
+
+    [Fact]
+    public void A_window_opened_on_a_target_gets_that_targets_saved_translator_and_language()
+    {
+        using var provider = Provider("""
+            {
+              "TargetSettings": { "Language": { "Source": "en", "Target": "zh-Hans" } },
+              "Targets": { "notepad": { "SelectedPlugins": { "ITranslateModule": "BergamotTranslator" }, "Language": { "Source": "ja" } } }
+            }
+            """);
+        var store = provider.GetRequiredService<IProcessInfoStore>();
+
+        using (var defaults = provider.CreateScope())
+            Assert.Equal("LLMTranslator", defaults.ServiceProvider.GetRequiredService<IOptionsSnapshot<TargetSettings>>().Value.SelectedPlugins["ITranslateModule"]);
+
+        store.Current = new ProcessInfo(42, 7, "notepad", "记事本");
+        using var scope = provider.CreateScope();
+        Assert.Equal("BergamotTranslator", scope.ServiceProvider.GetRequiredService<ITranslateModule>().Name);
+        var language = scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<LanguageOptions>>().Value;
+        Assert.Equal(("ja", "zh-Hans"), (language.Source, language.Target));
     }
 
     [Fact]

@@ -1,13 +1,16 @@
 /*
  * The main window's module: it lists the windows the user can translate, opens a translation
- * window on the chosen one in the mode the target settings choose (overlay or capture), keeps the
+ * window on the chosen one in the mode the target's settings choose (overlay or capture), each in
+ * a service scope of its own so that it gets the settings and modules as they are then, keeps the
  * open translation windows until they close, reopens those of a target whose settings were saved,
  * and opens the settings and the log.
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using Kamishibai;
 using TransLens.Stores;
 
 namespace TransLens.Modules.Main;
@@ -26,7 +29,7 @@ public interface IMainWindowModule
 }
 
 /// <summary>The main window's view model and <see cref="IMainWindowModule"/>.</summary>
-public partial class MainWindowModule(IPresentationService presentationService, IProcessInfoStore processInfoStore, IOptionsMonitor<TargetSettings> targetSettings)
+public partial class MainWindowModule(IPresentationService presentationService, IProcessInfoStore processInfoStore, IServiceScopeFactory scopes)
     : ObservableObject, IMainWindowModule
 {
     private readonly Dictionary<WindowInfo, ProcessInfo> openOn = [];
@@ -46,14 +49,26 @@ public partial class MainWindowModule(IPresentationService presentationService, 
     public async Task<WindowInfo> OpenTranslationAsync(ProcessInfo target)
     {
         processInfoStore.Current = target;
-        var window = targetSettings.CurrentValue.Overlay
-            ? await presentationService.OpenOverlayMainWindowAsync()
-            : await presentationService.OpenCaptureMainWindowAsync();
+        var scope = scopes.CreateScope();
+        var presentation = scope.ServiceProvider.GetRequiredService<IPresentationService>();
+        IWindow window;
+        try
+        {
+            window = scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<TargetSettings>>().Value.Overlay
+                ? await presentation.OpenOverlayMainWindowAsync()
+                : await presentation.OpenCaptureMainWindowAsync();
+        }
+        catch
+        {
+            scope.Dispose();
+            throw;
+        }
         var info = new WindowInfo(target.Name, target.Hwnd, window);
         window.Closed += (_, _) =>
         {
             Windows.Remove(info);
             openOn.Remove(info);
+            scope.Dispose();
         };
         Windows.Add(info);
         openOn[info] = target;
@@ -90,7 +105,7 @@ public partial class MainWindowModule(IPresentationService presentationService, 
 
     /// <summary>Opens the settings of the chosen target (the common ones when none is chosen).</summary>
     [RelayCommand]
-    private Task OpenSettingsAsync() => presentationService.OpenAllSettingsDialogAsync(SelectedTarget?.Name ?? string.Empty, null);
+    private Task OpenSettingsAsync() => presentationService.OpenAllSettingsDialogAsync(SelectedTarget?.Name ?? string.Empty, true);
 
     [RelayCommand]
     private Task OpenLogAsync() => presentationService.OpenLogWindowAsync();
