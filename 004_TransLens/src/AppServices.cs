@@ -2,9 +2,10 @@
  * The app's registrations that do not need WPF, in one place, so that the app, the example and the
  * tests build the very same service provider: settings from the user's settings.json over the
  * shipped appsettings.json (section name = option type name; a target's settings are TargetSettings
- * under its Targets:<name> section, the language among them), logging to the rolling files and to the log window's store, the
- * modules, the plug-ins PluginProvider finds beside the app with the translator the settings
- * select, the environment check with its detectors, the stores and the settings validators.
+ * with its Targets:<name> section over them, read by TargetSettingsSetup, the language among them),
+ * logging to the rolling files and to the log window's store, the modules (capture and OCR among
+ * them), the plug-ins PluginProvider finds beside the app with the translator the settings select,
+ * the environment check with its detectors, the stores and the settings validators.
  */
 using System.IO;
 using System.Reflection;
