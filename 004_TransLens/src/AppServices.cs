@@ -1,11 +1,11 @@
 /*
  * The app's registrations that do not need WPF, in one place, so that the app, the example and the
  * tests build the very same service provider: settings from the user's settings.json over the
- * shipped appsettings.json (section name = option type name; the language of the target is its
- * TargetSettings:Language; a target's own settings stand under Targets:<name>, read by
- * TargetSettingsSetup), logging to the rolling files and to the log window's store, the
- * modules, the plug-ins PluginProvider finds beside the app with the translator the settings
- * select, the environment check with its detectors, the stores and the settings validators.
+ * shipped appsettings.json (section name = option type name; a target's settings are TargetSettings
+ * with its Targets:<name> section over them, read by TargetSettingsSetup, the language among them),
+ * logging to the rolling files and to the log window's store, the modules (capture and OCR among
+ * them), the plug-ins PluginProvider finds beside the app with the translator the settings select,
+ * the environment check with its detectors, the stores and the settings validators.
  */
 using System.IO;
 using System.Reflection;
@@ -61,7 +61,16 @@ public static class AppServices
         foreach (var type in optionTypes.Distinct())
             ConfigureOptions.MakeGenericMethod(type).Invoke(null, [services, configuration.GetSection(type.Name)]);
         services.AddSingleton<IConfigureOptions<TargetSettings>, TargetSettingsSetup>();
-        services.Configure<LanguageOptions>(configuration.GetSection($"{nameof(TargetSettings)}:{nameof(TargetSettings.Language)}"));
+        // The unnamed target settings, and the language, are those of the target the next
+        // translation window opens on (its Targets:<name> section over the defaults).
+        services.AddOptions<TargetSettings>().Configure<IProcessInfoStore>((settings, store) =>
+            new TargetSettingsSetup(configuration).Configure(store.Current?.Name, settings));
+        services.AddOptions<LanguageOptions>().Configure<IOptionsSnapshot<TargetSettings>>((language, target) =>
+        {
+            (language.Source, language.Target) = (target.Value.Language.Source, target.Value.Language.Target);
+            if (target.Value.Language.IsSourceAutoDetectConfigured)
+                language.IsSourceAutoDetect = target.Value.Language.IsSourceAutoDetect;
+        });
 
         // Logging: the rolling files and the log window.
         services.AddSingleton<ILogStore, LogStore>();
