@@ -41,9 +41,9 @@ public partial class App : Application
             .AddPresentation<ErrorReportDialog, ErrorReportViewModel>()
             .AddPresentation<ValidateDialog, ValidateViewModel>()
             .AddPresentation<LogView, LogViewModel>()
+            .AddPresentation<AllSettingsDialog, AllSettingsViewModel>()
             .AddPresentation<CaptureMainWindow, CaptureMainViewModel>()
-            .AddPresentation<OverlayMainWindow, OverlayMainViewModel>()
-            .AddPresentation<AllSettingsDialog, AllSettingsViewModel>();
+            .AddPresentation<OverlayMainWindow, OverlayMainViewModel>();
         host = builder.Build();
         await host.StartAsync();
         var logger = host.Services.GetRequiredService<ILogger<App>>();
