@@ -105,13 +105,13 @@ public sealed class LLMTranslatorTests : IDisposable
             await release.Task.WaitAsync(token);
             return null;
         });
-        using var translator = LlmStandIn.CreateTranslator(server.Options(LLMProvider.ThirdParty), handler);
+        using var translator = LlmStandIn.CreateTranslator(server.Options(LLMProvider.ThirdParty), handler, TimeSpan.FromSeconds(30));
 
         var first = translator.TranslateAsync(Texts("Hello world")).AsTask();
         await received.Task;
         var second = translator.TranslateAsync(Texts("Hello world")).AsTask();
-        // The second call reaches the coordinator well inside the first attempt's 2 s timeout.
-        await Task.Delay(1000);
+        // The held first attempt has a 30 s timeout; the second call joins it well inside that.
+        await Task.Delay(3000);
         release.SetResult();
         var results = await Task.WhenAll(first, second);
 

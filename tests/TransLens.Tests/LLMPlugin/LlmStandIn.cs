@@ -41,7 +41,7 @@ internal sealed class LlmStandIn : IDisposable
     }
 
     /// <summary>A translator as the host builds it, over the given handler and with short timeouts and retries.</summary>
-    public static LLMTranslator CreateTranslator(LLMOptions options, HttpMessageHandler? handler = null) => new(
+    public static LLMTranslator CreateTranslator(LLMOptions options, HttpMessageHandler? handler = null, TimeSpan? requestTimeout = null) => new(
         Snapshot(options),
         Snapshot(new LanguageOptions { Source = "en", Target = "zh-Hans" }),
         NullLogger<LLMTranslator>.Instance,
@@ -49,7 +49,7 @@ internal sealed class LlmStandIn : IDisposable
         new LLMNetworkGovernance(
             new LLMNetworkGovernanceOptions
             {
-                RequestTimeout = TimeSpan.FromSeconds(2),
+                RequestTimeout = requestTimeout ?? TimeSpan.FromSeconds(2),
                 RetryDelays = [TimeSpan.FromMilliseconds(10), TimeSpan.FromMilliseconds(10)],
                 CircuitFailureWindow = TimeSpan.FromMinutes(1),
                 CircuitFailureThreshold = 3,
