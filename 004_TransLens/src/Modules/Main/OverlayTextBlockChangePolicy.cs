@@ -161,7 +161,37 @@ internal static class OverlayTextBlockChangePolicy
         out bool[] reuseOccupiedBlocks)
     {
         reuseOccupiedBlocks = [];
-        return false;
+        // A resized frame or grids that do not line up give no reuse: block indices would not
+        // name the same part of the image.
+        if (previousImageWidth <= 0 ||
+            previousImageHeight <= 0 ||
+            previousImageWidth != currentImageWidth ||
+            previousImageHeight != currentImageHeight ||
+            previous.Length == 0 ||
+            previous.Length != current.Length ||
+            previous.Length != occupiedBlocks.Length ||
+            previous.Length != persistentMotionBlocks.Length)
+        {
+            return false;
+        }
+
+        // An occupied block is safe when it did not change, or when it changes only because of
+        // persistent motion (a video area, an animation) under the text.
+        var mask = new bool[occupiedBlocks.Length];
+        var any = false;
+        for (var i = 0; i < mask.Length; i++)
+        {
+            mask[i] = occupiedBlocks[i] && (previous[i] == current[i] || persistentMotionBlocks[i]);
+            any |= mask[i];
+        }
+
+        if (!any)
+        {
+            return false;
+        }
+
+        reuseOccupiedBlocks = mask;
+        return true;
     }
 
 }

@@ -2,8 +2,10 @@
  * The translation windows' shared pipeline below the WinRT frame: from a captured frame's BGRA
  * pixels to the display texts. Each frame gets block and structure signatures and a frame hash,
  * and the frame-change policies decide whether the last OCR is reused, the page must settle (the
- * fallback timer analyses again) or the frame is recognised. A normal page with a layout-giving
- * OCR and a capable engine runs through NormalPageFrameTranslationModule and its executor and the
+ * fallback timer analyses again) or the frame is recognised; a normal page that changed under its
+ * texts only through persistent motion (a video, an animation) keeps the texts lying in safe
+ * blocks. A normal page with a layout-giving OCR and a capable engine runs through
+ * NormalPageFrameTranslationModule and its executor and the
  * UI drain; every other scene, and a normal page without sentence reflow, runs the legacy path
  * (subtitle tracking, stale-text filter, temporal tracker, carry-forward, cache, rejected
  * fallbacks). The filters run before and after translation in ascending Priority, the colour
@@ -127,6 +129,7 @@ internal sealed class TranslationPipeline : IDisposable
     private IReadOnlyList<TextRect> lastTranslated = [];
     private long[] shownStructure = [];
     private bool[] occupied = [];
+    private (int Width, int Height) shownSize;
     private long lastMeaningfulChange;
     private long lastOcrTicks;
     private long frameSequence;
@@ -284,7 +287,7 @@ internal sealed class TranslationPipeline : IDisposable
             var snapshot = motion.Analyze(signature);
             var frameHash = FrameHash(frame, signature);
             immunity.PruneExpired(now);
-            if (module is not null && executor is not null)
+            if (executor is not null && NormalPageCaptureSlotPolicy.ShouldUse(module is not null, scroll is not null, consistency is not null))
                 await AnalyseNormalPageAsync(frame, lease, now, signature, structure, snapshot, frameHash).ConfigureAwait(false);
             else
                 await AnalyseLegacyAsync(frame, lease, now, signature, snapshot, frameHash).ConfigureAwait(false);
@@ -321,7 +324,8 @@ internal sealed class TranslationPipeline : IDisposable
     {
         if (!module!.TryBeginCapture(out var captureLease)
             || !NormalPageCaptureAcceptanceCoordinator.TryAccept(module, captureLease!, signature, structure, now,
-                DisplayTexts.Count > 0, ocrBaseline.BlockSignature.Span, shownStructure, occupied, freshness, translationGate,
+                DisplayTexts.Count > 0, ocrBaseline.BlockSignature.Span, shownStructure,
+                OverlayTextBlockChangePolicy.ExcludePersistentMotion(occupied, snapshot.PersistentMotionMask), freshness, translationGate,
                 out var accepted, out var becameSuppressed))
             return;
         if (becameSuppressed)
@@ -347,7 +351,12 @@ internal sealed class TranslationPipeline : IDisposable
             : Decide(now, accepted.AcceptedTimestamp, frameRatio, sinceOcr, frameHash);
         if (action == FrameChangeAction.Reuse)
         {
-            freshness.TryPublishReuse(freshness.BeginRecognition(), () => { });
+            var reused = SelectMotionReuse(frame, structure, snapshot);
+            freshness.TryPublishReuse(freshness.BeginRecognition(), () =>
+            {
+                if (reused is not null && reused.Length < DisplayTexts.Count)
+                    SetDisplay(reused);
+            });
             return;
         }
         if (action == FrameChangeAction.WaitForSettle)
@@ -434,6 +443,19 @@ internal sealed class TranslationPipeline : IDisposable
             await DrainUiAsync(frame, lease, epoch).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// When the blocks under the shown texts changed only through persistent motion (a video, an animation), the shown
+    /// texts that lie entirely in unchanged or moving blocks; null when the page did not change there or none qualifies.
+    /// </summary>
+    private TextRect[]? SelectMotionReuse(PipelineFrame frame, long[] structure, FrameMotionSnapshot snapshot) =>
+        OverlayTextBlockChangePolicy.HasAnyOccupiedChange(shownStructure, structure, occupied)
+        && OverlayTextBlockChangePolicy.TryBuildPersistentMotionReuseMask(shownStructure, structure, occupied, snapshot.PersistentMotionMask,
+            shownSize.Width, shownSize.Height, frame.Width, frame.Height, out var safe)
+        && PersistentMotionTextReusePlan.TryCreate(safe, frame.Width, frame.Height, GridRows, GridCols, out var plan)
+        && plan!.TrySelectSafeTexts(DisplayTexts, out var selected)
+            ? selected
+            : null;
+
     /// <summary>Drains the module's UI queue to the display, under the session and freshness gates.</summary>
     private async Task DrainUiAsync(PipelineFrame frame, CaptureSessionLease lease, long epoch)
     {
@@ -491,6 +513,7 @@ internal sealed class TranslationPipeline : IDisposable
         {
             shownStructure = [.. baseline.StructureSignature];
             occupied = [.. baseline.OccupiedBlocks];
+            shownSize = (baseline.ImageWidth, baseline.ImageHeight);
         }
     }
 
