@@ -496,6 +496,8 @@ internal sealed class TranslationPipeline : IDisposable
                 return;
             }
             module.TryFinalizeUiCommit(drain, commit, out _, out reschedule);
+            logger.LogDebug("界面提交 {Kind} {Identity}", commit.Kind, NormalPageUiCommitIdentity.ForUnifiedFrame(
+                commit.Plan?.Lease.SourceSequence, commit.Plan?.Revision, commit.Plan?.RecognitionEpoch, commit.Sequence));
         }
     }
 
