@@ -64,7 +64,7 @@ public static class RegistryServer
         await using var input = File.OpenRead(file);
         if (gzip)
         {
-            await using var output = new GZipStream(response.OutputStream, CompressionLevel.Optimal);
+            await using var output = new GZipStream(response.OutputStream, CompressionLevel.Optimal, leaveOpen: true);
             await input.CopyToAsync(output);
         }
         else
