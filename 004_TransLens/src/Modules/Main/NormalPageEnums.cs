@@ -145,6 +145,8 @@ internal enum NormalPageFrameObservationStatus
 {
     /// <summary>观测成功。</summary>
     Succeeded,
+    /// <summary>模块拒绝了观测：租约已失效，或较新的帧改动了占用块。</summary>
+    Rejected,
 }
 
 /// <summary>滚动跟踪器的状态。</summary>

@@ -393,18 +393,27 @@ internal sealed class TranslationPipeline : IDisposable
             if (verdict.Status != NormalPageSourceConsistencyStatus.Consistent)
                 return;
         }
-        if (!NormalPageRecognizedFrame.TryCapture(texts, recognition!, frame.Width, frame.Height, bindings, out var recognized)
-            || !(proof is not null
-                ? module.TryObserveSourceValidated(recognition!, recognized, mask, proof, out var observed)
-                : module.TryObserve(recognition!, recognized, mask, out observed)))
+        if (!NormalPageRecognizedFrame.TryCapture(texts, recognition!, frame.Width, frame.Height, bindings, out var recognized))
             return;
+        var observed = new NormalPageFrameObservationResult(
+            (proof is not null
+                ? module.TryObserveSourceValidated(recognition!, recognized, mask, proof, out var frameObservation)
+                : module.TryObserve(recognition!, recognized, mask, out frameObservation))
+                ? NormalPageFrameObservationStatus.Succeeded
+                : NormalPageFrameObservationStatus.Rejected,
+            frameObservation!);
+        if (observed.Status != NormalPageFrameObservationStatus.Succeeded)
+        {
+            ocrBaseline.CompleteObservation(observed.Status, new OcrRecognitionCandidate(frameHash, [.. signature]));
+            return;
+        }
 
         var language = target.Language;
         var legacyPlans = bindings
             .Select(binding => SentenceReflowGroupPlanner.TryCreateTranslationPlan(binding, engine!, language.Source, language.Target, translator.Name, out var plan) ? plan : null)
             .OfType<SentenceReflowTranslationPlan>()
             .ToArray();
-        var status = module.PrepareTranslationTakeover(observed!, bindings, legacyPlans, cachePrefix, out var framePlan);
+        var status = module.PrepareTranslationTakeover(observed.Observation, bindings, legacyPlans, cachePrefix, out var framePlan);
         if (status == NormalPageTakeoverStatus.Unavailable)
         {
             module.DeactivateUiForLegacyFallback();
