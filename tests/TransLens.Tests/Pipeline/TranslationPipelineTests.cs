@@ -3,10 +3,12 @@
  * the app's registrations (filters, cache, colour module, settings) and the LLM plug-in they select,
  * against the chat-completions stand-in. A
  * normal page is translated through the normal-page module, an unchanged frame reuses it without
- * OCR, a changed block hides the stale texts until the fresh result, a video frame gives one merged
+ * OCR, a page that cannot be taken over whole still shows a planned sentence as composed rows of one
+ * translation, a changed block hides the stale texts until the fresh result, a video frame gives one merged
  * subtitle, a wrong API key gives the credential message, without a licence nothing is
  * translated and a blown fuse stops the work; a game re-reads only changes in its dialogue areas.
  */
+using TransLens.Modules;
 using TransLens.Modules.Main;
 using TransLens.Modules.Translate;
 using TransLens.Tests.NormalPage;
@@ -46,6 +48,35 @@ public class TranslationPipelineTests
 
         Assert.Equal(1, harness.OcrCalls);
         Assert.Equal(shown, Shown(harness.Pipeline.DisplayTexts));
+    }
+
+    [Fact]
+    public async Task PageThatCannotBeTakenOverWhole_ShowsAPlannedSentenceAsComposedRowsOfOneTranslation()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: true);
+        // "(page 12)" is a shape the protected-region scan refuses: that sentence gets no plan, so the takeover is unavailable.
+        var (open, openItem) = Sentence("Open file and", "save settings", 20);
+        var (see, seeItem) = Sentence("See chapter 3 (page 12)", "for details.", 140);
+        var frame = PipelineHarness.Frame();
+        harness.Batches[frame] = new OcrRecognitionBatch([openItem, seeItem], [.. open, .. see]);
+
+        await harness.SubmitAsync(frame, [.. open, .. see]);
+
+        // The planned sentence is one request, its translation composed over both of its rows; the other goes line by line.
+        var rows = harness.Pipeline.DisplayTexts.Where(t => open.Any(line => line.SourceText == t.SourceText)).ToArray();
+        Assert.Equal(["Open file and", "save settings"], rows.Select(t => t.SourceText));
+        Assert.Equal(["打开文件and", "保存设置"], Shown(rows));
+        Assert.Contains(["Open file and save settings"], harness.Translator.Batches);
+        Assert.Contains(["See chapter 3 (page 12)", "for details."], harness.Translator.Batches);
+    }
+
+    /// <summary>A sentence over two 200-wide lines, and the OCR item that joins them.</summary>
+    private static (TextRect[] Lines, OcrRecognitionItem Item) Sentence(string first, string second, double y)
+    {
+        TextRect[] lines = [PipelineHarness.Line(first, 20, y), PipelineHarness.Line(second, 20, y + 40)];
+        var layout = new OcrTextLayoutPlan(first + " " + second, [.. lines.Select((line, i) =>
+            new OcrLayoutLine(new RectInfo(line.X, line.Y, line.Width, line.Height), 20, 0, i * (first.Length + 1), line.SourceText.Length))]);
+        return (lines, new OcrRecognitionItem(PipelineHarness.Line(layout.SourceText, 20, y) with { Height = 70 }, layout, lines));
     }
 
     [Fact]

@@ -8,7 +8,8 @@
  * NormalPageFrameTranslationModule and its executor and the
  * UI drain; every other scene, and a normal page without sentence reflow, runs the legacy path
  * (subtitle tracking, stale-text filter, temporal tracker, carry-forward, cache, rejected
- * fallbacks). The filters run before and after translation in ascending Priority, the colour
+ * fallbacks). A normal page that cannot be taken over whole runs the old sentence-reflow path:
+ * its planned sentences are composed over their rows, the other lines take the legacy path. The filters run before and after translation in ascending Priority, the colour
  * module last. Nothing is translated unless the licence check passes; a blown fuse stops the
  * pipeline. Online failures go through the recovery coordinator and the UI state to the host's
  * message. The host (the view model) does the OCR, the filter context and the colour of a frame.
@@ -111,6 +112,7 @@ internal sealed class TranslationPipeline : IDisposable
     private readonly TranslationGenerationGate translationGate = new();
     private readonly NormalPageFrameTranslationModule? module;
     private readonly NormalPageFrameTranslationExecutor? executor;
+    private readonly IReflowTextMeasurer? measurer;
     private readonly NormalPageFrameDiagnostics diagnostics;
     private readonly NormalPageScrollCoordinator scroll = new(SettleMilliseconds);
     private readonly NormalPageSourceConsistencyCoordinator consistency = new();
@@ -170,7 +172,8 @@ internal sealed class TranslationPipeline : IDisposable
         if (SentenceReflowActivationPolicy.ShouldUse(SentenceReflowEnabled, scene.SceneMode, host.HasLayoutProvider, hasEngine))
         {
             module = NormalPageFrameTranslationModule.CreateForScenario(scene.SceneMode);
-            executor = new NormalPageFrameTranslationExecutor(translator, cache, measurer(), language.Source, language.Target, 1.0,
+            this.measurer = measurer();
+            executor = new NormalPageFrameTranslationExecutor(translator, cache, this.measurer, language.Source, language.Target, 1.0,
                 NormalPageTranslationSchedulingPolicy.CanUseLatestPlanScheduling(translator.Name) ? 4 : 1, language.IsSourceAutoDetect, diagnostics);
         }
         diagnostics.LogInitialization(windowName, scene.SceneMode, host.OcrName, translator.Name, SentenceReflowEnabled,
@@ -417,7 +420,7 @@ internal sealed class TranslationPipeline : IDisposable
         if (status == NormalPageTakeoverStatus.Unavailable)
         {
             module.DeactivateUiForLegacyFallback();
-            await TranslateAndShowAsync(frame, lease, epoch, generation, texts, context, frameHash, signature, settled: true).ConfigureAwait(false);
+            await TranslateAndShowAsync(frame, lease, epoch, generation, texts, context, frameHash, signature, settled: true, legacyPlans).ConfigureAwait(false);
             module.NoteLegacyVisibleDisplay(DisplayTexts);
             return;
         }
@@ -588,10 +591,13 @@ internal sealed class TranslationPipeline : IDisposable
 
     /// <summary>The legacy translation: carry-forward, cache, rejected fallbacks, then the translator for the rest.</summary>
     private async Task TranslateAndShowAsync(PipelineFrame frame, CaptureSessionLease lease, long epoch, long generation,
-        IReadOnlyList<TextRect> texts, FilterContext context, long frameHash, long[] signature, bool settled)
+        IReadOnlyList<TextRect> texts, FilterContext context, long frameHash, long[] signature, bool settled,
+        IReadOnlyList<SentenceReflowTranslationPlan>? groups = null)
     {
         if (!LicenseAllows())
             return;
+        if (groups is not null)
+            texts = await ReflowGroupsAsync(texts, groups).ConfigureAwait(false);
         var language = target.Language;
         var threshold = CacheMatchPolicy.ResolveSceneThreshold(scene.IsFastScene, FastSceneCacheThreshold);
         texts = TranslationFrameStabilizer.PrepareFreshRecognition(texts, [.. lastTranslated], requiresUntranslatedLayoutMatch: false,
@@ -639,8 +645,40 @@ internal sealed class TranslationPipeline : IDisposable
         occupied = OverlayTextBlockChangePolicy.BuildOccupiedMask(display, frame.Width, frame.Height, GridRows, GridCols);
     }
 
+    /// <summary>
+    /// The old sentence-reflow path, when the frame cannot be taken over whole: each planned group is translated as whole
+    /// sentences (its units, through its cache keys) and its composed rows replace exactly its parent rows; a group whose
+    /// translation or composition fails shows its source text.
+    /// </summary>
+    private async Task<IReadOnlyList<TextRect>> ReflowGroupsAsync(IReadOnlyList<TextRect> texts, IReadOnlyList<SentenceReflowTranslationPlan> plans)
+    {
+        var language = target.Language;
+        foreach (var plan in plans)
+        {
+            var outputs = plan.CacheKeys.Select(key => cache.Contains(key) ? cache.Get(key) : null).ToArray();
+            int[] missing = [.. Enumerable.Range(0, outputs.Length).Where(i => outputs[i] is null)];
+            var translated = missing.Length > 0
+                ? await TranslateLegacyAsync(SentenceReflowGroupPlanner.CreateTranslationRequests(plan, missing)).ConfigureAwait(false)
+                : [];
+            for (var i = 0; i < missing.Length; i++)
+                outputs[missing[i]] = translated?.ElementAtOrDefault(i);
+            var guarded = outputs.Select((output, i) => TranslationOutputGuard.Guard(plan.Units[i], output ?? string.Empty,
+                scene.SceneMode, language.Source, language.Target)).ToArray();
+            var accepted = guarded.All(g => g.CanCache);
+            if (accepted)
+                cache.AddRange(plan.CacheKeys.Zip(guarded, (key, g) => (key, g.Text!)));
+            IReadOnlyList<TextRect> rows;
+            if (!accepted
+                || !SentenceReflowGroupPlanner.TryComposeDisplay(plan, [.. guarded.Select(g => g.Text!)], 1.0, measurer!, out rows))
+                rows = SentenceReflowDisplayCommitPolicy.CreateOriginalTextFallbackReplacements(plan.Binding);
+            if (SentenceReflowDisplayCommitPolicy.TryReplaceParents(texts, plan.Binding.DisplayParents, rows, out var next))
+                texts = next;
+        }
+        return texts;
+    }
+
     /// <summary>Translates the pending texts; null when the translation failed and the source text is shown.</summary>
-    private async Task<string?[]?> TranslateLegacyAsync(TextRect[] pending)
+    private async Task<string?[]?> TranslateLegacyAsync(TextInfo[] pending)
     {
         try
         {
@@ -683,7 +721,7 @@ internal sealed class TranslationPipeline : IDisposable
     }
 
     /// <summary>The online outcome of a translation: recovery plan, UI state, notice, message and retry timer.</summary>
-    private async Task HandleOnlineOutcomeAsync(OnlineTranslationTerminalResult? terminal, IReadOnlyList<TextRect> texts)
+    private async Task HandleOnlineOutcomeAsync(OnlineTranslationTerminalResult? terminal, IReadOnlyList<TextInfo> texts)
     {
         if (terminal is null)
             return;
