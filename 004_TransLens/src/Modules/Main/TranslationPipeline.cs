@@ -9,10 +9,10 @@
  * UI drain; every other scene, and a normal page without sentence reflow, runs the legacy path
  * (subtitle tracking, stale-text filter, temporal tracker, carry-forward, cache, rejected
  * fallbacks). A normal page that cannot be taken over whole runs the old sentence-reflow path:
- * its planned sentences are composed over their rows, the other lines take the legacy path. The filters run before and after translation in ascending Priority, the colour
- * module last. Nothing is translated unless the licence check passes; a blown fuse stops the
- * pipeline. Online failures go through the recovery coordinator and the UI state to the host's
- * message. The host (the view model) does the OCR, the filter context and the colour of a frame.
+ * its planned sentences are composed over their rows, the other lines take the legacy path. The
+ * filters run before and after translation in ascending Priority, the colour module last. Nothing
+ * is translated unless the licence check passes; a blown fuse stops the pipeline. Online failures
+ * go through the recovery coordinator and the UI state to the host's message. The host (the view model) does the OCR, the filter context and the colour of a frame.
  */
 using System.Drawing;
 using Microsoft.Extensions.Logging;
@@ -657,7 +657,7 @@ internal sealed class TranslationPipeline : IDisposable
         {
             var outputs = plan.CacheKeys.Select(key => cache.Contains(key) ? cache.Get(key) : null).ToArray();
             int[] missing = [.. Enumerable.Range(0, outputs.Length).Where(i => outputs[i] is null)];
-            var translated = missing.Length > 0
+            var translated = missing.Length > 0 && onlineUi.ShouldQueueAll(missing.Select(i => plan.CacheKeys[i]))
                 ? await TranslateLegacyAsync(SentenceReflowGroupPlanner.CreateTranslationRequests(plan, missing)).ConfigureAwait(false)
                 : [];
             for (var i = 0; i < missing.Length; i++)
