@@ -2,8 +2,6 @@
  * Test helper: the registry stand-in on a free 127.0.0.1 port, a fresh model storage root under the
  * temp folder, and the settings that point the plug-in at both.
  */
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using TransLens.Plugin.BergamotTranslatorPlugin;
@@ -17,10 +15,7 @@ internal sealed class BergamotTestEnvironment : IDisposable
 
     public BergamotTestEnvironment()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort.Next();
         registry = RegistryServer.Start(port);
         Settings = new CommonSettings { ModelStorageRoot = root, ModelRegistryUrl = $"http://127.0.0.1:{port}/models.json" };
     }

@@ -3,8 +3,6 @@
  * options that point the plug-in at it, a translator with small governance limits, and a message
  * handler that records each request and can hold, replace or rewrite its reply.
  */
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using LlmServer;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -21,10 +19,7 @@ internal sealed class LlmStandIn : IDisposable
 
     public LlmStandIn()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        Port = FreePort.Next();
         server = new ChatCompletionsServer(Port, ApiKey);
     }
 

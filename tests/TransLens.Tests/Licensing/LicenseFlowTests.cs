@@ -5,8 +5,6 @@
  * in one class.
  */
 using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
 using TransLens.EnvCheck;
 using TransLens.Licensing;
 using TransLens.Modules.EnvCheck;
@@ -23,10 +21,7 @@ public sealed class LicenseFlowTests : IDisposable
 
     public LicenseFlowTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort.Next();
         server = LicenseServer.Start(port);
         LicenseService.Instance.Configure($"http://127.0.0.1:{port}");
     }
