@@ -29,7 +29,8 @@ public sealed class OcrTextMergerTests
         var paragraph = batch.Items[0];
         Assert.Equal("The quick fox jumps over.", paragraph.TextRect.SourceText);
         Assert.Equal([(0, 13), (14, 11)], paragraph.LayoutPlan!.Lines.Select(l => (l.TextStart, l.TextLength)));
-        Assert.Equal((100, 100, 122, 44), (paragraph.TextRect.X, paragraph.TextRect.Y, paragraph.TextRect.Width, paragraph.TextRect.Height));
+        // Each line's box is grown by the 4-unit display padding on every side.
+        Assert.Equal((96, 96, 130, 52), (paragraph.TextRect.X, paragraph.TextRect.Y, paragraph.TextRect.Width, paragraph.TextRect.Height));
         var menu = batch.Items[1];
         Assert.Null(menu.LayoutPlan);
         Assert.Same(batch.TextRects[2], menu.TextRect);

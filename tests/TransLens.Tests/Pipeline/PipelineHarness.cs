@@ -1,8 +1,8 @@
 /*
  * Test support for the translation pipeline: the service provider the app builds (AppServices over
  * the shipped defaults and a settings.json the test writes), with the LLM plug-in it selects pointed
- * at the chat-completions stand-in; BGRA frames the test paints; and a host whose OCR answers each
- * frame with the lines the test gives for it. The pipeline is built from the window's services as
+ * at the chat-completions stand-in (or at a closed port); BGRA frames the test paints; and a host whose OCR answers each
+ * frame with the lines the test gives for it, and a crop of a game area with the lines inside it. The pipeline is built from the window's services as
  * the view model builds it; the licence check is its dependency, and the tests below it hand in a
  * verdict.
  */
@@ -29,11 +29,12 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
     private readonly string settingsPath = Path.Combine(Path.GetTempPath(), $"translens-pipeline-{Guid.NewGuid():N}.json");
     private readonly ServiceProvider provider;
     private readonly IColorModule color;
+    private readonly IReadOnlyList<SceneTranslationArea> areas;
     private PipelineFrame? last;
     private Exception? error;
 
     public PipelineHarness(TranslationScenario scene, bool layout, string apiKey = LlmStandIn.ApiKey,
-        Func<TranslationLicenseVerdict>? license = null, GameScanMode gameScan = GameScanMode.SmartFullFrame)
+        Func<TranslationLicenseVerdict>? license = null, GameScanMode gameScan = GameScanMode.SmartFullFrame, bool serverDown = false)
     {
         HasLayoutProvider = layout;
         File.WriteAllText(settingsPath, $$"""
@@ -41,7 +42,7 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
               "CustomTranslationParam": { "SceneMode": "{{scene}}", "GameScanMode": "{{gameScan}}" },
               "LLMOptions": {
                 "Provider": "ThirdParty",
-                "Profiles": { "ThirdParty": { "Model": "{{LlmStandIn.Model}}", "ApiKey": "{{apiKey}}", "Endpoint": "http://127.0.0.1:{{server.Port}}/v1" } }
+                "Profiles": { "ThirdParty": { "Model": "{{LlmStandIn.Model}}", "ApiKey": "{{apiKey}}", "Endpoint": "http://127.0.0.1:{{(serverDown ? FreePort.Next() : server.Port)}}/v1" } }
               }
             }
             """);
@@ -50,9 +51,11 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
         var window = provider.CreateScope().ServiceProvider;
         color = window.GetRequiredService<IColorModule>();
         Translator = new RecordingTranslator(window.GetRequiredService<ITranslateModule>());
+        var sceneParam = window.GetRequiredService<IOptionsSnapshot<CustomTranslationParam>>().Value;
+        areas = SceneHashRegionPolicy.SelectGameRegions(scene, gameScan, sceneParam.GetActiveAreas());
         Pipeline = new TranslationPipeline(
             window.GetRequiredService<IOptionsSnapshot<TargetSettings>>().Value,
-            window.GetRequiredService<IOptionsSnapshot<CustomTranslationParam>>().Value,
+            sceneParam,
             window.GetRequiredService<IOptionsSnapshot<CommonSettings>>().Value.ModelStorageRoot,
             Translator, window.GetRequiredService<ICacheModule>(), window.GetServices<IFilterModule>(),
             () => new FixedWidthMeasurer(), this, license ?? (() => TranslationLicenseVerdict.Allowed),
@@ -100,8 +103,21 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
         OcrCalls++;
         if (Batches.TryGetValue(frame, out var batch))
             return ValueTask.FromResult(batch);
-        var lines = Lines.TryGetValue(frame, out var own) ? own : [.. Lines[last!].Select(t => t with { })];
+        var lines = Lines.TryGetValue(frame, out var own) ? own : CropLines(frame);
         return ValueTask.FromResult(new OcrRecognitionBatch(lines.Select(t => new OcrRecognitionItem(t, null)), lines));
+    }
+
+    /// <summary>A crop of a game area reads the last frame's lines inside it, in crop pixels; any other crop all of them, as given.</summary>
+    private TextRect[] CropLines(PipelineFrame crop)
+    {
+        foreach (var area in areas)
+        {
+            var (x, y) = ((int)(area.X * Width), (int)(area.Y * Height));
+            if ((int)(area.Width * Width) == crop.Width && (int)(area.Height * Height) == crop.Height)
+                return [.. Lines[last!].Where(t => t.X >= x && t.Y >= y && t.X + t.Width <= x + crop.Width && t.Y + t.Height <= y + crop.Height)
+                    .Select(t => t with { X = t.X - x, Y = t.Y - y })];
+        }
+        return [.. Lines[last!].Select(t => t with { })];
     }
 
     public FilterContext CreateFilterContext(PipelineFrame frame) =>
@@ -157,9 +173,11 @@ internal sealed class PipelineHarness : ITranslationPipelineHost, IDisposable
 }
 
 /// <summary>The registered translator, recording the source texts of each batch it is asked for.</summary>
-internal sealed class RecordingTranslator(ITranslateModule inner) : ITranslateModule, IOnlineTranslationOutcomeSource
+internal sealed class RecordingTranslator(ITranslateModule inner) : ITranslateModule, IOnlineTranslationOutcomeSource, IOnlineTranslationGovernanceSource
 {
     public List<string[]> Batches { get; } = [];
+
+    public bool IsNetworkGovernanceEnabled => inner is IOnlineTranslationGovernanceSource { IsNetworkGovernanceEnabled: true };
 
     public string Name => inner.Name;
 

@@ -6,10 +6,13 @@
  * OCR, a page that cannot be taken over whole still shows a planned sentence as composed rows of one
  * translation, a changed block hides the stale texts until the fresh result, a video frame gives one merged
  * subtitle, a wrong API key gives the credential message, without a licence nothing is
- * translated and a blown fuse stops the work; a game re-reads only changes in its dialogue areas.
+ * translated and a blown fuse stops the work; a game in dialogue-areas mode reads and shows those areas alone; an
+ * ordinary OCR line is shown translated in readable colours; a translator that retries itself gets new texts at
+ * once after a failure.
  */
 using TransLens.Modules;
 using TransLens.Modules.Main;
+using TransLens.Modules.Ocr;
 using TransLens.Modules.Translate;
 using TransLens.Tests.NormalPage;
 
@@ -145,19 +148,57 @@ public class TranslationPipelineTests
     }
 
     [Fact]
-    public async Task GameDialogueAreas_OnlyAChangeInsideThemIsReadAgain()
+    public async Task GameDialogueAreas_AreReadAndShownAlone_SoAChangeOutsideThemLeavesNothingStale()
     {
         using var harness = new PipelineHarness(TranslationScenario.Game, layout: false, gameScan: GameScanMode.DialogueAreas);
+        // The top bar lies in block 0, above the default dialogue areas; "New game" lies in the lower one.
         TextRect[] dialogue = [PipelineHarness.Line("New game", 100, 280)];
-        await harness.SubmitAsync(PipelineHarness.Frame(), dialogue);
+        await harness.SubmitAsync(PipelineHarness.Frame(), [PipelineHarness.Line("Options", 20, 10, 100), .. dialogue]);
+        Assert.Equal(["新游戏"], Shown(harness.Pipeline.DisplayTexts));
+        var reads = harness.OcrCalls;
+
+        await harness.SubmitAsync(PipelineHarness.Frame(0), [PipelineHarness.Line("Music", 20, 10, 100), .. dialogue]);
+        Assert.Equal(reads, harness.OcrCalls);
         Assert.Equal(["新游戏"], Shown(harness.Pipeline.DisplayTexts));
 
-        // Block 0 is the top-left corner, above the default dialogue areas; block 60 lies inside them.
-        await harness.SubmitAsync(PipelineHarness.Frame(0), dialogue);
-        Assert.Equal(1, harness.OcrCalls);
-
+        // Block 60 lies inside the areas.
         await harness.SubmitAsync(PipelineHarness.Frame(0, 60), PipelineHarness.Line("Load game", 100, 280));
         await harness.WaitForDisplayAsync(texts => Shown(texts).SequenceEqual(["载入游戏"]));
         Assert.Equal(["载入游戏"], Shown(harness.Pipeline.DisplayTexts));
+    }
+
+    [Fact]
+    public async Task OcrLineOfOrdinaryHeight_IsShownTranslatedInReadableColours()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: true);
+        // The words as the OCR reads them: a two-line paragraph and the single 20-px line "Hello world".
+        var batch = new OcrTextMerger(new BasicOcrParam(), PipelineHarness.Width, PipelineHarness.Height).Merge([
+            new("Open", 20, 100, 50, 20, 1), new("file", 76, 100, 40, 20, 1), new("and", 122, 100, 40, 20, 1),
+            new("save", 20, 124, 50, 20, 2), new("settings", 76, 124, 90, 20, 2),
+            new("Hello", 20, 200, 50, 20, 3), new("world", 76, 200, 50, 20, 3)]);
+        var frame = PipelineHarness.Frame();
+        harness.Batches[frame] = batch;
+
+        await harness.SubmitAsync(frame, [.. batch.TextRects]);
+
+        var hello = Assert.Single(harness.Pipeline.DisplayTexts, t => t.SourceText == "Hello world");
+        Assert.Equal("你好世界", Shown([hello])[0]);
+        // The OCR sets no colours: drawn white on a dark background; a colour set transparent stays so.
+        Assert.Equal(System.Drawing.Color.White, TextDrawingColors.Drawn(hello.Foreground, background: false));
+        Assert.True(TextDrawingColors.Drawn(hello.Background, background: true) is { A: > 200, R: < 64 });
+        Assert.Equal(System.Drawing.Color.Transparent, TextDrawingColors.Drawn(System.Drawing.Color.Transparent, background: true));
+    }
+
+    [Fact]
+    public async Task TranslatorThatRetriesItself_GetsNewTextsAtOnceAfterAFailure()
+    {
+        using var harness = new PipelineHarness(TranslationScenario.NormalPage, layout: false, serverDown: true);
+        await harness.SubmitAsync(PipelineHarness.Frame(), Page);
+        Assert.Equal(["Openfile", "Savesettings"], Shown(harness.Pipeline.DisplayTexts));
+
+        // The plug-in retried and failed on its own: the pipeline holds no texts back for a retry of its own.
+        await harness.SubmitAsync(PipelineHarness.Frame(0), PipelineHarness.Line("Close window", 20, 20), Page[1]);
+        await harness.WaitForDisplayAsync(_ => harness.Translator.Batches.Any(batch => batch.Contains("Close window")));
+        Assert.Contains(harness.Translator.Batches, batch => batch.Contains("Close window"));
     }
 }

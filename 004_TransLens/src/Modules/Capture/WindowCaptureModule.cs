@@ -3,7 +3,9 @@
  * Win32 and COM interop. Each start begins a CaptureSourceSessionGate session, whose lease every
  * frame carries in its CapturedEventArgs. The frame pool's queue is drained to its newest frame
  * (LatestFrameDrain), and frames reach the Captured handlers through one dispatch worker
- * (LatestFrameDispatchCoordinator), which disposes each frame once its handlers are done. A window
+ * (LatestFrameDispatchCoordinator), which disposes each frame once its handlers are done; a frame
+ * whose worker cannot start is discarded. Handlers use a frame under the session gate, so ending a
+ * session waits for them before the device and pool are disposed. A window
  * that is hidden or minimized is not captured at once: StartCapture raises DeferredStartRequested
  * with a generation, and TryStartDeferredCapture starts it later only while that generation is
  * current. A closed capture item or a failing frame pool raises RecoveryRequested.
@@ -166,8 +168,17 @@ internal sealed class WindowCaptureModule(ILogger<WindowCaptureModule> logger) :
                 return;
             }
             replaced?.Dispose();
-            if (startWorker)
+            if (!startWorker)
+                return;
+            try
+            {
                 _ = Task.Run(DispatchAsync);
+            }
+            catch (Exception ex)
+            {
+                frames.DiscardPending(frame)?.Dispose();
+                owner.OnLost(this, ex);
+            }
         }
 
         private async Task DispatchAsync()
@@ -191,7 +202,8 @@ internal sealed class WindowCaptureModule(ILogger<WindowCaptureModule> logger) :
 
         public void Dispose()
         {
-            // Ending the lease first waits for any frame work running under it.
+            // Ending the lease first waits for any frame work running under it: handlers use the frame
+            // through CapturedEventArgs.TryUseCurrentSource, under the gate's lock.
             owner.gate.End(lease);
             item.Closed -= OnItemClosed;
             pool.FrameArrived -= OnFrameArrived;

@@ -10,9 +10,11 @@
  * (subtitle tracking, stale-text filter, temporal tracker, carry-forward, cache, rejected
  * fallbacks). A normal page that cannot be taken over whole runs the old sentence-reflow path:
  * its planned sentences are composed over their rows, the other lines take the legacy path. The
- * filters run before and after translation in ascending Priority, the colour module last. Nothing
+ * filters run before and after translation in ascending Priority, the colour module last. A game
+ * in dialogue-areas mode reads and shows those areas alone. Nothing
  * is translated unless the licence check passes; a blown fuse stops the pipeline. Online failures
- * go through the recovery coordinator and the UI state to the host's message. The host (the view model) does the OCR, the filter context and the colour of a frame.
+ * go through the recovery coordinator and the UI state to the host's message; the pipeline retries
+ * only for a translator that does not retry itself (TranslationRetryOwnershipPolicy). The host (the view model) does the OCR, the filter context and the colour of a frame.
  */
 using System.Drawing;
 using Microsoft.Extensions.Logging;
@@ -556,9 +558,12 @@ internal sealed class TranslationPipeline : IDisposable
         }
         lastOcrTicks = now;
         var epoch = freshness.BeginRecognition();
+        var areas = SceneHashRegionPolicy.SelectGameRegions(scene.SceneMode, scene.GameScanMode, scene.GetActiveAreas());
         var texts = tracking
             ? await RecognizeRegionAsync(frame, plan.Region).ConfigureAwait(false)
-            : (await host.RecognizeAsync(frame).ConfigureAwait(false)).TextRects;
+            : areas.Count > 0
+                ? await RecognizeAreasAsync(frame, areas).ConfigureAwait(false)
+                : (await host.RecognizeAsync(frame).ConfigureAwait(false)).TextRects;
         if (tracking)
         {
             var hits = texts.Select(t => new SubtitleHit(t.Y / frame.Height, t.Height / frame.Height, t.SourceText.Length)).ToArray();
@@ -587,6 +592,15 @@ internal sealed class TranslationPipeline : IDisposable
             frame.Pixels.AsSpan((y + row) * frame.Stride + x * 4, w * 4).CopyTo(crop.AsSpan(row * w * 4));
         var batch = await host.RecognizeAsync(new PipelineFrame(crop, w, h, w * 4)).ConfigureAwait(false);
         return [.. batch.TextRects.Select(t => t with { X = t.X + x, Y = t.Y + y })];
+    }
+
+    /// <summary>OCR of the game's dialogue areas alone, one after the other, so that only what the frame hash watches is shown.</summary>
+    private async Task<IReadOnlyList<TextRect>> RecognizeAreasAsync(PipelineFrame frame, IReadOnlyList<SceneTranslationArea> areas)
+    {
+        var texts = new List<TextRect>();
+        foreach (var area in areas)
+            texts.AddRange(await RecognizeRegionAsync(frame, new SubtitleRegion(area.X, area.Y, area.Width, area.Height)).ConfigureAwait(false));
+        return texts;
     }
 
     /// <summary>The legacy translation: carry-forward, cache, rejected fallbacks, then the translator for the rest.</summary>
@@ -737,7 +751,11 @@ internal sealed class TranslationPipeline : IDisposable
             Notice = decision.Notice;
             await OnUiAsync(() => { DisplayChanged?.Invoke(this, EventArgs.Empty); return true; }).ConfigureAwait(false);
         }
-        if (plan is { ShouldRetry: true, RetryAtUtc: { } at })
+        // A translator that compensates itself (retries, circuit breaker) gets no desktop retry and no held queue.
+        if (plan is { ShouldRetry: true } && !TranslationRetryOwnershipPolicy.ShouldRetryAtDesktopBoundary(
+            translator is IOnlineTranslationGovernanceSource { IsNetworkGovernanceEnabled: true }))
+            onlineUi.PrepareRetry();
+        else if (plan is { ShouldRetry: true, RetryAtUtc: { } at })
         {
             lock (retryTimers)
                 retryTimers.Add(TimeProvider.System.CreateTimer(_ =>

@@ -1,7 +1,8 @@
 /*
  * The translation windows' drawing surface: the texts placed in captured-image pixels, in their
  * colours, size and angle, over an optional picture of the captured frame, scaled as a whole to
- * the window. The capture window
+ * the window. A text whose colour is not set (empty) is drawn readable: white on a dark background
+ * that hides the source text. The capture window
  * shows the picture; the overlay stretches the texts over the target and leaves it out.
  */
 using System.Globalization;
@@ -55,16 +56,27 @@ public partial class TranslationTextsLayer : UserControl
     }
 }
 
-/// <summary>A System.Drawing colour as a brush; the empty colour is transparent.</summary>
+/// <summary>A text's System.Drawing colour as a brush, drawn as <see cref="TextDrawingColors"/> says (parameter "Background" for the background).</summary>
 public sealed class DrawingColorBrushConverter : IValueConverter
 {
     /// <inheritdoc/>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is System.Drawing.Color color
-            ? new SolidColorBrush(System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B))
+            && TextDrawingColors.Drawn(color, Equals(parameter, "Background")) is var drawn
+            ? new SolidColorBrush(System.Windows.Media.Color.FromArgb(drawn.A, drawn.R, drawn.G, drawn.B))
             : Brushes.Transparent;
 
     /// <inheritdoc/>
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
+}
+
+/// <summary>The colours a text is drawn in: an empty colour is not set, and draws white on a dark background that hides the source.</summary>
+internal static class TextDrawingColors
+{
+    /// <summary>The colour drawn for <paramref name="color"/>, as the background or the foreground; a set colour (Transparent too) stays.</summary>
+    public static System.Drawing.Color Drawn(System.Drawing.Color color, bool background) =>
+        !color.IsEmpty ? color
+        : background ? System.Drawing.Color.FromArgb(0xE6, 0x20, 0x20, 0x20)
+        : System.Drawing.Color.White;
 }

@@ -4,10 +4,13 @@
  * TranslationPipeline on the target that IProcessInfoStore holds. They adapt the capture module's
  * Direct3D frames to BGRA pixels, the OCR, filter context and colour module to the frame's
  * SoftwareBitmap, the online-translation message to ShowMessageAsync, and unexpected errors to the
- * error report dialog. They restart capture on RecoveryRequested within a limit of attempts (past it
+ * error report dialog with the last frame saved as a PNG beside the logs; every dialog opens on the
+ * window's UI thread. A frame is copied only while its capture session is current, under the
+ * session gate. They restart capture on RecoveryRequested within a limit of attempts (past it
  * the window is asked to close with a CloseMessage), start
  * a deferred capture once the target can be captured, and check the licence before translating.
  */
+using System.IO;
 using System.Runtime.InteropServices.WindowsRuntime;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -20,6 +23,7 @@ using TransLens.Modules.Reflow;
 using TransLens.Modules.Translate;
 using TransLens.Stores;
 using Windows.Graphics.Imaging;
+using WpfImaging = System.Windows.Media.Imaging;
 using Wpf.Ui.Controls;
 
 namespace TransLens.Modules.Main;
@@ -149,9 +153,11 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
 
     private async Task OnCapturedAsync(object? sender, CapturedEventArgs e)
     {
-        if (!e.IsCurrentSource)
+        // The copy runs under the session gate, so ending the capture waits for it before the device goes.
+        SoftwareBitmap? bitmap = null;
+        if (!e.TryUseCurrentSource(() => (bitmap = SoftwareBitmap.CreateCopyFromSurfaceAsync(e.Frame.Surface, BitmapAlphaMode.Premultiplied)
+                .AsTask().GetAwaiter().GetResult()) is not null))
             return;
-        var bitmap = await SoftwareBitmap.CreateCopyFromSurfaceAsync(e.Frame.Surface, BitmapAlphaMode.Premultiplied);
         if (bitmap.BitmapPixelFormat != BitmapPixelFormat.Bgra8)
         {
             var converted = SoftwareBitmap.Convert(bitmap, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
@@ -198,7 +204,7 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
                 {
                     capture.StopCapture();
                     pipeline.Stop();
-                    await presentation.ShowMessageAsync(new MessageContext("捕获已停止", "目标窗口多次无法捕获，已停止翻译。请确认窗口仍然打开后重新开始。"));
+                    await OnUiAsync(() => presentation.ShowMessageAsync(new MessageContext("捕获已停止", "目标窗口多次无法捕获，已停止翻译。请确认窗口仍然打开后重新开始。")));
                     WeakReferenceMessenger.Default.Send(new CloseMessage(this));
                 }
             }
@@ -234,6 +240,43 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
             ui.Post(_ => action(), null);
     }
 
+    /// <summary>Runs <paramref name="show"/> on the window's UI thread, where dialogs can be made, and returns its result.</summary>
+    private Task<T> OnUiAsync<T>(Func<Task<T>> show)
+    {
+        if (ui is null || SynchronizationContext.Current == ui)
+            return show();
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        ui.Post(async _ =>
+        {
+            try { done.SetResult(await show()); }
+            catch (Exception error) { done.SetException(error); }
+        }, null);
+        return done.Task;
+    }
+
+    /// <summary>Saves the last captured frame as a PNG beside the logs; empty when there is none or it cannot be saved.</summary>
+    private string SaveLastFrame()
+    {
+        if (Frame is not { } frame)
+            return string.Empty;
+        try
+        {
+            Directory.CreateDirectory(PathUtility.DiagnosticsDir);
+            var path = Path.Combine(PathUtility.DiagnosticsDir, $"error-{DateTime.Now:yyyyMMdd-HHmmss}.png");
+            var encoder = new WpfImaging.PngBitmapEncoder();
+            encoder.Frames.Add(WpfImaging.BitmapFrame.Create(WpfImaging.BitmapSource.Create(frame.Width, frame.Height, 96, 96,
+                System.Windows.Media.PixelFormats.Bgra32, null, frame.Pixels, frame.Stride)));
+            using var file = File.Create(path);
+            encoder.Save(file);
+            return path;
+        }
+        catch (Exception error)
+        {
+            logger.LogWarning(error, "保存错误截图失败");
+            return string.Empty;
+        }
+    }
+
     /// <summary>Adapts the WinRT OCR, filter context and colour module to the pipeline's frames.</summary>
     private sealed class FrameHost(TranslationWindowViewModel owner, IOcrModule ocr, IColorModule color) : ITranslationPipelineHost
     {
@@ -264,22 +307,22 @@ public abstract partial class TranslationWindowViewModel : ObservableObject, IDi
             color.ConvertColorAsync((SoftwareBitmap)frame.Source!, texts);
 
         public async Task<PipelineAlertChoice> ShowAlertAsync(string title, string message, string? primary, string? secondary, string? close) =>
-            await owner.presentation.ShowMessageAsync(new MessageContext(title, message)
+            await owner.OnUiAsync(() => owner.presentation.ShowMessageAsync(new MessageContext(title, message)
             {
                 PrimaryButtonText = primary,
                 SecondaryButtonText = secondary,
                 CloseButtonText = close,
-            }) switch
+            })) switch
             {
                 MessageBoxResult.Primary => PipelineAlertChoice.Retry,
                 MessageBoxResult.Secondary => PipelineAlertChoice.OpenSettings,
                 _ => PipelineAlertChoice.None,
             };
 
-        public Task OpenSettingsAsync() => owner.OpenSettingsAsync();
+        public Task OpenSettingsAsync() => owner.OnUiAsync(async () => { await owner.OpenSettingsAsync(); return true; });
 
         public Task ReportErrorAsync(Exception error) =>
-            owner.presentation.OpenErrorReportDialogAsync(error.Message, error, owner.TargetName, string.Empty);
+            owner.OnUiAsync(() => owner.presentation.OpenErrorReportDialogAsync(error.Message, error, owner.TargetName, owner.SaveLastFrame()));
 
         /// <summary>The frame's own bitmap, or one made from the pixels of a crop.</summary>
         private static SoftwareBitmap Bitmap(PipelineFrame frame) =>

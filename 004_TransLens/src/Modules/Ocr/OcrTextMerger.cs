@@ -6,7 +6,9 @@
  * heights, shares its left edge or centre (within XPosThrethold of the image width) and its font
  * size (within FontSizeThrethold), and, with IsAvoidMergeList, does not begin a list item. Each
  * paragraph becomes one recognition item: a single line is its own item, and several lines give a
- * parent box whose layout plan maps the joined text back onto the line boxes.
+ * parent box whose layout plan maps the joined text back onto the line boxes. A line's display box
+ * is its glyph box grown by DisplayPadding on every side, the chrome the display composers take
+ * off a slot, and its font size is its glyph height, so the translation fits where the line stood.
  */
 using System.Drawing;
 using System.Text;
@@ -16,6 +18,9 @@ namespace TransLens.Modules.Ocr;
 
 internal sealed partial class OcrTextMerger(BasicOcrParam param, double imageWidth, double imageHeight)
 {
+    /// <summary>Half the 8-unit display chrome that NormalPageScalarDisplayComposer and SentenceReflowGroupPlanner take off a box.</summary>
+    private const double DisplayPadding = 4;
+
     /// <summary>Merges the words into line and paragraph boxes; the batch's display boxes are the lines.</summary>
     public OcrRecognitionBatch Merge(IEnumerable<WordRect> words)
     {
@@ -117,6 +122,6 @@ internal sealed partial class OcrTextMerger(BasicOcrParam param, double imageWid
         }
 
         public TextRect ToTextRect() =>
-            new(Text, Left, Top, Right - Left, Height, Height, false, Color.Empty, Color.Empty);
+            new(Text, Left - DisplayPadding, Top - DisplayPadding, Right - Left + 2 * DisplayPadding, Height + 2 * DisplayPadding, Height, false, Color.Empty, Color.Empty);
     }
 }
