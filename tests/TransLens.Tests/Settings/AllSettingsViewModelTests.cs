@@ -3,7 +3,8 @@
  * the test writes: loading a target's settings, switching the translator from the LLM plug-in to
  * Bergamot (both found by PluginProvider beside the tests), saving and reading the file back
  * through the app's options; and a source equal to the target blocking the save through the
- * registered validators.
+ * registered validators; the hot key's dialog (no mode, a target) on the general tab applying its
+ * save.
  */
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
@@ -151,5 +152,17 @@ public sealed class AllSettingsViewModelTests : IDisposable
         Assert.Contains("源语言与目标语言相同", vm.Message);
         Assert.Null(presentation.ClosedWith);
         Assert.Equal(json, File.ReadAllText(SettingsPath));
+    }
+
+    [Fact]
+    public async Task TheHotKeysDialogOnATargetOpensOnTheGeneralTabAndApplies()
+    {
+        using var appProvider = BuildProvider();
+        Assert.Equal(AllSettingsViewModel.ModelTabIndex, Open(appProvider, string.Empty, applyMode: null).SelectedTabIndex);
+        var vm = Open(appProvider, "notepad", applyMode: null);
+
+        Assert.Equal(0, vm.SelectedTabIndex);
+        Assert.True(await vm.SaveAsync());
+        Assert.Equal(["notepad"], mainWindow.Applied);
     }
 }

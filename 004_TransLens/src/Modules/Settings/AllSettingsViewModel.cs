@@ -4,8 +4,9 @@
  * language through TranslationLanguageSelectionPolicy, the settings objects (IPluginParam) of the
  * app and of the selected translator's plug-in, the model storage root and the learned popup
  * classes. Save runs the validators, writes settings.json, reloads the configuration and, in apply
- * mode, lets the target's open translation window pick the settings up. Opened with no mode (from
- * the environment check), it starts on the model settings.
+ * mode, lets the target's open translation window pick the settings up. Opened with no mode on a
+ * target (the hot key on that target's window) it applies too; with no mode and no target (from
+ * the environment check) it starts on the model settings.
  */
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -107,9 +108,10 @@ public partial class AllSettingsViewModel : ObservableObject
         this.mainWindowModule = mainWindowModule;
         this.learnedPopupStore = learnedPopupStore;
         this.logger = logger;
-        this.applyMode = applyMode;
+        // No mode on a target is the hot key on its window; no mode and no target, the environment check.
+        this.applyMode = applyMode ?? (string.IsNullOrEmpty(target) ? null : true);
         Target = target ?? string.Empty;
-        SelectedTabIndex = applyMode is null ? ModelTabIndex : 0;
+        SelectedTabIndex = this.applyMode is null ? ModelTabIndex : 0;
 
         new TargetSettingsSetup(configuration).Configure(Target, settings);
         Translators = [.. pluginProvider.GetTypes<ITranslateModule>()
