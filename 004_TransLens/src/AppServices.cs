@@ -109,7 +109,8 @@ public static class AppServices
         services.AddSingleton<MainWindowModule>();
         services.AddSingleton<IMainWindowModule>(provider => provider.GetRequiredService<MainWindowModule>());
         services.AddTransient<ITargetSettingsValidator, LanguageConflictValidator>();
-        services.AddTransient<ITargetSettingsValidator, ModelStorageRootValidator>();
+        // One model-root validator, so that the root the settings dialog saves reaches the validation.
+        services.AddSingleton<ITargetSettingsValidator, ModelStorageRootValidator>();
         return services;
     }
 

@@ -4,7 +4,7 @@
  * Bergamot (both found by PluginProvider beside the tests), saving and reading the file back
  * through the app's options; and a source equal to the target blocking the save through the
  * registered validators; the hot key's dialog (no mode, a target) on the general tab applying its
- * save.
+ * save; a saved bad model folder corrected in the dialog.
  */
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
@@ -164,5 +164,19 @@ public sealed class AllSettingsViewModelTests : IDisposable
         Assert.Equal(0, vm.SelectedTabIndex);
         Assert.True(await vm.SaveAsync());
         Assert.Equal(["notepad"], mainWindow.Applied);
+    }
+
+    [Fact]
+    public async Task ASavedBadModelFolderCanBeCorrected()
+    {
+        File.WriteAllText(SettingsPath, """{ "CommonSettings": { "ModelStorageRoot": "/" } }""");
+        using var appProvider = BuildProvider();
+        var vm = Open(appProvider, string.Empty, applyMode: null);
+        vm.ModelStorageRoot = Path.Combine(dir, "models");
+
+        Assert.True(await vm.SaveAsync(), vm.Message);
+
+        using var readBack = BuildProvider();
+        Assert.Equal(vm.ModelStorageRoot, readBack.GetRequiredService<IOptions<CommonSettings>>().Value.ModelStorageRoot);
     }
 }

@@ -77,6 +77,7 @@ public partial class AllSettingsViewModel : ObservableObject
     private readonly IMainWindowModule? mainWindowModule;
     private readonly LearnedPopupStore? learnedPopupStore;
     private readonly ILogger<AllSettingsViewModel> logger;
+    private readonly IEnumerable<ITargetSettingsValidator> validators;
     private readonly bool? applyMode;
     private readonly TargetSettings settings = new();
     private readonly Dictionary<Type, object> loadedParams = [];
@@ -108,6 +109,7 @@ public partial class AllSettingsViewModel : ObservableObject
         this.mainWindowModule = mainWindowModule;
         this.learnedPopupStore = learnedPopupStore;
         this.logger = logger;
+        this.validators = validators;
         // No mode on a target is the hot key on its window; no mode and no target, the environment check.
         this.applyMode = applyMode ?? (string.IsNullOrEmpty(target) ? null : true);
         Target = target ?? string.Empty;
@@ -277,6 +279,8 @@ public partial class AllSettingsViewModel : ObservableObject
 
         settings.SelectedPlugins[TranslateModuleKey] = TranslatorName;
         settings.Language = new LanguageOptions { Source = explicitSource, Target = TargetLanguage, IsSourceAutoDetect = isAutoDetect };
+        foreach (var validator in validators.OfType<ModelStorageRootValidator>())
+            validator.Root = ModelStorageRoot.Trim();
         var failures = (await presentationService.OpenValidateAsync(settings)).Where(result => !result.IsValid).ToList();
         if (failures.Count > 0)
         {

@@ -1,7 +1,7 @@
 /*
  * The checks run on a target's settings before they are applied (the validation dialog shows
- * their results): source and target language must differ, and the model storage root must be a
- * usable folder.
+ * their results): source and target language must differ, and the model storage root being saved
+ * (the saved one when the settings dialog gives none) must be a usable folder.
  */
 using Microsoft.Extensions.Options;
 using TransLens.Modules.Settings;
@@ -26,13 +26,16 @@ internal sealed class LanguageConflictValidator : ITargetSettingsValidator
             : ValidateResult.Valid;
 }
 
-/// <summary>Fails when the model storage root of the common settings cannot hold models.</summary>
+/// <summary>Fails when the model storage root being saved cannot hold models.</summary>
 internal sealed class ModelStorageRootValidator(IOptionsMonitor<CommonSettings> common) : ITargetSettingsValidator
 {
+    /// <summary>The root the settings dialog is saving; null for the saved one.</summary>
+    public string? Root { get; set; }
+
     /// <inheritdoc />
     public ValidateResult Validate(TargetSettings settings)
     {
-        var root = common.CurrentValue.ModelStorageRoot;
+        var root = Root ?? common.CurrentValue.ModelStorageRoot;
         if (string.IsNullOrWhiteSpace(root))
             return ValidateResult.Valid;
         var validation = ModelStoragePathPolicy.ValidateRoot(root);
