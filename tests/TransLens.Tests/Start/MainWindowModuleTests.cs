@@ -1,7 +1,8 @@
 /*
  * The main window's module as AppServices registers it: it opens the translation window in the
  * mode the settings choose, on the chosen target, keeps it until it closes, and opens it again
- * when the target's settings are applied. The windows are
+ * when the target's settings are applied (for the defaults, those of targets without settings of
+ * their own). The windows are
  * recorded by a presentation service made with DispatchProxy, as WPF does not run here.
  */
 using System.Reflection;
@@ -43,6 +44,23 @@ public sealed class MainWindowModuleTests
 
         reopened.Window.Close();
         Assert.Empty(module.Windows);
+    }
+
+    [Fact]
+    public async Task Saving_the_defaults_reopens_the_windows_of_targets_without_settings_of_their_own()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection([new("Targets:notepad:Overlay", "false")]).Build();
+        using var provider = new ServiceCollection().AddTransLens(configuration)
+            .AddSingleton(DispatchProxy.Create<IPresentationService, RecordingPresentation>()).BuildServiceProvider();
+        var module = provider.GetRequiredService<IMainWindowModule>();
+        var own = await module.OpenTranslationAsync(new ProcessInfo(42, 7, "notepad", "记事本"));
+        var onDefaults = await module.OpenTranslationAsync(new ProcessInfo(43, 8, "calc", "计算器"));
+
+        await module.ApplySettingsAsync(string.Empty);
+
+        Assert.Equal([own, module.Windows[1]], module.Windows);
+        Assert.Equal("calc", module.Windows[1].Name);
+        Assert.NotSame(onDefaults.Window, module.Windows[1].Window);
     }
 
     public class RecordingPresentation : DispatchProxy

@@ -2,15 +2,18 @@
  * The main window's module: it lists the windows the user can translate, opens a translation
  * window on the chosen one in the mode the target's settings choose (overlay or capture), each in
  * a service scope of its own so that it gets the settings and modules as they are then, keeps the
- * open translation windows until they close, reopens those of a target whose settings were saved,
- * and opens the settings and the log.
+ * open translation windows until they close, reopens those of a target whose settings were saved
+ * (for the defaults, those of the targets without a Targets:<name> section of their own), and opens
+ * the settings and the log.
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Kamishibai;
+using TransLens.Modules.Settings;
 using TransLens.Stores;
 
 namespace TransLens.Modules.Main;
@@ -24,12 +27,12 @@ public interface IMainWindowModule
     /// <summary>Opens a translation window on <paramref name="target"/>.</summary>
     Task<WindowInfo> OpenTranslationAsync(ProcessInfo target);
 
-    /// <summary>Makes the open translation windows of <paramref name="target"/> run with its saved settings, by opening them again.</summary>
+    /// <summary>Makes the open translation windows of <paramref name="target"/> (empty: those on the defaults) run with its saved settings, by opening them again.</summary>
     Task ApplySettingsAsync(string target);
 }
 
 /// <summary>The main window's view model and <see cref="IMainWindowModule"/>.</summary>
-public partial class MainWindowModule(IPresentationService presentationService, IProcessInfoStore processInfoStore, IServiceScopeFactory scopes)
+public partial class MainWindowModule(IPresentationService presentationService, IProcessInfoStore processInfoStore, IServiceScopeFactory scopes, IConfiguration configuration)
     : ObservableObject, IMainWindowModule
 {
     private readonly Dictionary<WindowInfo, ProcessInfo> openOn = [];
@@ -78,7 +81,8 @@ public partial class MainWindowModule(IPresentationService presentationService, 
     /// <inheritdoc />
     public async Task ApplySettingsAsync(string target)
     {
-        foreach (var (info, process) in openOn.Where(pair => pair.Key.Name == target).ToList())
+        foreach (var (info, process) in openOn.Where(pair => pair.Key.Name == target
+            || target.Length == 0 && !configuration.GetSection(ConfigurationPath.Combine(TargetSettingsSetup.TargetsSection, pair.Key.Name)).Exists()).ToList())
         {
             info.Window.Close();
             await OpenTranslationAsync(process);
