@@ -4,7 +4,8 @@
  * Bergamot (both found by PluginProvider beside the tests), saving and reading the file back
  * through the app's options; and a source equal to the target blocking the save through the
  * registered validators; the hot key's dialog (no mode, a target) on the general tab applying its
- * save; a saved bad model folder corrected in the dialog.
+ * save; a saved bad model folder corrected in the dialog; the window kind and the popup learning
+ * saved and read back.
  */
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
@@ -178,5 +179,22 @@ public sealed class AllSettingsViewModelTests : IDisposable
 
         using var readBack = BuildProvider();
         Assert.Equal(vm.ModelStorageRoot, readBack.GetRequiredService<IOptions<CommonSettings>>().Value.ModelStorageRoot);
+    }
+
+    [Fact]
+    public async Task AChangedOverlayFlagIsSavedAndReadBack()
+    {
+        using var appProvider = BuildProvider();
+        var vm = Open(appProvider, "notepad", applyMode: true);
+        Assert.True(vm.Overlay);
+        (vm.Overlay, vm.LearnPopupClasses) = (false, true);
+
+        Assert.True(await vm.SaveAsync());
+
+        using var readBack = BuildProvider();
+        using var scope = readBack.CreateScope();
+        var targets = scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<TargetSettings>>();
+        Assert.Equal((false, true), (targets.Get("notepad").Overlay, targets.Value.Overlay));
+        Assert.True(readBack.GetRequiredService<IOptions<UserSettings>>().Value.LearnPopupClasses);
     }
 }

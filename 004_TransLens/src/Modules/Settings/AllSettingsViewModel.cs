@@ -1,8 +1,9 @@
 /*
  * View model of the settings dialog. It edits the settings of one target (the empty target edits
  * the defaults): the translator among the plug-ins PluginProvider finds, the source and target
- * language through TranslationLanguageSelectionPolicy, the settings objects (IPluginParam) of the
- * app and of the selected translator's plug-in, the model storage root and the learned popup
+ * language through TranslationLanguageSelectionPolicy, the window kind (overlay or capture window)
+ * and pointer behaviour, the settings objects (IPluginParam) of the app and of the selected
+ * translator's plug-in, the model storage root, the popup learning mode and the learned popup
  * classes. Save runs the validators, writes settings.json, reloads the configuration and, in apply
  * mode, lets the target's open translation window pick the settings up. Opened with no mode on a
  * target (the hot key on that target's window) it applies too; with no mode and no target (from
@@ -131,6 +132,7 @@ public partial class AllSettingsViewModel : ObservableObject
         ApplySelection(TranslationLanguageSelectionPolicy.Load(TranslatorName, settings.Language, DefaultSource, SupportedSources));
 
         modelStorageRoot = configuration[ConfigurationPath.Combine(nameof(CommonSettings), nameof(CommonSettings.ModelStorageRoot))] ?? string.Empty;
+        LearnPopupClasses = configuration.GetValue<bool>(ConfigurationPath.Combine(nameof(UserSettings), nameof(UserSettings.LearnPopupClasses)));
         LearnedPopupClasses = [.. learnedPopupStore?.Classes ?? []];
         RefreshSections();
     }
@@ -167,6 +169,12 @@ public partial class AllSettingsViewModel : ObservableObject
     [ObservableProperty]
     private string targetLanguage = string.Empty;
 
+    /// <summary>Whether the translation is laid over the target (true) or shown in a capture window of its own.</summary>
+    public bool Overlay { get => settings.Overlay; set => settings.Overlay = value; }
+
+    /// <summary>Whether the overlay shows only the text under the pointer (true) or hides it (false).</summary>
+    public bool InvertPointerBehavior { get => settings.InvertPointerBehavior; set => settings.InvertPointerBehavior = value; }
+
     /// <summary>The settings objects of the app and of the selected translator's plug-in.</summary>
     [ObservableProperty]
     private IReadOnlyList<SettingsSection> sections = [];
@@ -179,6 +187,9 @@ public partial class AllSettingsViewModel : ObservableObject
     /// <summary>Why <see cref="ModelStorageRoot"/> cannot be used, or empty.</summary>
     public string ModelStorageRootError =>
         string.IsNullOrWhiteSpace(ModelStorageRoot) ? string.Empty : ModelStoragePathPolicy.ValidateRoot(ModelStorageRoot).Message;
+
+    /// <summary>Whether the overlays learn unknown dialog classes of their targets as popups (app-wide).</summary>
+    public bool LearnPopupClasses { get; set; }
 
     /// <summary>The window classes learned as popups.</summary>
     public ObservableCollection<string> LearnedPopupClasses { get; }
@@ -304,6 +315,7 @@ public partial class AllSettingsViewModel : ObservableObject
                 root[section.Settings.GetType().Name] = JsonSerializer.SerializeToNode(section.Settings, section.Settings.GetType(), JsonOptions);
             }
             ChildObject(root, nameof(CommonSettings))[nameof(CommonSettings.ModelStorageRoot)] = ModelStorageRoot.Trim();
+            ChildObject(root, nameof(UserSettings))[nameof(UserSettings.LearnPopupClasses)] = LearnPopupClasses;
         });
         logger.LogInformation("已保存 {Target} 的设置。", Target.Length == 0 ? "默认" : Target);
         Message = string.Empty;
