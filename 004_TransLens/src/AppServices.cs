@@ -90,8 +90,9 @@ public static class AppServices
         AddSelected<ITranslateModule>(services, plugins.GetTypes<ITranslateModule>());
         services.AddOcrAndCapture();
 
-        // Environment check.
-        services.AddTransient<IEnvironmentCheck, EnvironmentCheckService>();
+        // Environment check: each run resolves its detectors afresh.
+        services.AddTransient<EnvironmentCheckService>();
+        services.AddTransient<IEnvironmentCheck, ScopedEnvironmentCheck>();
         services.AddTransient<IEnvironmentDetector, DataDirDetector>();
         services.AddTransient<IEnvironmentDetector, LicenseDetector>();
         foreach (var detector in plugins.GetTypes<IEnvironmentDetector>())

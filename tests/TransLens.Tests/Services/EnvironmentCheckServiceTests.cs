@@ -1,8 +1,10 @@
 /*
  * The environment check with the app's data-folder detector: each detector gives its row, a
  * detector that throws gives a non-fatal warning, and missing expected detectors give one warning
- * row listing them.
+ * row listing them; through AppServices, a re-run checks the model folder chosen since.
  */
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using TransLens.EnvCheck;
 using TransLens.Modules.EnvCheck;
@@ -53,5 +55,24 @@ public class EnvironmentCheckServiceTests
         var license = rows[1];
         Assert.Equal(EnvCheckStatus.Warn, license.Status);
         Assert.False(license.IsFatal);
+    }
+
+    [Fact]
+    public async Task ARerunChecksTheModelFolderChosenSince()
+    {
+        var dir = Directory.CreateTempSubdirectory("translens-envcheck-").FullName;
+        var settingsPath = Path.Combine(dir, "settings.json");
+        File.WriteAllText(settingsPath, """{ "CommonSettings": { "ModelStorageRoot": "/" } }""");
+        var configuration = new ConfigurationBuilder().AddTransLensSettings(settingsPath).Build();
+        using var provider = new ServiceCollection().AddTransLens(configuration).BuildServiceProvider();
+        var check = provider.GetRequiredService<IEnvironmentCheck>();
+        async Task<string> Bergamot() => (await check.RunAllAsync()).Single(row => row.Id == "bergamot").Detail;
+        Assert.Contains("模型目录不可用", await Bergamot());
+
+        File.WriteAllText(settingsPath, $$"""{ "CommonSettings": { "ModelStorageRoot": "{{dir}}" } }""");
+        configuration.Reload();
+
+        Assert.DoesNotContain("模型目录不可用", await Bergamot());
+        Directory.Delete(dir, recursive: true);
     }
 }

@@ -2,7 +2,8 @@
  * What an overlay window knows of its target, beside Win32: the target's process family
  * (registered with TargetWindowFamilyCoordinator while the overlay is open), the popups of that
  * family (the shared PopupWatcher attached to each of its processes, their screen bounds kept in
- * the shared PopupTracker, unknown dialog classes learned into LearnedPopupStore in learning mode),
+ * the shared PopupTracker, unknown dialog classes learned into LearnedPopupStore in learning mode,
+ * which follows the user settings as they change),
  * the kind of window a hit-test sample over the overlay found, and which texts show under the
  * pointer and the popups (OverlayVisibilityPolicy, in captured-image pixels).
  */
@@ -26,6 +27,7 @@ internal sealed class OverlayTargetWatch(
     private readonly Dictionary<nint, uint> shownPopups = [];
     private readonly HashSet<uint> attached = [];
     private IDisposable? lease;
+    private IDisposable? learning;
     private SynchronizationContext? ui;
     private nint target;
     private uint targetProcessId;
@@ -49,6 +51,7 @@ internal sealed class OverlayTargetWatch(
         ui = SynchronizationContext.Current;
         watcher.SetCustomClasses(learned.Classes);
         watcher.LearningMode = settings.CurrentValue.LearnPopupClasses;
+        learning = settings.OnChange(changed => watcher.LearningMode = changed.LearnPopupClasses);
         family.FamilyChanged += OnFamilyChanged;
         foreach (var processId in family.GetSnapshot(target)?.ProcessIds ?? [])
             Attach(processId);
@@ -93,6 +96,7 @@ internal sealed class OverlayTargetWatch(
         foreach (var (window, processId) in shownPopups)
             tracker.Remove(processId, window);
         lease?.Dispose();
+        learning?.Dispose();
     }
 
     private void Attach(uint processId)
