@@ -4,8 +4,9 @@
  * part is shown), ordered by [Display(Order)], and picks each editor from the property's type and
  * attributes: check box, combo box of enum values, slider ([Slidable], value shown with
  * [FormatString]), multi-line text ([DataType(MultilineText)], [Height]), password
- * ([DataType(Password)]), file path ([InputFilePath]), button (ICommand), read-only text
- * ([ReadOnly(true)]), else a text box ([AutoUpdateText] updates on each key stroke).
+ * ([DataType(Password)], following the property's change notifications), file path
+ * ([InputFilePath]), button (ICommand), read-only text ([ReadOnly(true)]), else a text box
+ * ([AutoUpdateText] updates on each key stroke).
  * [Browsable(false)] hides a property. Labels come from Localizer (type, key), else the name.
  */
 using System.Collections;
@@ -136,6 +137,22 @@ public class PropertyGrid : ContentControl
         {
             var box = new PasswordBox { Password = property.GetValue(target) as string ?? string.Empty };
             box.PasswordChanged += (_, _) => property.SetValue(target, box.Password);
+            // PasswordBox cannot bind: it follows the property's change notifications instead.
+            if (target is INotifyPropertyChanged notifying)
+            {
+                notifying.PropertyChanged += (_, e) =>
+                {
+                    if (!string.IsNullOrEmpty(e.PropertyName) && e.PropertyName != property.Name)
+                    {
+                        return;
+                    }
+                    var value = property.GetValue(target) as string ?? string.Empty;
+                    if (value != box.Password)
+                    {
+                        box.Password = value;
+                    }
+                };
+            }
             return box;
         }
 

@@ -117,9 +117,11 @@ public partial class AllSettingsViewModel : ObservableObject
         SelectedTabIndex = this.applyMode is null ? ModelTabIndex : 0;
 
         new TargetSettingsSetup(configuration).Configure(Target, settings);
+        // The default is the translator the defaults select, as the app takes it (the shipped appsettings.json names LLMTranslator).
+        var defaultTranslator = configuration[ConfigurationPath.Combine(nameof(TargetSettings), nameof(TargetSettings.SelectedPlugins), TranslateModuleKey)];
         Translators = [.. pluginProvider.GetTypes<ITranslateModule>()
             .OrderBy(type => type.Name, StringComparer.Ordinal)
-            .Select((type, index) => new ModuleItem(type.Name, type.GetResourceManager()?.GetString(type.Name) ?? type.Name, index == 0))];
+            .Select(type => new ModuleItem(type.Name, type.GetResourceManager()?.GetString(type.Name) ?? type.Name, type.Name == defaultTranslator))];
         selectedTranslator = settings.SelectedPlugins.TryGetValue(TranslateModuleKey, out var saved)
             ? Translators.FirstOrDefault(item => item.Name == saved) ?? Translators.FirstOrDefault(item => item.IsDefault)
             : Translators.FirstOrDefault(item => item.IsDefault);
