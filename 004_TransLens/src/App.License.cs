@@ -1,6 +1,8 @@
 /*
  * The licence gate of the start: the licence server from the settings, the integrity check, the
- * evaluation of the stored licence and, when it is not usable, the activation window.
+ * evaluation of the stored licence (refreshed with the server when its status asks for it; a
+ * refused or failed refresh leaves the status as the evaluator gives it) and, when it is not
+ * usable, the activation window.
  */
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,7 +19,11 @@ public partial class App
         var license = LicenseService.Instance;
         license.Configure(host!.Services.GetRequiredService<IOptions<UserSettings>>().Value.LicenseServerUrl);
         license.IntegrityCheckStartup();
-        license.Evaluate();
+        if (license.Evaluate() == LicenseStatus.NeedsRefresh)
+        {
+            // Off the UI thread, so the wait cannot block the refresh's own continuations.
+            Task.Run(() => license.RefreshAsync()).GetAwaiter().GetResult();
+        }
         if (license.IsUsable)
         {
             usable = true;
