@@ -3,7 +3,9 @@
  * the test writes: loading a target's settings, switching the translator from the LLM plug-in to
  * Bergamot (both found by PluginProvider beside the tests), saving and reading the file back
  * through the app's options; and a source equal to the target blocking the save through the
- * registered validators.
+ * registered validators; the hot key's dialog (no mode, a target) on the general tab applying its
+ * save; a saved bad model folder corrected in the dialog; the window kind and the popup learning
+ * saved and read back.
  */
 using System.Collections.ObjectModel;
 using System.Text.Json.Nodes;
@@ -151,5 +153,48 @@ public sealed class AllSettingsViewModelTests : IDisposable
         Assert.Contains("源语言与目标语言相同", vm.Message);
         Assert.Null(presentation.ClosedWith);
         Assert.Equal(json, File.ReadAllText(SettingsPath));
+    }
+
+    [Fact]
+    public async Task TheHotKeysDialogOnATargetOpensOnTheGeneralTabAndApplies()
+    {
+        using var appProvider = BuildProvider();
+        Assert.Equal(AllSettingsViewModel.ModelTabIndex, Open(appProvider, string.Empty, applyMode: null).SelectedTabIndex);
+        var vm = Open(appProvider, "notepad", applyMode: null);
+
+        Assert.Equal(0, vm.SelectedTabIndex);
+        Assert.True(await vm.SaveAsync());
+        Assert.Equal(["notepad"], mainWindow.Applied);
+    }
+
+    [Fact]
+    public async Task ASavedBadModelFolderCanBeCorrected()
+    {
+        File.WriteAllText(SettingsPath, """{ "CommonSettings": { "ModelStorageRoot": "/" } }""");
+        using var appProvider = BuildProvider();
+        var vm = Open(appProvider, string.Empty, applyMode: null);
+        vm.ModelStorageRoot = Path.Combine(dir, "models");
+
+        Assert.True(await vm.SaveAsync(), vm.Message);
+
+        using var readBack = BuildProvider();
+        Assert.Equal(vm.ModelStorageRoot, readBack.GetRequiredService<IOptions<CommonSettings>>().Value.ModelStorageRoot);
+    }
+
+    [Fact]
+    public async Task AChangedOverlayFlagIsSavedAndReadBack()
+    {
+        using var appProvider = BuildProvider();
+        var vm = Open(appProvider, "notepad", applyMode: true);
+        Assert.True(vm.Overlay);
+        (vm.Overlay, vm.LearnPopupClasses) = (false, true);
+
+        Assert.True(await vm.SaveAsync());
+
+        using var readBack = BuildProvider();
+        using var scope = readBack.CreateScope();
+        var targets = scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<TargetSettings>>();
+        Assert.Equal((false, true), (targets.Get("notepad").Overlay, targets.Value.Overlay));
+        Assert.True(readBack.GetRequiredService<IOptions<UserSettings>>().Value.LearnPopupClasses);
     }
 }

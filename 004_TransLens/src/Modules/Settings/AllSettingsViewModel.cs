@@ -1,11 +1,13 @@
 /*
  * View model of the settings dialog. It edits the settings of one target (the empty target edits
  * the defaults): the translator among the plug-ins PluginProvider finds, the source and target
- * language through TranslationLanguageSelectionPolicy, the settings objects (IPluginParam) of the
- * app and of the selected translator's plug-in, the model storage root and the learned popup
+ * language through TranslationLanguageSelectionPolicy, the window kind (overlay or capture window)
+ * and pointer behaviour, the settings objects (IPluginParam) of the app and of the selected
+ * translator's plug-in, the model storage root, the popup learning mode and the learned popup
  * classes. Save runs the validators, writes settings.json, reloads the configuration and, in apply
- * mode, lets the target's open translation window pick the settings up. Opened with no mode (from
- * the environment check), it starts on the model settings.
+ * mode, lets the target's open translation window pick the settings up. Opened with no mode on a
+ * target (the hot key on that target's window) it applies too; with no mode and no target (from
+ * the environment check) it starts on the model settings.
  */
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -76,6 +78,7 @@ public partial class AllSettingsViewModel : ObservableObject
     private readonly IMainWindowModule? mainWindowModule;
     private readonly LearnedPopupStore? learnedPopupStore;
     private readonly ILogger<AllSettingsViewModel> logger;
+    private readonly IEnumerable<ITargetSettingsValidator> validators;
     private readonly bool? applyMode;
     private readonly TargetSettings settings = new();
     private readonly Dictionary<Type, object> loadedParams = [];
@@ -107,14 +110,18 @@ public partial class AllSettingsViewModel : ObservableObject
         this.mainWindowModule = mainWindowModule;
         this.learnedPopupStore = learnedPopupStore;
         this.logger = logger;
-        this.applyMode = applyMode;
+        this.validators = validators;
+        // No mode on a target is the hot key on its window; no mode and no target, the environment check.
+        this.applyMode = applyMode ?? (string.IsNullOrEmpty(target) ? null : true);
         Target = target ?? string.Empty;
-        SelectedTabIndex = applyMode is null ? ModelTabIndex : 0;
+        SelectedTabIndex = this.applyMode is null ? ModelTabIndex : 0;
 
         new TargetSettingsSetup(configuration).Configure(Target, settings);
+        // The default is the translator the defaults select, as the app takes it (the shipped appsettings.json names LLMTranslator).
+        var defaultTranslator = configuration[ConfigurationPath.Combine(nameof(TargetSettings), nameof(TargetSettings.SelectedPlugins), TranslateModuleKey)];
         Translators = [.. pluginProvider.GetTypes<ITranslateModule>()
             .OrderBy(type => type.Name, StringComparer.Ordinal)
-            .Select((type, index) => new ModuleItem(type.Name, type.GetResourceManager()?.GetString(type.Name) ?? type.Name, index == 0))];
+            .Select(type => new ModuleItem(type.Name, type.GetResourceManager()?.GetString(type.Name) ?? type.Name, type.Name == defaultTranslator))];
         selectedTranslator = settings.SelectedPlugins.TryGetValue(TranslateModuleKey, out var saved)
             ? Translators.FirstOrDefault(item => item.Name == saved) ?? Translators.FirstOrDefault(item => item.IsDefault)
             : Translators.FirstOrDefault(item => item.IsDefault);
@@ -127,6 +134,7 @@ public partial class AllSettingsViewModel : ObservableObject
         ApplySelection(TranslationLanguageSelectionPolicy.Load(TranslatorName, settings.Language, DefaultSource, SupportedSources));
 
         modelStorageRoot = configuration[ConfigurationPath.Combine(nameof(CommonSettings), nameof(CommonSettings.ModelStorageRoot))] ?? string.Empty;
+        LearnPopupClasses = configuration.GetValue<bool>(ConfigurationPath.Combine(nameof(UserSettings), nameof(UserSettings.LearnPopupClasses)));
         LearnedPopupClasses = [.. learnedPopupStore?.Classes ?? []];
         RefreshSections();
     }
@@ -163,6 +171,12 @@ public partial class AllSettingsViewModel : ObservableObject
     [ObservableProperty]
     private string targetLanguage = string.Empty;
 
+    /// <summary>Whether the translation is laid over the target (true) or shown in a capture window of its own.</summary>
+    public bool Overlay { get => settings.Overlay; set => settings.Overlay = value; }
+
+    /// <summary>Whether the overlay shows only the text under the pointer (true) or hides it (false).</summary>
+    public bool InvertPointerBehavior { get => settings.InvertPointerBehavior; set => settings.InvertPointerBehavior = value; }
+
     /// <summary>The settings objects of the app and of the selected translator's plug-in.</summary>
     [ObservableProperty]
     private IReadOnlyList<SettingsSection> sections = [];
@@ -175,6 +189,9 @@ public partial class AllSettingsViewModel : ObservableObject
     /// <summary>Why <see cref="ModelStorageRoot"/> cannot be used, or empty.</summary>
     public string ModelStorageRootError =>
         string.IsNullOrWhiteSpace(ModelStorageRoot) ? string.Empty : ModelStoragePathPolicy.ValidateRoot(ModelStorageRoot).Message;
+
+    /// <summary>Whether the overlays learn unknown dialog classes of their targets as popups (app-wide).</summary>
+    public bool LearnPopupClasses { get; set; }
 
     /// <summary>The window classes learned as popups.</summary>
     public ObservableCollection<string> LearnedPopupClasses { get; }
@@ -275,6 +292,8 @@ public partial class AllSettingsViewModel : ObservableObject
 
         settings.SelectedPlugins[TranslateModuleKey] = TranslatorName;
         settings.Language = new LanguageOptions { Source = explicitSource, Target = TargetLanguage, IsSourceAutoDetect = isAutoDetect };
+        foreach (var validator in validators.OfType<ModelStorageRootValidator>())
+            validator.Root = ModelStorageRoot.Trim();
         var failures = (await presentationService.OpenValidateAsync(settings)).Where(result => !result.IsValid).ToList();
         if (failures.Count > 0)
         {
@@ -298,6 +317,7 @@ public partial class AllSettingsViewModel : ObservableObject
                 root[section.Settings.GetType().Name] = JsonSerializer.SerializeToNode(section.Settings, section.Settings.GetType(), JsonOptions);
             }
             ChildObject(root, nameof(CommonSettings))[nameof(CommonSettings.ModelStorageRoot)] = ModelStorageRoot.Trim();
+            ChildObject(root, nameof(UserSettings))[nameof(UserSettings.LearnPopupClasses)] = LearnPopupClasses;
         });
         logger.LogInformation("已保存 {Target} 的设置。", Target.Length == 0 ? "默认" : Target);
         Message = string.Empty;
