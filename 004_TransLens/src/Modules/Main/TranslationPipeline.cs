@@ -120,6 +120,7 @@ internal sealed class TranslationPipeline : IDisposable
     private readonly NormalPageSourceConsistencyCoordinator consistency = new();
     private readonly SentenceReflowEngineDescriptor? engine;
     private readonly SubtitleRegion searchBand;
+    private readonly SubtitleRegion[] gameAreas;
     private readonly StaleTextDetector staleText = new();
     private readonly TemporalTextTracker temporal = new();
     private readonly RejectedFallbackTracker rejected = new(recordOrigins: false);
@@ -168,6 +169,8 @@ internal sealed class TranslationPipeline : IDisposable
         fallbackTimer = TimeProvider.System.CreateTimer(_ => _ = RequestAnalysisAsync(rerunWhenRunning: false), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         freshness = OverlayFreshnessGate.ForScenario(scene.SceneMode);
         searchBand = SubtitleTrackingPolicy.BuildSearchBand(scene.GetActiveAreas().Select(a => new SubtitleRegion(a.X, a.Y, a.Width, a.Height)));
+        gameAreas = [.. SceneHashRegionPolicy.SelectGameRegions(scene.SceneMode, scene.GameScanMode, scene.GetActiveAreas())
+            .Select(a => new SubtitleRegion(a.X, a.Y, a.Width, a.Height))];
         diagnostics = NormalPageFrameDiagnostics.Create(logger);
 
         var hasEngine = SentenceReflowEngineCapabilityResolver.TryResolve(translator.Name, language, modelStorageRoot, out engine);
@@ -558,11 +561,10 @@ internal sealed class TranslationPipeline : IDisposable
         }
         lastOcrTicks = now;
         var epoch = freshness.BeginRecognition();
-        var areas = SceneHashRegionPolicy.SelectGameRegions(scene.SceneMode, scene.GameScanMode, scene.GetActiveAreas());
         var texts = tracking
             ? await RecognizeRegionAsync(frame, plan.Region).ConfigureAwait(false)
-            : areas.Count > 0
-                ? await RecognizeAreasAsync(frame, areas).ConfigureAwait(false)
+            : gameAreas.Length > 0
+                ? await RecognizeAreasAsync(frame).ConfigureAwait(false)
                 : (await host.RecognizeAsync(frame).ConfigureAwait(false)).TextRects;
         if (tracking)
         {
@@ -595,11 +597,11 @@ internal sealed class TranslationPipeline : IDisposable
     }
 
     /// <summary>OCR of the game's dialogue areas alone, one after the other, so that only what the frame hash watches is shown.</summary>
-    private async Task<IReadOnlyList<TextRect>> RecognizeAreasAsync(PipelineFrame frame, IReadOnlyList<SceneTranslationArea> areas)
+    private async Task<IReadOnlyList<TextRect>> RecognizeAreasAsync(PipelineFrame frame)
     {
         var texts = new List<TextRect>();
-        foreach (var area in areas)
-            texts.AddRange(await RecognizeRegionAsync(frame, new SubtitleRegion(area.X, area.Y, area.Width, area.Height)).ConfigureAwait(false));
+        foreach (var area in gameAreas)
+            texts.AddRange(await RecognizeRegionAsync(frame, area).ConfigureAwait(false));
         return texts;
     }
 
@@ -705,8 +707,7 @@ internal sealed class TranslationPipeline : IDisposable
             await HandleOnlineOutcomeAsync(terminal, pending).ConfigureAwait(false);
             return null;
         }
-        catch (Exception error) when (OnlineTranslationFailurePolicy.CanRecoverLegacyProviderFailure(error, translator.Name,
-            translator is IOnlineTranslationGovernanceSource { IsNetworkGovernanceEnabled: true }))
+        catch (Exception error) when (OnlineTranslationFailurePolicy.CanRecoverLegacyProviderFailure(error, translator.Name, TranslatorGovernsNetwork))
         {
             logger.LogWarning(error, "翻译失败，显示原文");
             return null;
@@ -751,21 +752,21 @@ internal sealed class TranslationPipeline : IDisposable
             Notice = decision.Notice;
             await OnUiAsync(() => { DisplayChanged?.Invoke(this, EventArgs.Empty); return true; }).ConfigureAwait(false);
         }
-        // A translator that compensates itself (retries, circuit breaker) gets no desktop retry and no held queue.
-        if (plan is { ShouldRetry: true } && !TranslationRetryOwnershipPolicy.ShouldRetryAtDesktopBoundary(
-            translator is IOnlineTranslationGovernanceSource { IsNetworkGovernanceEnabled: true }))
-            onlineUi.PrepareRetry();
-        else if (plan is { ShouldRetry: true, RetryAtUtc: { } at })
+        if (plan is { ShouldRetry: true, RetryAtUtc: { } at })
         {
-            lock (retryTimers)
-                retryTimers.Add(TimeProvider.System.CreateTimer(_ =>
-                {
-                    if (recovery.TryClaimRetry(plan.Value))
+            // A translator that compensates itself (retries, circuit breaker) gets no desktop retry and no held queue.
+            if (!TranslationRetryOwnershipPolicy.ShouldRetryAtDesktopBoundary(TranslatorGovernsNetwork))
+                onlineUi.PrepareRetry();
+            else
+                lock (retryTimers)
+                    retryTimers.Add(TimeProvider.System.CreateTimer(_ =>
                     {
-                        onlineUi.PrepareRetry();
-                        _ = RequestAnalysisAsync(rerunWhenRunning: true);
-                    }
-                }, null, at - DateTimeOffset.UtcNow > TimeSpan.Zero ? at - DateTimeOffset.UtcNow : TimeSpan.Zero, Timeout.InfiniteTimeSpan));
+                        if (recovery.TryClaimRetry(plan.Value))
+                        {
+                            onlineUi.PrepareRetry();
+                            _ = RequestAnalysisAsync(rerunWhenRunning: true);
+                        }
+                    }, null, at - DateTimeOffset.UtcNow > TimeSpan.Zero ? at - DateTimeOffset.UtcNow : TimeSpan.Zero, Timeout.InfiniteTimeSpan));
         }
         if (!decision.ShowMessage)
             return;
@@ -781,6 +782,9 @@ internal sealed class TranslationPipeline : IDisposable
             WaitForSettle();
         }
     }
+
+    /// <summary>Whether the translator governs its own network requests (retries, circuit breaker).</summary>
+    private bool TranslatorGovernsNetwork => translator is IOnlineTranslationGovernanceSource { IsNetworkGovernanceEnabled: true };
 
     /// <summary>The licence check before translating; a blown fuse stops the pipeline.</summary>
     private bool LicenseAllows()
@@ -864,9 +868,7 @@ internal sealed class TranslationPipeline : IDisposable
     /// <summary>The hash the OCR baseline compares: the game's dialogue areas, the locked subtitle region, or the whole frame.</summary>
     private long FrameHash(PipelineFrame frame, long[] signature)
     {
-        var regions = SceneHashRegionPolicy.SelectGameRegions(scene.SceneMode, scene.GameScanMode, scene.GetActiveAreas())
-            .Select(a => new SubtitleRegion(a.X, a.Y, a.Width, a.Height))
-            .ToList();
+        IReadOnlyList<SubtitleRegion> regions = gameAreas;
         if (scene.IsFastScene
             && SubtitleHashRegionPolicy.SelectHashRegion(scene.SubtitleAutoTrack, subtitle.Mode, subtitle.LockedRegion) is { } locked)
             regions = [locked];
