@@ -218,12 +218,12 @@ namespace TransLens.Plugin.LLMPlugin
 			return [.. recentModels];
 		}
 
-		internal void RememberSuccessfulModel(string? model)
+		internal void RememberSuccessfulModel(string? model, string? profileKey = null)
 		{
 			var normalizedModel = model?.Trim();
 			if (string.IsNullOrEmpty(normalizedModel)) return;
 
-			LLMProfile profile = GetOrCreateProfile();
+			LLMProfile profile = GetOrCreateProfile(profileKey);
 			string[] existing = NormalizeRecentModels(profile.RecentModels);
 			List<string> reordered = [normalizedModel, .. existing.Where(candidate =>
 				!string.Equals(candidate, normalizedModel, StringComparison.OrdinalIgnoreCase))];
@@ -410,6 +410,7 @@ namespace TransLens.Plugin.LLMPlugin
 			{
 				var model = Model;
 				var apiKey = ApiKey;
+				var profileKey = ProfileKey;
 
 				// Connection verification uses the same custom base the translation
 				// path uses.
@@ -432,7 +433,7 @@ namespace TransLens.Plugin.LLMPlugin
 				var client = new ChatClient(model, new System.ClientModel.ApiKeyCredential(apiKey), clientOptions);
 				using var timeout = new CancellationTokenSource(TestConnectionTimeout);
 				_ = await client.CompleteChatAsync([ChatMessage.CreateUserMessage("ping")], cancellationToken: timeout.Token);
-				RememberSuccessfulModel(model);
+				RememberSuccessfulModel(model, profileKey);
 				TestConnectionResult = string.Format(L(nameof(Properties.Resources.TestConnection_Success)), model);
 			}
 			catch (ClientResultException ex)
@@ -529,9 +530,9 @@ namespace TransLens.Plugin.LLMPlugin
 
 		LLMProfile? GetProfile() => profiles.TryGetValue(ProfileKey, out var profile) ? profile : null;
 
-		LLMProfile GetOrCreateProfile()
+		LLMProfile GetOrCreateProfile(string? key = null)
 		{
-			string key = ProfileKey;
+			key ??= ProfileKey;
 			if (!profiles.TryGetValue(key, out var profile))
 			{
 				profile = new LLMProfile();

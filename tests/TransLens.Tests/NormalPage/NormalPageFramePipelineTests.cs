@@ -2,7 +2,8 @@
  * The normal-page frame pipeline end to end: a recognised page with a two-line sentence and two
  * single lines is planned by NormalPageFrameTranslationModule, translated by
  * NormalPageFrameTranslationExecutor through InMemoryCache and a test translator, and drained to
- * the UI; also stale plans, cache reuse and the fallback on a failed translation.
+ * the UI; also stale plans, cache reuse, the fallback on a failed translation and a fresh clear
+ * that a later invalidation joins in the UI queue.
  */
 using TransLens.Modules;
 using TransLens.Modules.Main;
@@ -118,5 +119,23 @@ public class NormalPageFramePipelineTests
 
         Assert.NotNull(shown);
         Assert.Equal(Table[sentence], Shown(shown[0]) + Shown(shown[1]));
+    }
+
+    [Fact]
+    public void FreshClearFollowedByAnInvalidation_IsStillClearedByTheDrain()
+    {
+        var session = new NormalPageSession(new TableTranslator(Table), NormalPageTestFrames.Cache());
+        var (texts, batch) = Page();
+        session.Plan(texts, batch);
+        var freshClear = new NormalPageFreshClear(null!, 1, null!, null!);
+        Assert.True(session.Module.TryEnqueueFreshClear(freshClear));
+        session.Module.InvalidateStaleWork(queueHide: true);
+
+        Assert.True(session.Module.TryAcquireUiDrain(out var drain));
+        Assert.True(session.Module.TryDrainUi(drain!, out var commit));
+        Assert.Same(freshClear, commit.FreshClear);
+        var cleared = false;
+        Assert.True(session.Module.TryApplyAuthorizedUiFreshClear(drain!, commit, () => cleared = true));
+        Assert.True(cleared);
     }
 }

@@ -1,7 +1,8 @@
 /*
  * The translation cache as the app resolves it (ICacheModule over scoped options): exact entries,
  * fuzzy hits within the threshold, and the rules that keep a fuzzy hit from standing in for
- * different text (numbers, growing text, namespaces, exact-only).
+ * different text (numbers, growing text, namespaces, exact-only); and the fallback kept for a
+ * rejected translation until its retry time.
  */
 using Microsoft.Extensions.DependencyInjection;
 using TransLens.Modules;
@@ -58,5 +59,31 @@ public class InMemoryCacheTests
         Assert.True(cache.Contains("Press start!", rejectGrowingText: false));
         Assert.False(cache.Contains("B|Hello there friand", fuzzyNamespace: "B|"));
         Assert.True(cache.Contains("A|Hello there friand", fuzzyNamespace: "A|"));
+    }
+
+    private sealed class Clock : TimeProvider
+    {
+        public DateTimeOffset Now { get; set; } = new(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+        public override DateTimeOffset GetUtcNow() => Now;
+    }
+
+    [Fact]
+    public void FuzzyFallbackForAKeyWhoseOwnRejectionExpired_LastsAsLongAsTheEntryItCopies()
+    {
+        var clock = new Clock();
+        var tracker = new RejectedFallbackTracker(recordOrigins: false, clock);
+        tracker.SetRejected("Open the door", "开门");
+        clock.Now += TimeSpan.FromSeconds(16);
+        Assert.False(tracker.TryGetForApply("Open the door", out _, out _, out _));
+
+        tracker.SetRejected("Open the doors", "打开门");
+        Assert.True(tracker.TryLookup("Open the door", null, 0.9, false, out var match, out var kind));
+        Assert.Equal(("打开门", RejectedFallbackKind.Fuzzy), (match.Value, kind));
+
+        clock.Now += TimeSpan.FromSeconds(14);
+        Assert.True(tracker.TryGetForApply("Open the door", out var kept, out _, out _));
+        Assert.Equal("打开门", kept);
+        clock.Now += TimeSpan.FromSeconds(2);
+        Assert.False(tracker.TryGetForApply("Open the door", out _, out _, out _));
     }
 }

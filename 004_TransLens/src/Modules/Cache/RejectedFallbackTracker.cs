@@ -336,18 +336,20 @@ internal sealed class RejectedFallbackTracker
         // A fuzzy write-back inherits the retry state of the fallback it matched.
         if (retryStates.TryGetValue(matchedKey, out var state))
         {
-            // TryAdd leaves an existing retry state in place, so any rejection count already held
-            // for this key is not reset.
-            retryStates.TryAdd(key, state);
+            // A retry state already held for this key keeps its rejection count, so the count is
+            // not reset; if that state has expired, it takes the matched entry's retry time.
+            retryStates.AddOrUpdate(key, state, (_, held) => KeepCountUntil(held, state.RetryAfter));
             return;
         }
 
         // If the matched entry has no retry state, the write-back starts at the first delay so it
         // still expires.
-        retryStates.TryAdd(
-            key,
-            new RetryState(1, timeProvider.GetUtcNow() + retryDelays[0]));
+        var firstRetry = new RetryState(1, timeProvider.GetUtcNow() + retryDelays[0]);
+        retryStates.AddOrUpdate(key, firstRetry, (_, held) => KeepCountUntil(held, firstRetry.RetryAfter));
     }
+
+    private RetryState KeepCountUntil(RetryState held, DateTimeOffset retryAfter) =>
+        timeProvider.GetUtcNow() < held.RetryAfter ? held : held with { RetryAfter = retryAfter };
 
     private bool TryGetOrigin(
         string key,

@@ -92,6 +92,8 @@ internal sealed class LatestFrameDispatchCoordinator<T>
 
         lock (sync)
         {
+            // No worker was started, so the next submit is told to start one.
+            workerActive = false;
             // If a newer frame has already replaced expected, that frame's submitter or Close now
             // owns cleanup, so nothing is removed here.
             if (!ReferenceEquals(pending, expected))

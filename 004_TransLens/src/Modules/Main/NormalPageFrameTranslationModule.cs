@@ -1448,6 +1448,8 @@ internal sealed class NormalPageFrameTranslationModule
             }
 
             activeUiDrain = null;
+            // The drained commit is neither applied nor finalized, so its scroll publication is released.
+            AbandonScrollRecognitionPublication(lease.DrainedCommit);
             // When no commit was drained yet, the plan captured at acquisition is used. Only if
             // that plan is still the active UI plan does abandoning the drain disable the UI and
             // queue a hide and clear. The return value then means "a drain should be scheduled".
@@ -1700,7 +1702,8 @@ internal sealed class NormalPageFrameTranslationModule
         var sequence = checked(uiCommandSequence + 1);
         uiCommandSequence = sequence;
         // Consecutive invalidates merge into one command under the newest sequence, with the hide
-        // and clear flags OR-ed. This keeps a burst of invalidations from filling the queue.
+        // and clear flags OR-ed and a queued fresh clear kept. This keeps a burst of invalidations
+        // from filling the queue.
         if (pendingUiCommands.Count > 0
             && pendingUiCommands[^1].Kind == NormalPageUiCommandKind.Invalidate)
         {
@@ -1717,7 +1720,7 @@ internal sealed class NormalPageFrameTranslationModule
             pendingUiCommands[^1] = NormalPageUiCommand.Invalidate(
                 sequence,
                 previousCommand.HideDisplay || hideDisplay,
-                previousCommand.ClearDisplay || clearDisplay);
+                previousCommand.ClearDisplay || clearDisplay) with { FreshClear = previousCommand.FreshClear };
             return true;
         }
 

@@ -131,7 +131,7 @@ internal sealed class StaleTextDetector
         }
 
         // 长度差距过大直接视为不同内容
-        if (Math.Abs(a.Length - b.Length) > maxLen * 0.2)
+        if (Math.Abs(a.Length - b.Length) > maxLen * similarity)
         {
             return false;
         }

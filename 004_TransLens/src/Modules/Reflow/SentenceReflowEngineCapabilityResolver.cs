@@ -142,10 +142,10 @@ internal static class SentenceReflowEngineCapabilityResolver
         // For example, "LLMTranslator:vendor/qwen-mt-turbo|x" yields the id "qwen-mt-turbo". The
         // vendor prefix before the last slash and the text after the first pipe are both dropped.
         var model = (colon < 0 ? string.Empty : engineName[(colon + 1)..]).Trim();
+        var pipe = model.IndexOf('|');
+        if (pipe >= 0) model = model[..pipe];
         var slash = model.LastIndexOf('/');
         var canonicalId = (slash < 0 ? model : model[(slash + 1)..]).Trim();
-        var pipe = canonicalId.IndexOf('|');
-        if (pipe >= 0) canonicalId = canonicalId[..pipe];
 
         return canonicalId.Equals(
                 "qwen-mt", StringComparison.OrdinalIgnoreCase)

@@ -142,7 +142,7 @@ internal static partial class SourceAwareTranslationRules
     [GeneratedRegex(@"([\u4e00-\u9fff]{2,4})\1")]
     private static partial Regex DuplicateCjkSuffixRegex();
 
-    [GeneratedRegex(@"\s{2,}")]
+    [GeneratedRegex(@" {2,}")]
     private static partial Regex RepeatedAsciiSpaceRegex();
 
     /// <summary>

@@ -64,7 +64,7 @@ internal static partial class TranslationTextNormalizer
         {
             // Only removes spaces between two CJK ideographs; Latin words next to CJK keep their
             // spaces.
-            value = CjkInnerSpaceRegex().Replace(value, "$1$2");
+            value = CjkInnerSpaceRegex().Replace(value, string.Empty);
         }
         return value.Trim();
     }
@@ -83,10 +83,10 @@ internal static partial class TranslationTextNormalizer
     [GeneratedRegex(@"([\(\[\{])\s+")]
     private static partial Regex SpaceAfterOpenPunctuationRegex();
 
-    [GeneratedRegex(@"([!?！？]){3,}")]
+    [GeneratedRegex(@"([!?！？])\1{2,}")]
     private static partial Regex RepeatedPunctuationRegex();
 
-    [GeneratedRegex(@"([\u4e00-\u9fff])\s+([\u4e00-\u9fff])")]
+    [GeneratedRegex(@"(?<=[\u4e00-\u9fff])\s+(?=[\u4e00-\u9fff])")]
     private static partial Regex CjkInnerSpaceRegex();
 
     /// <summary>
