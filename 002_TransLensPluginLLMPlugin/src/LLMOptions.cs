@@ -273,6 +273,9 @@ namespace TransLens.Plugin.LLMPlugin
 			get => GetProfile()?.Model is { } model && !string.IsNullOrWhiteSpace(model) ? model : PresetModel(provider);
 			set
 			{
+				// The recent-models list clears its selection when a provider or profile switch
+				// replaces its items and writes null back; that picks no model, so the profile keeps its own.
+				if (value is null) return;
 				LLMProfile profile = GetOrCreateProfile();
 				if (profile.Model != value)
 				{

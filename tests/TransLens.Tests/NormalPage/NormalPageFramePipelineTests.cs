@@ -2,8 +2,8 @@
  * The normal-page frame pipeline end to end: a recognised page with a two-line sentence and two
  * single lines is planned by NormalPageFrameTranslationModule, translated by
  * NormalPageFrameTranslationExecutor through InMemoryCache and a test translator, and drained to
- * the UI; also stale plans, cache reuse, the fallback on a failed translation and a fresh clear
- * that a later invalidation joins in the UI queue.
+ * the UI; also stale plans, cache reuse, the fallback on a failed translation, a page shown again
+ * while its hide is still queued, and a fresh clear that a later invalidation joins in the queue.
  */
 using TransLens.Modules;
 using TransLens.Modules.Main;
@@ -119,6 +119,20 @@ public class NormalPageFramePipelineTests
 
         Assert.NotNull(shown);
         Assert.Equal(Table[sentence], Shown(shown[0]) + Shown(shown[1]));
+    }
+
+    [Fact]
+    public async Task SamePageRecognizedWhileItsHideIsQueued_IsPublishedAgain()
+    {
+        var session = new NormalPageSession(new TableTranslator(Table), NormalPageTestFrames.Cache());
+        var (texts, batch) = Page();
+        Assert.NotNull(session.Publish((await session.ExecuteAsync(session.Plan(texts, batch)))!));
+
+        session.Module.InvalidateStaleWork(queueHide: true);
+        var shown = session.Publish((await session.ExecuteAsync(session.Plan(texts, batch)))!);
+
+        Assert.NotNull(shown);
+        Assert.Equal("设置", Shown(shown[2]));
     }
 
     [Fact]

@@ -886,8 +886,10 @@ internal sealed class NormalPageFrameTranslationModule
             // Equivalent revalidation and queueing share one critical section.
             // A lower-quality revalidation cannot make an already checked plan
             // stale and cause the current result to be discarded before it builds
-            // its queued publish command below.
-            if (displayCurrentlyShown && shownDisplay is { } currentShownDisplay)
+            // its queued publish command below. A display that a queued hide is about to take
+            // down is no reason to skip this result.
+            if (displayCurrentlyShown && shownDisplay is { } currentShownDisplay
+                && !pendingUiCommands.Exists(command => command.HideDisplay))
             {
                 var incomingQuality = NormalPageDisplayArbiter.ComputeQuality(result);
                 var decision = NormalPageDisplayArbiter.Decide(
