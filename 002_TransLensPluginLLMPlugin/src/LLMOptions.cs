@@ -218,7 +218,7 @@ namespace TransLens.Plugin.LLMPlugin
 			return [.. recentModels];
 		}
 
-		internal void RememberSuccessfulModel(string? model, string? profileKey = null)
+		internal void RememberSuccessfulModel(string? model, string profileKey)
 		{
 			var normalizedModel = model?.Trim();
 			if (string.IsNullOrEmpty(normalizedModel)) return;

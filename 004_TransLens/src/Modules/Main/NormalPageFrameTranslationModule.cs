@@ -1719,10 +1719,12 @@ internal sealed class NormalPageFrameTranslationModule
             }
 
             var previousCommand = pendingUiCommands[^1];
-            pendingUiCommands[^1] = NormalPageUiCommand.Invalidate(
-                sequence,
-                previousCommand.HideDisplay || hideDisplay,
-                previousCommand.ClearDisplay || clearDisplay) with { FreshClear = previousCommand.FreshClear };
+            pendingUiCommands[^1] = previousCommand with
+            {
+                Sequence = sequence,
+                HideDisplay = previousCommand.HideDisplay || hideDisplay,
+                ClearDisplay = previousCommand.ClearDisplay || clearDisplay,
+            };
             return true;
         }
 
