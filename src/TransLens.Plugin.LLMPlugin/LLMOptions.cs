@@ -114,19 +114,19 @@ namespace TransLens.Plugin.LLMPlugin
 			string sanitized = (value ?? string.Empty).Trim().Replace(":", string.Empty);
 
 			if (thirdPartyProfile == sanitized) return;
-			string? empty = provider == LLMProvider.ThirdParty && thirdPartyProfile.Length > 0
+			string? previousProfileKey = provider == LLMProvider.ThirdParty && thirdPartyProfile.Length > 0
 				? ThirdPartyProfilePrefix + thirdPartyProfile
 				: null;
 			thirdPartyProfile = sanitized;
 			// The default profile is implicit; discarding one that was never
 			// configured keeps untouched profiles out of the store.
-			if (empty != null && profiles.TryGetValue(empty, out LLMProfile? leftBehind)
+			if (previousProfileKey != null && profiles.TryGetValue(previousProfileKey, out LLMProfile? leftBehind)
 				&& string.IsNullOrWhiteSpace(leftBehind.Model)
 				&& string.IsNullOrWhiteSpace(leftBehind.ApiKey)
 				&& string.IsNullOrWhiteSpace(leftBehind.Endpoint)
 				&& leftBehind.RecentModels is not { Length: > 0 })
 			{
-				profiles.Remove(empty);
+				profiles.Remove(previousProfileKey);
 			}
 			OnPropertyChanged(nameof(ThirdPartyProfile));
 			// Model/Endpoint/RecentModels resolve against the new profile
