@@ -306,7 +306,7 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 	private static readonly ChatMessage assistantPrefix = ChatMessage.CreateAssistantMessage("{\"translations\":[");
 	private readonly Dictionary<string, string> glossary = [];
 	private readonly ConcurrentDictionary<string, byte> qwenMtRejectedInputs = new(StringComparer.Ordinal);
-	private IReadOnlyList<string> common = [];
+	private IReadOnlyList<string> keepAsIsTerms = [];
 	private readonly bool isOpenAi;
 	private readonly Uri? Endpoint;
 	private readonly bool isQwenMt;
@@ -1122,7 +1122,7 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 		var batchGlossary = glossary
 			.Where(kv => srcTexts.Any(s => s.SourceText.Contains(kv.Key)))
 			.ToArray();
-		var batchKeepTerms = common
+		var batchKeepTerms = keepAsIsTerms
 			.Where(c => srcTexts.Any(s => s.SourceText.Contains(c)))
 			.ToArray();
 
@@ -2342,7 +2342,7 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 		// An entry whose key and value are equal is a keep-as-is term. Each call replaces the
 		// keep-as-is list, while translated entries are only added and never override a term
 		// loaded earlier.
-		common = glossary.Where(kv => kv.Key == kv.Value).Select(kv => kv.Key.ReplaceLineEndings("")).ToArray();
+		keepAsIsTerms = glossary.Where(kv => kv.Key == kv.Value).Select(kv => kv.Key.ReplaceLineEndings("")).ToArray();
 		foreach (var (source, target) in glossary.Where(kv => kv.Key != kv.Value))
 		{
 			this.glossary.TryAdd(source.ReplaceLineEndings(""), target.ReplaceLineEndings(""));
