@@ -496,24 +496,24 @@ internal static class TranslationTargetLanguageValidator
         if (tokens.Length == 0)
             return false;
 
-        var hasAlphabeticBoundaryToken = false;
+        var hasDistinctiveToken = false;
         foreach (var token in tokens)
         {
             if (char.IsDigit(token[0]))
             {
-                hasAlphabeticBoundaryToken = true;
+                hasDistinctiveToken = true;
                 continue;
             }
 
             if (!char.IsUpper(token[0]))
                 return false;
 
-            hasAlphabeticBoundaryToken |= token.Any(char.IsDigit)
+            hasDistinctiveToken |= token.Any(char.IsDigit)
                 || token.Skip(1).Any(char.IsUpper)
                 || (token.Length > 1 && token.All(value => !char.IsLetter(value) || char.IsUpper(value)));
         }
 
-        return hasAlphabeticBoundaryToken;
+        return hasDistinctiveToken;
     }
 
     /// <summary>
