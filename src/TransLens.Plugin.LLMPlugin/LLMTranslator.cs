@@ -941,9 +941,9 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 				.ConfigureAwait(false);
 			// Each chunk holds at most QwenMtMaxBatchSize items, and the halving split continues
 			// until a rejected chunk holds one item.
-			var batch = TryParseQwenMtBatchResponse(text, srcs.Length);
-			if (batch is not null)
-				return batch;
+			var translated = TryParseQwenMtBatchResponse(text, srcs.Length);
+			if (translated is not null)
+				return translated;
 			if (srcs.Length == 1)
 				return [text.Trim()];
 
