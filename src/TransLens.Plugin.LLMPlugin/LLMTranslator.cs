@@ -1029,8 +1029,7 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 	private async ValueTask<string[]> TranslateBatchWithRetryAsync(TextInfo[] srcTexts)
 	{
 		Exception? lastError = null;
-		const int maxAttempts = MaxBatchAttempts;
-		for (var attempt = 1; attempt <= maxAttempts; attempt++)
+		for (var attempt = 1; attempt <= MaxBatchAttempts; attempt++)
 		{
 			try
 			{
@@ -1063,12 +1062,12 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 				return translated;
 			}
 			catch (Exception error) when (error is JsonException or InvalidDataException &&
-				attempt < maxAttempts)
+				attempt < MaxBatchAttempts)
 			{
 				lastError = error;
 				logger.LogInformation(error, "LLM response invalid, retrying...");
 			}
-			catch (Exception error) when (IsTransientProviderFailure(error) && attempt < maxAttempts)
+			catch (Exception error) when (IsTransientProviderFailure(error) && attempt < MaxBatchAttempts)
 			{
 				lastError = error;
 				var delay = GetBatchRetryDelay(error, attempt);
