@@ -306,7 +306,7 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 	private static readonly ChatMessage assistantPrefix = ChatMessage.CreateAssistantMessage("{\"translations\":[");
 	private readonly Dictionary<string, string> glossary = [];
 	private readonly ConcurrentDictionary<string, byte> qwenMtRejectedInputs = new(StringComparer.Ordinal);
-	private IReadOnlyList<string> common = [];
+	private IReadOnlyList<string> keepAsIsTerms = [];
 	private readonly bool isOpenAi;
 	private readonly Uri? Endpoint;
 	private readonly bool isQwenMt;
@@ -941,9 +941,9 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 				.ConfigureAwait(false);
 			// Each chunk holds at most QwenMtMaxBatchSize items, and the halving split continues
 			// until a rejected chunk holds one item.
-			var batch = TryParseQwenMtBatchResponse(text, srcs.Length);
-			if (batch is not null)
-				return batch;
+			var translated = TryParseQwenMtBatchResponse(text, srcs.Length);
+			if (translated is not null)
+				return translated;
 			if (srcs.Length == 1)
 				return [text.Trim()];
 
@@ -1029,8 +1029,7 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 	private async ValueTask<string[]> TranslateBatchWithRetryAsync(TextInfo[] srcTexts)
 	{
 		Exception? lastError = null;
-		const int maxAttempts = MaxBatchAttempts;
-		for (var attempt = 1; attempt <= maxAttempts; attempt++)
+		for (var attempt = 1; attempt <= MaxBatchAttempts; attempt++)
 		{
 			try
 			{
@@ -1063,12 +1062,12 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 				return translated;
 			}
 			catch (Exception error) when (error is JsonException or InvalidDataException &&
-				attempt < maxAttempts)
+				attempt < MaxBatchAttempts)
 			{
 				lastError = error;
 				logger.LogInformation(error, "LLM response invalid, retrying...");
 			}
-			catch (Exception error) when (IsTransientProviderFailure(error) && attempt < maxAttempts)
+			catch (Exception error) when (IsTransientProviderFailure(error) && attempt < MaxBatchAttempts)
 			{
 				lastError = error;
 				var delay = GetBatchRetryDelay(error, attempt);
@@ -1122,7 +1121,7 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 		var batchGlossary = glossary
 			.Where(kv => srcTexts.Any(s => s.SourceText.Contains(kv.Key)))
 			.ToArray();
-		var batchKeepTerms = common
+		var batchKeepTerms = keepAsIsTerms
 			.Where(c => srcTexts.Any(s => s.SourceText.Contains(c)))
 			.ToArray();
 
@@ -2342,7 +2341,7 @@ public class LLMTranslator : ITranslateModule, IOnlineTranslationGovernanceSourc
 		// An entry whose key and value are equal is a keep-as-is term. Each call replaces the
 		// keep-as-is list, while translated entries are only added and never override a term
 		// loaded earlier.
-		common = glossary.Where(kv => kv.Key == kv.Value).Select(kv => kv.Key.ReplaceLineEndings("")).ToArray();
+		keepAsIsTerms = glossary.Where(kv => kv.Key == kv.Value).Select(kv => kv.Key.ReplaceLineEndings("")).ToArray();
 		foreach (var (source, target) in glossary.Where(kv => kv.Key != kv.Value))
 		{
 			this.glossary.TryAdd(source.ReplaceLineEndings(""), target.ReplaceLineEndings(""));
