@@ -205,7 +205,7 @@ public static class VerticalFrameDisplacementEstimator
         double regionAgreement = (double)bestPositiveAlignedRegions / bestValidRegions;
         bool hasDistributedSelectionSupport = !requireDistributedSupport
             || (bestPositiveAlignedRegions >= MinimumMaskedSupportingRegions
-                && CountBits(bestPositiveStrips) >= 2
+                && CountBits(bestPositiveStrips) >= MinimumMaskedSupportingStrips
                 && CountBits(bestPositiveBands) >= MinimumMaskedSupportingBands);
         VerticalFrameDisplacementKind classification;
         if (bestDisplacement == 0 && bestScore >= MinimumExactScore)
