@@ -330,16 +330,16 @@ public static class VerticalFrameDisplacementEstimator
         for (int strip = 0; strip < StripCount; strip++)
         {
             int projectionOffset = strip * height;
-            for (int y = 0; y < BandCount; y++)
+            for (int band = 0; band < BandCount; band++)
             {
-                int maskIndex = y * StripCount + strip;
+                int maskIndex = band * StripCount + strip;
                 if (!regionMask.IsEmpty && !regionMask[maskIndex])
                 {
                     continue;
                 }
 
-                int start = System.Math.Max(y * height / BandCount, searchRadius + 2);
-                int end = System.Math.Min((y + 1) * height / BandCount, height - searchRadius - 2);
+                int start = System.Math.Max(band * height / BandCount, searchRadius + 2);
+                int end = System.Math.Min((band + 1) * height / BandCount, height - searchRadius - 2);
                 int count = end - start;
                 if (count < SamplesPerStrip)
                 {
@@ -377,7 +377,7 @@ public static class VerticalFrameDisplacementEstimator
                 {
                     alignedRegions++;
                     supportingStrips |= 1 << strip;
-                    supportingBands |= 1 << y;
+                    supportingBands |= 1 << band;
                 }
             }
         }
@@ -408,18 +408,18 @@ public static class VerticalFrameDisplacementEstimator
     private static bool HasDistributedSelection(System.ReadOnlySpan<bool> regionMask)
     {
         int count = 0, strips = 0, bands = 0;
-        for (int y = 0; y < BandCount; y++)
+        for (int band = 0; band < BandCount; band++)
         {
             for (int strip = 0; strip < StripCount; strip++)
             {
-                if (!regionMask[y * StripCount + strip])
+                if (!regionMask[band * StripCount + strip])
                 {
                     continue;
                 }
 
                 count++;
                 strips |= 1 << strip;
-                bands |= 1 << y;
+                bands |= 1 << band;
             }
         }
 
