@@ -114,12 +114,11 @@ public static class ModelStoragePathPolicy
 
     private static string GetDefaultRoot(string applicationBaseDirectory)
     {
-        var applicationRoot = applicationBaseDirectory;
         // Uses C:\ when SystemDrive is unset or empty; otherwise a backslash is appended, so "D:"
         // becomes "D:\".
         var systemDrive = Environment.GetEnvironmentVariable("SystemDrive");
         return ResolveDefaultRoot(
-            applicationRoot,
+            applicationBaseDirectory,
             systemDrive is { Length: > 0 } ? systemDrive + @"\" : @"C:\",
             DirectoryHasContent);
     }
