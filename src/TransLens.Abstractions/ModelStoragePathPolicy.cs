@@ -143,13 +143,13 @@ public static class ModelStoragePathPolicy
             return installDriveRoot;
         }
 
-        var cDriveRoot = Path.Combine(systemDriveRoot, DefaultDirectoryName);
+        var systemDriveModelRoot = Path.Combine(systemDriveRoot, DefaultDirectoryName);
         // The system-drive folder is checked only when it differs from the install-drive one; with
         // an empty D:\WanYiJingData and a populated C:\WanYiJingData, the C: folder is returned.
-        if (!string.Equals(Path.GetFullPath(installDriveRoot), Path.GetFullPath(cDriveRoot), StringComparison.OrdinalIgnoreCase) &&
-            directoryHasContent(cDriveRoot))
+        if (!string.Equals(Path.GetFullPath(installDriveRoot), Path.GetFullPath(systemDriveModelRoot), StringComparison.OrdinalIgnoreCase) &&
+            directoryHasContent(systemDriveModelRoot))
         {
-            return cDriveRoot;
+            return systemDriveModelRoot;
         }
 
         // When neither folder has content, the install-drive path is returned even if it does not
