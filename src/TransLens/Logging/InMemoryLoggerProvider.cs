@@ -12,9 +12,9 @@ public sealed class InMemoryLoggerProvider : ILoggerProvider
 {
     private readonly ILogStore loggerStore;
 
-    public InMemoryLoggerProvider(ILogStore loggerService)
+    public InMemoryLoggerProvider(ILogStore logStore)
     {
-        loggerStore = loggerService;
+        loggerStore = logStore;
     }
 
     public ILogger CreateLogger(string categoryName)
