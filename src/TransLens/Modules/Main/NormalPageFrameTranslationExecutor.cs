@@ -146,15 +146,15 @@ internal sealed class NormalPageFrameTranslationExecutor
                     continue;
                 }
 
-                var cachedSource = cache.Get(cachedKey);
+                var cachedTranslation = cache.Get(cachedKey);
                 var cachedGuarded = TranslationOutputGuard.Guard(
                     group.Units[index],
-                    cachedSource,
+                    cachedTranslation,
                     TranslationScenario.NormalPage,
                     sourceLanguage,
                     targetLanguage);
                 LogApply(planContext, GroupRequestGroupHash(group), regionHash: "-", itemIndex: index,
-                         group.Units[index], cachedSource,
+                         group.Units[index], cachedTranslation,
                          cachedGuarded.CanCache ? cachedGuarded.Text! : string.Empty,
                          NormalPageTranslationOrigin.CacheExact, cachedGuarded);
                 // A cached entry that now fails the guard is treated as a miss and translated
@@ -400,14 +400,14 @@ internal sealed class NormalPageFrameTranslationExecutor
 
     private void LogApply(
         FramePlanContext planContext, string? requestGroupHash, string regionHash, int itemIndex,
-        string sourceText, string? sourceValue, string appliedValue,
+        string sourceText, string? storedTranslation, string appliedValue,
         NormalPageTranslationOrigin origin, TranslationGuardResult guarded)
     {
         diagnostics?.LogCacheApply(
             planContext.SourceSequence, planContext.Revision, planContext.RecognitionEpoch, translationGeneration: -1,
             requestGroupHash, regionHash, itemIndex,
             NormalPageFrameDiagnostics.ComputeSourceHash(sourceText),
-            NormalPageFrameDiagnostics.ComputeTranslationHash(sourceValue),
+            NormalPageFrameDiagnostics.ComputeTranslationHash(storedTranslation),
             NormalPageFrameDiagnostics.ComputeTranslationHash(appliedValue),
             NormalPageFrameDiagnostics.ComputeSourceHash(sourceText),
             origin,
@@ -478,16 +478,16 @@ internal sealed class NormalPageFrameTranslationExecutor
             {
                 if (cache.Contains(scalar.CacheKey))
                 {
-                    var cachedSource = cache.Get(scalar.CacheKey);
+                    var cachedTranslation = cache.Get(scalar.CacheKey);
                     var cachedGuarded = TranslationOutputGuard.Guard(
                     scalar.SourceText,
-                    cachedSource,
+                    cachedTranslation,
                     TranslationScenario.NormalPage,
                     sourceLanguage,
                     targetLanguage);
                     LogApply(planContext, ScalarRequestGroupHash(scalar),
                              NormalPageFrameDiagnostics.ComputeRegionIdentityHash(scalar.DisplaySlot.Identity),
-                             index, scalar.SourceText, cachedSource,
+                             index, scalar.SourceText, cachedTranslation,
                              cachedGuarded.CanCache ? cachedGuarded.Text! : string.Empty,
                              NormalPageTranslationOrigin.CacheExact, cachedGuarded);
                     if (cachedGuarded.CanCache)
