@@ -402,7 +402,7 @@ internal sealed class NormalPageRecognizedFrame
         var cursor = 0;
         var displayIdentities = new List<NormalPageDisplayRegionIdentity>(binding.DisplayParents.Count);
         var displayRegions = new List<NormalPageDisplayRegion>(binding.DisplayParents.Count);
-        var boundOriginals = new HashSet<NormalPageDisplayRegionIdentity>();
+        var boundIdentities = new HashSet<NormalPageDisplayRegionIdentity>();
         foreach (var displayParent in binding.DisplayParents)
         {
             NormalPageDisplayRegion displayRegion;
@@ -412,7 +412,7 @@ internal sealed class NormalPageRecognizedFrame
                 displayParent.TranslatedText is not null ||
                 !regionByOriginal.TryGetValue(displayParent, out displayRegion!) ||
                 displayRegion.Identity.IsAmbiguous ||
-                !boundOriginals.Add(displayRegion.Identity))
+                !boundIdentities.Add(displayRegion.Identity))
             {
                 seed = null!;
                 return false;
