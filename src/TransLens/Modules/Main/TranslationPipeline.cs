@@ -698,7 +698,7 @@ internal sealed class TranslationPipeline : IDisposable
     {
         try
         {
-            var outcome = await OnlineTranslationInvoker.TranslateAsync(translator, [.. pending.Cast<TextInfo>()]).ConfigureAwait(false);
+            var outcome = await OnlineTranslationInvoker.TranslateAsync(translator, [.. pending]).ConfigureAwait(false);
             await HandleOnlineOutcomeAsync(outcome.TerminalResult, pending).ConfigureAwait(false);
             return outcome.Translations;
         }
