@@ -41,7 +41,7 @@ public static class SentencePresplitter
     }
 
     internal static bool TrySplit(string sentence, EngineUnitCapability capability,
-        IReadOnlyList<(int Start, int Length)> protectedRegions, out IReadOnlyList<string> chunks)
+        IReadOnlyList<(int Start, int End)> protectedRegions, out IReadOnlyList<string> chunks)
     {
         ArgumentNullException.ThrowIfNull(capability);
         ArgumentNullException.ThrowIfNull(protectedRegions);
@@ -101,7 +101,7 @@ public static class SentencePresplitter
     ];
 
     private static int FindCut(string text, int tokenBudget, int[] prefixEstimate,
-        IReadOnlyList<(int Start, int Length)> regions, ITranslationTokenCounter counter)
+        IReadOnlyList<(int Start, int End)> regions, ITranslationTokenCounter counter)
     {
         for (var tier = 0; tier < Tiers.Length; tier++)
         {
@@ -126,7 +126,7 @@ public static class SentencePresplitter
     }
 
     private static int FindVerifiedCandidate(string text, int tokenBudget, int[] prefixEstimate,
-        IReadOnlyList<(int Start, int Length)> regions, ITranslationTokenCounter counter,
+        IReadOnlyList<(int Start, int End)> regions, ITranslationTokenCounter counter,
         Func<int, bool> isValidCut)
     {
         var verifyCount = 0;
@@ -169,7 +169,7 @@ public static class SentencePresplitter
     /// verify（verify 次数按 MaxVerifyRetries 封顶），首个 safe prefix 即为结果。
     /// </summary>
     private static int FindGraphemeCut(string text, int tokenBudget, int[] prefixEstimate,
-        IReadOnlyList<(int Start, int Length)> regions, ITranslationTokenCounter counter)
+        IReadOnlyList<(int Start, int End)> regions, ITranslationTokenCounter counter)
     {
         var candidates = new List<int>();
         var iterator = StringInfo.GetTextElementEnumerator(text);

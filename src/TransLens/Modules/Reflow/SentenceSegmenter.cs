@@ -56,7 +56,7 @@ public static class SentenceSegmenter
     /// </summary>
     internal static IReadOnlyList<SentenceSpan> Segment(
         string text,
-        IReadOnlyList<(int Start, int Length)> protectedRegions)
+        IReadOnlyList<(int Start, int End)> protectedRegions)
     {
         // Both null and empty give zero spans, so the rule that the spans cover the whole text
         // holds trivially.
@@ -133,7 +133,7 @@ public static class SentenceSegmenter
     private static bool IsBoundary(
         string text,
         int index,
-        IReadOnlyList<(int Start, int Length)> protectedRegions)
+        IReadOnlyList<(int Start, int End)> protectedRegions)
     {
         char terminator = text[index];
         // CJK 句号 / 感叹 / 问号:紧跟就是终止,不要求后随空白。
@@ -204,15 +204,15 @@ public static class SentenceSegmenter
     }
 
     /// <summary>位置 <paramref name="index"/> 是否落在任一 protected region 内。</summary>
-    private static bool IsProtectedCharacter(IReadOnlyList<(int Start, int Length)> regions, int index)
+    private static bool IsProtectedCharacter(IReadOnlyList<(int Start, int End)> regions, int index)
     {
         // protected region 通常很少,二分查找只为了处理大型文本的常数项;逻辑上与线性扫描等价。
         int lo = 0;
         int hi = regions.Count - 1;
         while (lo <= hi)
         {
-            // Each region is read as (Start, Length), but the tuple's second item is used as an
-            // exclusive end index, so the search compares index against that value directly.
+            // Each region is read as (Start, End), the end exclusive, so the search compares
+            // index against that value directly.
             int mid = (lo + hi) / 2;
             (int start, int end) = regions[mid];
             if (index < start)
