@@ -204,9 +204,9 @@ public sealed class SentencePieceTokenCounter : ITranslationTokenCounter
         {
             return 0;
         }
-        var pieces = Tokenize(NormalizeFull(text, alignment: null));
+        var cumulativeTokens = Tokenize(NormalizeFull(text, alignment: null));
         // Tokenize returns cumulative counts per position, so the last entry is the total.
-        return pieces.Length == 0 ? 0 : pieces[^1];
+        return cumulativeTokens.Length == 0 ? 0 : cumulativeTokens[^1];
     }
 
     public int[] AnalyzePrefixCounts(string text)
@@ -227,12 +227,12 @@ public sealed class SentencePieceTokenCounter : ITranslationTokenCounter
         }
 
         var cumulativeTokens = Tokenize(normalized);
-        for (var graphemeIndex = 1; graphemeIndex <= text.Length; graphemeIndex++)
+        for (var prefixLength = 1; prefixLength <= text.Length; prefixLength++)
         {
-            var normalizedPrefixIndex = alignment[graphemeIndex];
+            var normalizedPrefixIndex = alignment[prefixLength];
             // A prefix that ends where the normalized text can't be aligned, such as on pending
             // whitespace, gets -1. Callers must treat -1 as "unknown" and skip it.
-            result[graphemeIndex] = normalizedPrefixIndex >= 0 &&
+            result[prefixLength] = normalizedPrefixIndex >= 0 &&
                 normalizedPrefixIndex < cumulativeTokens.Length
                 ? cumulativeTokens[normalizedPrefixIndex] : -1;
         }
@@ -394,16 +394,16 @@ public sealed class SentencePieceTokenCounter : ITranslationTokenCounter
             // 把中间规范化长度改写成 spaced 长度；停在尚未写出的 pending ▁ 上的
             // 边界没有可信位置，记为 -1。
             alignment[0] = 0;
-            for (var graphemeIndex = 1; graphemeIndex <= text.Length; graphemeIndex++)
+            for (var prefixLength = 1; prefixLength <= text.Length; prefixLength++)
             {
-                var normPrefixAmount = normPrefixCharIndex[graphemeIndex];
+                var normPrefixAmount = normPrefixCharIndex[prefixLength];
                 if (normPrefixAmount < 0 || !collapseToChar.TryGetValue(normPrefixAmount, out var collapsedCharIndex))
                 {
-                    alignment[graphemeIndex] = -1;
+                    alignment[prefixLength] = -1;
                     continue;
                 }
 
-                alignment[graphemeIndex] = normalizedResult.Length == 0 ? 0 : normInternalToSpaced[collapsedCharIndex];
+                alignment[prefixLength] = normalizedResult.Length == 0 ? 0 : normInternalToSpaced[collapsedCharIndex];
             }
             alignment[text.Length] = normalizedResult.Length;
         }
