@@ -301,7 +301,7 @@ internal static class SentenceReflowGroupPlanner
         }
 
         // All rows start from the smallest source font so the group renders at one size.
-        double strictFallbackFontSize =
+        double startFontSize =
             displayParents.Min(parent => parent.FontSize) * userFontScale;
         double[] widths = displayParents
             .Select(parent => parent.Width - DisplayHorizontalChrome)
@@ -312,11 +312,11 @@ internal static class SentenceReflowGroupPlanner
         }
 
         ReflowPlan plan = LineReflowComposer.Compose(
-            translated, widths, strictFallbackFontSize, measurer, StrictDisplayOptions);
+            translated, widths, startFontSize, measurer, StrictDisplayOptions);
         if (plan.Outcome == ReflowOutcome.FallbackWholeBox)
         {
             plan = LineReflowComposer.Compose(
-                translated, widths, strictFallbackFontSize, measurer, RelaxedDisplayOptions);
+                translated, widths, startFontSize, measurer, RelaxedDisplayOptions);
         }
         // Each composed line must map to exactly one display parent, so a different line count is
         // rejected.
@@ -331,15 +331,15 @@ internal static class SentenceReflowGroupPlanner
         {
             TextRect parent = displayParents[i];
             ReflowLine line = plan.Lines[i];
-            double composerContentWidth = parent.Width;
-            double composedFontSize = strictFallbackFontSize * plan.FontScale;
+            double parentWidth = parent.Width;
+            double composedFontSize = startFontSize * plan.FontScale;
             // Each line is measured again at the final size as an independent check that it fits
             // its box minus the padding; mask lines count as zero width.
             double measuredWidth = line.IsMask ? 0 : measurer.MeasureWidth(line.Text, composedFontSize);
             // Any single line that overflows discards every rect so no group is shown half-fitted.
-            if (!double.IsFinite(composerContentWidth) || composerContentWidth <= 0
+            if (!double.IsFinite(parentWidth) || parentWidth <= 0
                 || !double.IsFinite(measuredWidth) || measuredWidth < 0
-                || measuredWidth > composerContentWidth - DisplayHorizontalChrome + 0.000000001)
+                || measuredWidth > parentWidth - DisplayHorizontalChrome + 0.000000001)
             {
                 displayRects = [];
                 return false;
@@ -350,7 +350,7 @@ internal static class SentenceReflowGroupPlanner
                 parent.SourceText,
                 parent.X,
                 parent.Y,
-                composerContentWidth,
+                parentWidth,
                 parent.Height,
                 composedFontSize,
                 multiLine: false,
@@ -358,7 +358,7 @@ internal static class SentenceReflowGroupPlanner
                 parent.Background)
             {
                 Angle = parent.Angle,
-                MaxWidth = composerContentWidth,
+                MaxWidth = parentWidth,
                 Context = parent.Context,
                 TranslatedText = line.IsMask ? string.Empty : line.Text
             };
