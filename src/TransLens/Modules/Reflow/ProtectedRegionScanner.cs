@@ -651,8 +651,8 @@ public static class ProtectedRegionScanner
         if (isNonHostTarget)
             return false;
 
-        var portSeparator = resource.IndexOfAny(['/', '\\']);
-        var authority = portSeparator >= 0 ? resource[..portSeparator] : resource;
+        var pathSeparator = resource.IndexOfAny(['/', '\\']);
+        var authority = pathSeparator >= 0 ? resource[..pathSeparator] : resource;
         return hasBareDomainSeparator || authority.IndexOf(':') >= 0 ||
                authority.IndexOf('[') >= 0;
     }
@@ -700,10 +700,10 @@ public static class ProtectedRegionScanner
             if (resource[i] is '。' or '．' or '｡')
             {
                 var host = resource[hostStart..i];
-                var labelCount = 0;
+                var dotCount = 0;
                 foreach (var ch in host)
-                    labelCount += ch == '.' ? 1 : 0;
-                if (labelCount >= (wwwPrefixed ? 2 : 1))
+                    dotCount += ch == '.' ? 1 : 0;
+                if (dotCount >= (wwwPrefixed ? 2 : 1))
                     return true;
             }
         }
@@ -841,13 +841,13 @@ public static class ProtectedRegionScanner
         UnicodeCategory.EnclosingMark;
 
     /// <summary>
-    /// With allowCjk false, only ASCII letters, digits and '-' are allowed. With it true, non-ASCII
+    /// With allowInternational false, only ASCII letters, digits and '-' are allowed. With it true, non-ASCII
     /// letters, digits and marks are allowed, plus a fixed set of joiners and hyphen-like
     /// characters.
     /// </summary>
-    private static bool IsDomainLabelChar(char c, bool allowCjk) =>
+    private static bool IsDomainLabelChar(char c, bool allowInternational) =>
         char.IsAsciiLetterOrDigit(c) || c == '-' ||
-        (allowCjk && (c is '\u00AD' or '\u200C' or '\u200D' or '\u00B7' or '\u0375' or
+        (allowInternational && (c is '\u00AD' or '\u200C' or '\u200D' or '\u00B7' or '\u0375' or
                       '\u05F3' or '\u05F4' or '\u30FB' or '\uFE63' or '\uFF0D' ||
                       c > 127 && (char.IsLetterOrDigit(c) || IsCombiningMark(c))));
 
@@ -1137,7 +1137,7 @@ public static class ProtectedRegionScanner
         else
         {
             int lEnd = i;
-            bool hasLeadingDot = false;
+            bool previousWasDot = false;
             bool hasNonAscii = false;
             while (lEnd < text.Length && IsEmailLocalChar(text[lEnd]))
             {
@@ -1149,17 +1149,17 @@ public static class ProtectedRegionScanner
                 }
                 if (text[lEnd] == '.')
                 {
-                    if (lEnd == i || hasLeadingDot) return MatchState.None;
-                    hasLeadingDot = true;
+                    if (lEnd == i || previousWasDot) return MatchState.None;
+                    previousWasDot = true;
                 }
                 else
                 {
-                    hasLeadingDot = false;
+                    previousWasDot = false;
                     hasNonAscii |= text[lEnd] > 127;
                 }
                 lEnd++;
             }
-            if (lEnd == i || hasLeadingDot || lEnd >= text.Length || text[lEnd] != '@')
+            if (lEnd == i || previousWasDot || lEnd >= text.Length || text[lEnd] != '@')
                 return MatchState.None;
             if (hasNonAscii)
                 return MatchState.Unsafe;
@@ -1502,8 +1502,8 @@ public static class ProtectedRegionScanner
             return MatchState.Unsafe;
 
         int a = tailStart;
-        bool seedAscii = false;
-        bool seedNonAscii = false;
+        bool seenAscii = false;
+        bool seenNonAscii = false;
 
         bool isBareTail = text[tailStart] is not ('/' or '?' or '#');
         bool afterQueryOrFragment = text[tailStart] is '?' or '#';
@@ -1520,8 +1520,8 @@ public static class ProtectedRegionScanner
 
             if (isResourceDelimiter)
             {
-                seedAscii = false;
-                seedNonAscii = false;
+                seenAscii = false;
+                seenNonAscii = false;
                 a++;
                 continue;
             }
@@ -1550,15 +1550,15 @@ public static class ProtectedRegionScanner
                 }
                 if (char.IsLetterOrDigit(ch) || IsCombiningMark(ch))
                 {
-                    seedNonAscii = true;
-                    if (seedAscii)
+                    seenNonAscii = true;
+                    if (seenAscii)
                         return MatchState.Unsafe;
                 }
             }
             else if (char.IsAsciiLetterOrDigit(ch))
             {
-                seedAscii = true;
-                if (seedNonAscii)
+                seenAscii = true;
+                if (seenNonAscii)
                     return MatchState.Unsafe;
             }
             a++;
@@ -1655,7 +1655,7 @@ public static class ProtectedRegionScanner
         end = a;
 
         int b = SkipHorizontalWhitespace(text, a);
-        int afterHost = b;
+        int afterCallee = b;
         if (b > a && b < text.Length && text[b] == '(' &&
             TryMatchNaturalLanguageParenthetical(text, i, a, b, out int parenEnd))
         {
@@ -1690,7 +1690,7 @@ public static class ProtectedRegionScanner
                     depth--;
                     if (depth == 0)
                     {
-                        afterHost = SkipHorizontalWhitespace(text, j + 1);
+                        afterCallee = SkipHorizontalWhitespace(text, j + 1);
                         break;
                     }
                     continue;
@@ -1704,15 +1704,15 @@ public static class ProtectedRegionScanner
                 }
             }
 
-            // A '<' that is never balanced leaves afterHost unchanged and is rejected.
-            if (afterHost == b)
+            // A '<' that is never balanced leaves afterCallee unchanged and is rejected.
+            if (afterCallee == b)
                 return MatchState.Unsafe;
         }
 
-        while (afterHost + 1 < text.Length && text[afterHost] == '.' &&
-               (char.IsAsciiLetter(text[afterHost + 1]) || text[afterHost + 1] == '_'))
+        while (afterCallee + 1 < text.Length && text[afterCallee] == '.' &&
+               (char.IsAsciiLetter(text[afterCallee + 1]) || text[afterCallee + 1] == '_'))
         {
-            int n = afterHost + 1;
+            int n = afterCallee + 1;
             while (n < text.Length && (char.IsAsciiLetterOrDigit(text[n]) || text[n] == '_'))
                 n++;
 
@@ -1752,13 +1752,13 @@ public static class ProtectedRegionScanner
                     return MatchState.Unsafe;
                 n = close;
             }
-            afterHost = n;
+            afterCallee = n;
         }
 
-        if (afterHost < text.Length && text[afterHost] == '(')
+        if (afterCallee < text.Length && text[afterCallee] == '(')
         {
             var state = ScanCallBody(
-                text, i, afterHost, out var callEnd);
+                text, i, afterCallee, out var callEnd);
 
             if (state == MatchState.Protected && HasCallChainContinuation(
                 text, callEnd))
@@ -2169,12 +2169,12 @@ public static class ProtectedRegionScanner
         {
             int j = i + 1;
             while (j < text.Length && char.IsWhiteSpace(text[j])) j++;
-            int ds = j;
+            int wordStart = j;
 
             while (j < text.Length && (char.IsLetterOrDigit(text[j]) || text[j] is '+' or '-' or '*' or '_'))
                 j++;
 
-            return j > ds && j < text.Length && char.IsWhiteSpace(text[j]);
+            return j > wordStart && j < text.Length && char.IsWhiteSpace(text[j]);
         }
 
         if (i + 1 < text.Length && text[i] == '#' && text[i + 1] == '\'')
@@ -2343,9 +2343,9 @@ public static class ProtectedRegionScanner
 
         if (char.IsLetterOrDigit(n) || n == '_')
         {
-            int de = j;
-            while (de < text.Length && (char.IsLetterOrDigit(text[de]) || text[de] == '_')) de++;
-            return !IsAllowedCallFollowingWord(text[j..de]);
+            int wordEnd = j;
+            while (wordEnd < text.Length && (char.IsLetterOrDigit(text[wordEnd]) || text[wordEnd] == '_')) wordEnd++;
+            return !IsAllowedCallFollowingWord(text[j..wordEnd]);
         }
 
         return true;
@@ -2581,7 +2581,7 @@ public static class ProtectedRegionScanner
     }
 
     /// <summary>
-    /// allowCjk true parses international labels right away. Otherwise the ASCII parse comes first,
+    /// allowInternational true parses international labels right away. Otherwise the ASCII parse comes first,
     /// and a continuation check decides whether to reparse. An optional ":digits" and a /?# tail
     /// may follow. An Unsafe tail sets unsafeContinuation so the caller can reject the scan.
     /// </summary>
@@ -2590,13 +2590,13 @@ public static class ProtectedRegionScanner
         int i,
         out int end,
         out bool unsafeContinuation,
-        bool allowCjk = false)
+        bool allowInternational = false)
     {
         end = i;
         unsafeContinuation = false;
-        int j = DomainLabels(text, i, out bool valid, allowCjk);
+        int j = DomainLabels(text, i, out bool valid, allowInternational);
 
-        if (valid && !allowCjk)
+        if (valid && !allowInternational)
         {
             switch (AnalyzeDomainContinuation(text, j))
             {
@@ -2608,7 +2608,7 @@ public static class ProtectedRegionScanner
                     return false;
             }
         }
-        if (!valid && !allowCjk)
+        if (!valid && !allowInternational)
             j = DomainLabels(text, i, out valid, true);
         if (!valid)
             return false;
@@ -2664,7 +2664,7 @@ public static class ProtectedRegionScanner
         if (!IsDomainLabelChar(text[from], true))
             return DomainContinuationState.None;
 
-        bool hasCjk = text[from] is '\u00AD' or '\uFE63' or '\uFF0D';
+        bool startsWithSoftOrWideHyphen = text[from] is '\u00AD' or '\uFE63' or '\uFF0D';
         int j = from;
         while (j < text.Length && IsDomainLabelChar(text[j], true)) j++;
 
@@ -2676,7 +2676,7 @@ public static class ProtectedRegionScanner
                 return DomainContinuationState.ParseInternational;
         }
 
-        return hasCjk ? DomainContinuationState.ParseInternational : DomainContinuationState.Unsafe;
+        return startsWithSoftOrWideHyphen ? DomainContinuationState.ParseInternational : DomainContinuationState.Unsafe;
     }
 
     /// <summary>
@@ -2689,7 +2689,7 @@ public static class ProtectedRegionScanner
         string text,
         int start,
         out bool valid,
-        bool allowCjk = false)
+        bool allowInternational = false)
     {
         valid = false;
         int j = start;
@@ -2701,7 +2701,7 @@ public static class ProtectedRegionScanner
         for (; j < text.Length; j++)
         {
             int labelStart = j;
-            while (j < text.Length && IsDomainLabelChar(text[j], allowCjk)) j++;
+            while (j < text.Length && IsDomainLabelChar(text[j], allowInternational)) j++;
             if (j == labelStart || text[labelStart] == '-' || text[j - 1] == '-')
                 return start;
 
@@ -2728,7 +2728,7 @@ public static class ProtectedRegionScanner
             // In ASCII mode the parse stops before a separator followed by a non-ASCII label
             // character, so AnalyzeDomainContinuation can judge it.
             if (j >= text.Length || !IsDomainSeparator(text[j]) ||
-                !allowCjk && j + 1 < text.Length &&
+                !allowInternational && j + 1 < text.Length &&
                 !IsDomainLabelChar(text[j + 1], false) && IsDomainLabelChar(text[j + 1], true))
             {
                 break;
