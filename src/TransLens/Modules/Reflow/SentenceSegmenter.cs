@@ -4,7 +4,7 @@ using System.Linq;
 namespace TransLens.Modules.Reflow;
 
 /// <summary>
-/// 句子分段器(Reflow & Overflow spec §5.3 的 R0 实现)。
+/// 句子分段器。
 /// <para/>
 /// 纯确定性的切分函数:同一输入永远给出同一切分,无 word break、无状态。切分在原文 UTF-16 字符
 /// 坐标上进行,<see cref="SentenceSpan"/> 的非重叠并集精确等于 <c>text</c> 全串
@@ -12,14 +12,14 @@ namespace TransLens.Modules.Reflow;
 /// <para/>
 /// 参考 Unicode sentence break 的简化子集:终止符集合 {!、.、?、…、。、！、？};
 /// 闭合引号/括号贴在句末;CJK 句号不需要后随空白;拉丁句点接已知缩写或单个大写字母时不切分。
-/// 用已有的 <c>ProtectedRegionScanner</c>(locked decision 6.D)保护行内代码/URL/文件路径,
+/// 用已有的 <c>ProtectedRegionScanner</c> 保护行内代码/URL/文件路径,
 /// 使其内部的句点不参与切分。
 /// </summary>
 public static class SentenceSegmenter
 {
     /// <summary>一个句子在原文中的 UTF-16 字符区间。</summary>
     /// <param name="Start">起始索引(含)。</param>
-    /// <param name="Length">长度;长度为 0 不会被产出(不变量 4:非空区间)。</param>
+    /// <param name="Length">长度;长度为 0 不会被产出(非空区间)。</param>
     public readonly record struct SentenceSpan(int Start, int Length)
     {
         /// <summary>这个区间在原文中的子串。</summary>

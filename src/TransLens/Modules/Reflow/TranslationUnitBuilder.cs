@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace TransLens.Modules.Reflow;
 
 /// <summary>
-/// 引擎单位能力(Reflow & Overflow spec §5.1):不可变记录,描述一个翻译引擎在 reflow / overflow 路径
+/// 引擎单位能力:不可变记录,描述一个翻译引擎在 reflow / overflow 路径
 /// 下处理单元时的三圈约束(<see cref="HardTokenLimit"/> / <see cref="SafeTokenTarget"/>)与合句上限,
 /// 以及这台引擎在性能剖析日志中的裁判计数器身份(<see cref="TokenCounter"/>)。能力只有一个派发点:
 /// 由引擎自己拥有,构造时声明,派发时查询,绝不靠引擎名 <c>switch</c>;引擎自身终端闸门

@@ -107,7 +107,7 @@ internal sealed class WpfReflowTextMeasurer : IReflowTextMeasurer
 
     /// <summary>
     /// 把目标语言名映射到 CultureInfo:能识别的交给 CultureInfo,其余退回当前 UI 文化;只影响方向与换行机会,
-    /// 不改变渲染产物(spec §1.1 排除项)。
+    /// 不改变渲染产物。
     /// </summary>
     private static CultureInfo ResolveCulture(string targetLanguage)
     {
