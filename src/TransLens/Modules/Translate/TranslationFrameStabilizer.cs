@@ -23,8 +23,7 @@ internal static partial class TranslationFrameStabilizer
             return CarryForward(currentTexts, translatedTexts, observer);
         }
 
-        var unchangedTexts = currentTexts.ToArray();
-        return unchangedTexts;
+        return currentTexts.ToArray();
     }
 
     public static IReadOnlyList<TextRect> CarryForward(
