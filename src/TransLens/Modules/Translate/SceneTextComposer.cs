@@ -199,10 +199,10 @@ internal sealed class SceneTextComposer
         // Compares against the lowest bottom edge of the whole cluster, not the last added line,
         // so a taller earlier line still governs the gap.
         var clusterBottom = cluster.Max(t => t.Y + t.Height);
-        var averageHeight = Math.Max(cluster.Max(t => t.Height), text.Height);
+        var tallestHeight = Math.Max(cluster.Max(t => t.Height), text.Height);
         // Allowed vertical gap is 55% of the tallest line, kept between 12 and 44 px; e.g. height
         // 30 gives 16.5, height 100 caps at 44.
-        var maxLineGap = Math.Max(12, Math.Min(44, averageHeight * 0.55));
+        var maxLineGap = Math.Max(12, Math.Min(44, tallestHeight * 0.55));
         var verticalClose = text.Y <= clusterBottom + maxLineGap;
         if (!verticalClose)
         {
