@@ -174,9 +174,9 @@ internal sealed class TemporalTextTracker {
 
         // This compares only lengths, not characters: lengths 9 and 10 give 0.9 and pass; 4 and 5
         // give 0.8 and fail.
-        var common = Math.Min(left.Length, right.Length);
+        var shortest = Math.Min(left.Length, right.Length);
         var longest = Math.Max(left.Length, right.Length);
-        return common >= 3 && (double)common / longest >= 0.82d;
+        return shortest >= 3 && (double)shortest / longest >= 0.82d;
     }
 
     private static bool NumberTokensDiffer(string left, string right) {
