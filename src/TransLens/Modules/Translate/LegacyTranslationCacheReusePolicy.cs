@@ -48,13 +48,13 @@ internal static class LegacyTranslationCacheReusePolicy
     {
         guarded = TranslationOutputGuard.Guard(source, cached, scenario, sourceLanguage, targetLanguage);
         // An empty target also counts as Chinese here, as do "zh", "zh-*" and "zh_*".
-        var preserveCjkSpacing = string.IsNullOrWhiteSpace(targetLanguage)
+        var chineseTarget = string.IsNullOrWhiteSpace(targetLanguage)
             || targetLanguage.Equals("zh", System.StringComparison.OrdinalIgnoreCase)
             || targetLanguage.StartsWith("zh-", System.StringComparison.OrdinalIgnoreCase)
             || targetLanguage.StartsWith("zh_", System.StringComparison.OrdinalIgnoreCase);
         // Compares against the normalized cached text, so differences only in spacing or line
         // breaks never force a rewrite.
-        var storedForm = TranslationTextNormalizer.NormalizeTarget(cached, preserveCjkSpacing);
+        var storedForm = TranslationTextNormalizer.NormalizeTarget(cached, chineseTarget);
         requiresRewrite = guarded.CanCache && !string.Equals(guarded.Text, storedForm, System.StringComparison.Ordinal);
         // A rejected entry is never reused and never triggers a rewrite.
         return guarded.CanCache;
