@@ -290,12 +290,12 @@ internal static partial class TranslationOutputGuard
             return false;
         }
 
-        var sourceWrongCount = CountScripts(source, sourceScripts);
+        var sourceScriptCount = CountScripts(source, sourceScripts);
         var copiedCount = CountScripts(target, sourceScripts);
         var targetCount = CountScripts(target, targetScripts);
         // Both the source and the output must hold at least 12 source-script characters. Short
         // inputs such as a single name are never judged untranslated.
-        if (sourceWrongCount < MinWrongTargetScriptCharacters || copiedCount < MinWrongTargetScriptCharacters)
+        if (sourceScriptCount < MinWrongTargetScriptCharacters || copiedCount < MinWrongTargetScriptCharacters)
         {
             return false;
         }
