@@ -4,7 +4,7 @@ using System.Linq;
 namespace TransLens.Modules.Reflow;
 
 /// <summary>
-/// 句子分段器(Reflow & Overflow spec §5.3 的 R0 实现)。
+/// 句子分段器。
 /// <para/>
 /// 纯确定性的切分函数:同一输入永远给出同一切分,无 word break、无状态。切分在原文 UTF-16 字符
 /// 坐标上进行,<see cref="SentenceSpan"/> 的非重叠并集精确等于 <c>text</c> 全串
@@ -12,14 +12,14 @@ namespace TransLens.Modules.Reflow;
 /// <para/>
 /// 参考 Unicode sentence break 的简化子集:终止符集合 {!、.、?、…、。、！、？};
 /// 闭合引号/括号贴在句末;CJK 句号不需要后随空白;拉丁句点接已知缩写或单个大写字母时不切分。
-/// 用已有的 <c>ProtectedRegionScanner</c>(locked decision 6.D)保护行内代码/URL/文件路径,
+/// 用已有的 <c>ProtectedRegionScanner</c> 保护行内代码/URL/文件路径,
 /// 使其内部的句点不参与切分。
 /// </summary>
 public static class SentenceSegmenter
 {
     /// <summary>一个句子在原文中的 UTF-16 字符区间。</summary>
     /// <param name="Start">起始索引(含)。</param>
-    /// <param name="Length">长度;长度为 0 不会被产出(不变量 4:非空区间)。</param>
+    /// <param name="Length">长度;长度为 0 不会被产出(非空区间)。</param>
     public readonly record struct SentenceSpan(int Start, int Length)
     {
         /// <summary>这个区间在原文中的子串。</summary>
@@ -56,7 +56,7 @@ public static class SentenceSegmenter
     /// </summary>
     internal static IReadOnlyList<SentenceSpan> Segment(
         string text,
-        IReadOnlyList<(int Start, int Length)> protectedRegions)
+        IReadOnlyList<(int Start, int End)> protectedRegions)
     {
         // Both null and empty give zero spans, so the rule that the spans cover the whole text
         // holds trivially.
@@ -133,7 +133,7 @@ public static class SentenceSegmenter
     private static bool IsBoundary(
         string text,
         int index,
-        IReadOnlyList<(int Start, int Length)> protectedRegions)
+        IReadOnlyList<(int Start, int End)> protectedRegions)
     {
         char terminator = text[index];
         // CJK 句号 / 感叹 / 问号:紧跟就是终止,不要求后随空白。
@@ -204,15 +204,15 @@ public static class SentenceSegmenter
     }
 
     /// <summary>位置 <paramref name="index"/> 是否落在任一 protected region 内。</summary>
-    private static bool IsProtectedCharacter(IReadOnlyList<(int Start, int Length)> regions, int index)
+    private static bool IsProtectedCharacter(IReadOnlyList<(int Start, int End)> regions, int index)
     {
         // protected region 通常很少,二分查找只为了处理大型文本的常数项;逻辑上与线性扫描等价。
         int lo = 0;
         int hi = regions.Count - 1;
         while (lo <= hi)
         {
-            // Each region is read as (Start, Length), but the tuple's second item is used as an
-            // exclusive end index, so the search compares index against that value directly.
+            // Each region is read as (Start, End), the end exclusive, so the search compares
+            // index against that value directly.
             int mid = (lo + hi) / 2;
             (int start, int end) = regions[mid];
             if (index < start)
