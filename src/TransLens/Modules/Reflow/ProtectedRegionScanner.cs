@@ -754,7 +754,7 @@ public static class ProtectedRegionScanner
         {
             i++;
         }
-        return Math.Max(i, i);
+        return i;
     }
 
     /// <summary>
