@@ -20,7 +20,7 @@ public interface IPresentationService : IPresentationServiceBase
     Task<IWindow> OpenOverlayMainWindowAsync(object? owner = default, OpenWindowOptions? options = default);
 
     /// <summary>Opens the error report for a failure of the target's translation.</summary>
-    Task<bool> OpenErrorReportDialogAsync(string message, Exception ex, string target, string lastIamgePath, object? owner = default, OpenDialogOptions? options = default);
+    Task<bool> OpenErrorReportDialogAsync(string message, Exception ex, string target, string lastImagePath, object? owner = default, OpenDialogOptions? options = default);
 
     /// <summary>Opens the settings dialog for the target.</summary>
     Task<bool> OpenAllSettingsDialogAsync(string target, bool? applyMode, object? owner = default, OpenDialogOptions? options = default);

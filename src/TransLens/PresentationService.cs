@@ -64,8 +64,8 @@ public class PresentationService : PresentationServiceBase, IPresentationService
     /// The message, exception, target and image path go straight to the view model without any
     /// change.
     /// </summary>
-    public Task<bool> OpenErrorReportDialogAsync(string message, Exception ex, string target, string lastIamgePath, object? owner = default, OpenDialogOptions? options = default) =>
-        OpenDialogAsync(new ErrorReportViewModel(_serviceProvider.GetService<IContentDialogService>(), _serviceProvider.GetService<IOptionsSnapshot<UserSettings>>(), message, ex, target, lastIamgePath), owner, options);
+    public Task<bool> OpenErrorReportDialogAsync(string message, Exception ex, string target, string lastImagePath, object? owner = default, OpenDialogOptions? options = default) =>
+        OpenDialogAsync(new ErrorReportViewModel(_serviceProvider.GetService<IContentDialogService>(), _serviceProvider.GetService<IOptionsSnapshot<UserSettings>>(), message, ex, target, lastImagePath), owner, options);
 
     /// <summary>
     /// The provider passes itself in as an IServiceProvider argument, together with target and the

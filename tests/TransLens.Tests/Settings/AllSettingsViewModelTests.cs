@@ -58,7 +58,7 @@ public sealed class AllSettingsViewModelTests : IDisposable
 
         public Task<IWindow> OpenOverlayMainWindowAsync(object? owner = null, OpenWindowOptions? options = null) => throw new NotSupportedException();
 
-        public Task<bool> OpenErrorReportDialogAsync(string message, Exception ex, string target, string lastIamgePath, object? owner = null, OpenDialogOptions? options = null) => throw new NotSupportedException();
+        public Task<bool> OpenErrorReportDialogAsync(string message, Exception ex, string target, string lastImagePath, object? owner = null, OpenDialogOptions? options = null) => throw new NotSupportedException();
 
         public Task<bool> OpenAllSettingsDialogAsync(string target, bool? applyMode, object? owner = null, OpenDialogOptions? options = null) => throw new NotSupportedException();
 

@@ -19,16 +19,16 @@ public partial class ErrorReportViewModel : ObservableObject
     private readonly string lastImagePath;
 
     /// <summary>Builds the report of <paramref name="ex"/> on <paramref name="target"/>.</summary>
-    public ErrorReportViewModel(IContentDialogService? contentDialogService, IOptionsSnapshot<UserSettings>? userSettings, string message, Exception ex, string target, string lastIamgePath)
+    public ErrorReportViewModel(IContentDialogService? contentDialogService, IOptionsSnapshot<UserSettings>? userSettings, string message, Exception ex, string target, string lastImagePath)
     {
         Message = message;
-        lastImagePath = lastIamgePath;
+        this.lastImagePath = lastImagePath;
         var report = new StringBuilder()
             .AppendLine($"时间: {DateTime.Now:yyyy-MM-dd HH:mm:ss}")
             .AppendLine($"版本: {AppInfo.Instance.Version}")
             .AppendLine($"系统: {Environment.OSVersion}")
             .AppendLine($"目标: {target}")
-            .AppendLine($"截图: {lastIamgePath}")
+            .AppendLine($"截图: {lastImagePath}")
             .AppendLine($"消息: {message}")
             .AppendLine("异常:")
             .Append(ex);
